@@ -902,7 +902,7 @@ namespace RenroNor
                     BytePamEnableBit[i] = _SystemCmd.Response.CmdString[i];
                 }
                 string PamEnableBitHex = "0x" + Encoding.ASCII.GetString(BytePamEnableBit);
-                _Data.PamEnableBit = Convert.ToInt32(PamEnableBitHex, 16);
+                _Data.PamEnableBit = System.Convert.ToInt32(PamEnableBitHex, 16);
             }
 
             return bret;

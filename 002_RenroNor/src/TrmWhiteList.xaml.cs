@@ -263,7 +263,7 @@ namespace RenroNor
             {
                 System.Threading.Thread.Sleep(500);
             }
-            if (getConAppRecordParam.CommandErrorCode != Define.CommandErrorCode.NONE)
+            if (getConAppRecordParam.CommandErrorCode != Command.CommandError.Success)
             {
                 ErrMessage = getConAppRecordParam.GetErrorMessage(mNetID);
                 MessageBox.Show(ErrMessage, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -353,7 +353,7 @@ namespace RenroNor
                 {
                     Thread.Sleep(500);
                 }
-                if (cSetCmd.CommandErrorCode != Define.CommandErrorCode.NONE)
+                if (cSetCmd.CommandErrorCode != Command.CommandError.Success)
                 {
                     ErrorInfo[TargetMacAddr] = Define.ErrorClass.FailedWhiteList;
                     Function.ExportErrorLog(TargetMacAddr, "ホワイトリスト設定の変更に失敗しました。");
@@ -389,7 +389,7 @@ namespace RenroNor
                             {
                                 break;
                             }
-                            else if (messageErrorResult == MessageError.Result.Btn1)
+                            else if (messageErrorResult == MessageError.Result.Continue)
                             {
                                 continue;
                             }

@@ -234,7 +234,7 @@ namespace RenroNor
                 common.Arp.PlcArpSetting(mac);
 
                 // 設定用コマンドを呼び出し
-                if (!destroyWhiteListCmd.Execute())
+                if (!destroyWhiteListCmd.Execute("", false, ""))
                 {
                     ErrorInfo[mac] = Define.ErrorClass.FailedWhiteList;
                     common.Function.ExportErrorLog(mac, "ホワイトリスト設定の変更に失敗しました。");
@@ -317,7 +317,7 @@ namespace RenroNor
 
                     // ロックMHP-ConAppコマンド送信
                     LockMhpConappCmd lockMhpConAppCmd = new LockMhpConappCmd(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
-                    lockMhpConAppCmd.Execute();
+                    lockMhpConAppCmd.Execute("");
                 }
             }
 
@@ -451,7 +451,7 @@ namespace RenroNor
                     UnlockMhpConappCmd unlockMhpConappCmd = new UnlockMhpConappCmd(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
                     // A failed unlock command on any device stops the whole operation before
                     // anything is changed.
-                    if (unlockMhpConappCmd.Execute())
+                    if (unlockMhpConappCmd.Execute("", ""))
                     {
                         if (unlockMhpConappCmd.Response.Result == 1)
                         {
@@ -573,7 +573,7 @@ namespace RenroNor
                 common.Arp.PlcArpSetting(route.MacAddr);
 
                 // 失敗した子端末のみ実施
-                if (!resetCmd.Execute())
+                if (!resetCmd.Execute(""))
                 {
                     // MACアドレスを保管
                     failedMacAddrList.Add(route.MacAddr);
@@ -608,7 +608,7 @@ namespace RenroNor
             if (result != 2 && -1 != resetList.FindIndex(x => x.MacAddr == mNetID))
             {
                 common.Arp.PlcArpSetting(mNetID);
-                if (!resetCmd.Execute())
+                if (!resetCmd.Execute(""))
                 {
                     // エラー端末選択(無視する場合は一覧表示しない）
                     result = FailedAdapterResetRetry("親器", new List<string> { mNetID });
@@ -636,7 +636,7 @@ namespace RenroNor
             if (result != 2 && !String.IsNullOrEmpty(masterMacAddr) && mNetID != masterMacAddr)
             {
                 common.Arp.PlcArpSetting(masterMacAddr);
-                if (!resetCmd.Execute())
+                if (!resetCmd.Execute(""))
                 {
                     // エラー端末選択(無視する場合は一覧表示しない）
                     result = FailedAdapterResetRetry("Ether接続", new List<string> { masterMacAddr });
@@ -717,7 +717,7 @@ namespace RenroNor
                         {
                             common.Arp.PlcArpSetting(mac);
 
-                            if (!resetCmd.Execute())
+                            if (!resetCmd.Execute(""))
                             {
                                 tmpList.Add(mac);
                             }

@@ -1183,7 +1183,7 @@ namespace RenroNor
                 for (int i = 0; i < notchMap.Length; i++)
                 {
                     var tmpString = notchMap.Substring(i, 1);
-                    var b = Convert.ToString(Convert.ToInt16(tmpString, 16), 2);
+                    var b = System.Convert.ToString(System.Convert.ToInt16(tmpString, 16), 2);
                     tmpValue += b.PadLeft(4, '0');
 
                     if (0 == (i + 1) % 2)
@@ -1573,8 +1573,8 @@ namespace RenroNor
                 for (int j = 0; j < 2; j++)
                 {
                     var bit = j * 4;
-                    var b = Convert.ToInt16(reverse.Substring(bit, 4), 2);
-                    notchMap.Append(Convert.ToString(b, 16));
+                    var b = System.Convert.ToInt16(reverse.Substring(bit, 4), 2);
+                    notchMap.Append(System.Convert.ToString(b, 16));
                 }
             }
 

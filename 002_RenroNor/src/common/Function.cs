@@ -54,7 +54,7 @@ namespace RenroNor.common
                 Thread.Sleep(500);
             }
             // エラーチェック
-            if (GetRouteInfo.CommandErrorCode != DefComRsp.ERROR_CODE.SUCCESS)
+            if (GetRouteInfo.CommandErrorCode != Command.CommandError.Success)
             {
                 System.Windows.MessageBox.Show(GetRouteInfo.GetErrorMessage(NetID) + "\r\n接続状態をご確認の上、再度実施してください。", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
                 return InfoList;
@@ -101,7 +101,7 @@ namespace RenroNor.common
                             Thread.Sleep(100);
                         }
                         // エラーチェック
-                        if (GetRouteInfo2.CommandErrorCode == DefComRsp.ERROR_CODE.SUCCESS)
+                        if (GetRouteInfo2.CommandErrorCode == Command.CommandError.Success)
                         {
                             if (GetRouteInfo2.ResponseList.Count > 0)
                             {

@@ -225,7 +225,7 @@ namespace FwUp.command
             if (this.Response.Result != 0)
             {
                 result = false;
-                CommandError tmpError = CommandError.MD_FORMAT_ERROR;
+                CommandError tmpError = CommandError.ResponseError;
                 this.CommandErrorCode = tmpError;
             }
             else

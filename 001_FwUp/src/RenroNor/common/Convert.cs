@@ -71,8 +71,8 @@ namespace RenroNor.common
         }
 
         /// <summary>
-        /// 0x01 maps to Root and 0x02 to Repeater. Every other value, including 0, falls back to
-        /// Slave.
+        /// 0x01 maps to Master and 0x02 to Terminal. Every other value, including 0, falls back to
+        /// Other.
         /// </summary>
         public static RouteInfo.NodeType NodeType(byte Value)
         {
@@ -80,13 +80,13 @@ namespace RenroNor.common
             switch (Value)
             {
                 case 0x01:
-                    nodetype = RouteInfo.NodeType.Root;
+                    nodetype = RouteInfo.NodeType.Master;
                     break;
                 case 0x02:
-                    nodetype = RouteInfo.NodeType.Repeater;
+                    nodetype = RouteInfo.NodeType.Terminal;
                     break;
                 default:
-                    nodetype = RouteInfo.NodeType.Slave;
+                    nodetype = RouteInfo.NodeType.Other;
                     break;
             }
             return nodetype;

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace RenroNor
+{
+    /// <summary>
+    /// App.xaml の相互作用ロジック
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
