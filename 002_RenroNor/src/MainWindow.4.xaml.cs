@@ -275,30 +275,28 @@ namespace RenroNor
                     // A route entry of twelve zeros or a plain "0" means no hop at that position,
                     // and the route field keeps its default.
                     if (TmpData[6] != "000000000000" && TmpData[6] != "0") {
-                        routeInfo.route3 = TmpData[6];
+                        routeInfo.route1 = TmpData[6];
                     }
                     if (TmpData[7] != "000000000000" && TmpData[7] != "0") {
-                        routeInfo.route4 = TmpData[7];
+                        routeInfo.route2 = TmpData[7];
                     }
                     if (TmpData[8] != "000000000000" && TmpData[8] != "0") {
-                        // Columns 12, 13 and 14 all write route9, so when several of them are set,
-                        // the highest-numbered non-empty column wins.
-                        routeInfo.route5 = TmpData[8];
+                        routeInfo.route3 = TmpData[8];
                     }
                     if (TmpData[9] != "000000000000" && TmpData[9] != "0") {
-                        routeInfo.route6 = TmpData[9];
+                        routeInfo.route4 = TmpData[9];
                     }
                     if (TmpData[10] != "000000000000" && TmpData[10] != "0") {
-                        routeInfo.route7 = TmpData[10];
+                        routeInfo.route5 = TmpData[10];
                     }
                     if (TmpData[11] != "000000000000" && TmpData[11] != "0") {
-                        routeInfo.route8 = TmpData[11];
+                        routeInfo.route6 = TmpData[11];
                     }
                     if (TmpData[12] != "000000000000" && TmpData[12] != "0") {
-                        routeInfo.route9 = TmpData[12];
+                        routeInfo.route7 = TmpData[12];
                     }
                     if (TmpData[13] != "000000000000" && TmpData[13] != "0") {
-                        routeInfo.route9 = TmpData[13];
+                        routeInfo.route8 = TmpData[13];
                     }
                     if (TmpData[14] != "000000000000" && TmpData[14] != "0") {
                         routeInfo.route9 = TmpData[14];

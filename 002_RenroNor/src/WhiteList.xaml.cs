@@ -426,6 +426,7 @@ namespace RenroNor
             //パスワードチェック/////////////////////////
             if (false == CheckPassword())
             {
+                e.Result = "エラー";
                 return ;
             }
             //////////////////////////////////////////
