@@ -707,6 +707,7 @@ namespace RenroNor
                 // チャートへの描画
                 this.Dispatcher.Invoke(new DelegateChgButtonStopEnable(this.ChgButtonStopEnable), false);
                 this.Dispatcher.Invoke(new DelegateShowCinrChart(this.ShowCinrChart));
+                this.Dispatcher.Invoke(new DelegateShowToneMap(this.ShowToneMap));
                 this.Dispatcher.Invoke(new DelegateChgButtonStopEnable(this.ChgButtonStopEnable), true);
 
                 // 実行回数を表示
@@ -1305,8 +1306,7 @@ namespace RenroNor
         }
 
         /// <summary>
-        /// Every label and bar in SymmetricalControl is a new, unattached object, so this affects
-        /// nothing on screen.
+        /// Shows each direction's PAM shares and FEC name in the tone map under its chart.
         /// </summary>
         private void ShowToneMap()
         {
@@ -1353,7 +1353,10 @@ namespace RenroNor
         {
             SymmetricalControl ctrl0 = new SymmetricalControl()
             {
-                CinrChart = this.chart_CinrLeft
+                CinrChart = this.chart_CinrLeft,
+                PamLabelArray = new Label[] { this.label_PamLeft1, this.label_PamLeft2, this.label_PamLeft3, this.label_PamLeft4, this.label_PamLeft5, this.label_PamLeft6 },
+                PamProgressBarArray = new ProgressBar[] { this.progressBar_PamLeft1, this.progressBar_PamLeft2, this.progressBar_PamLeft3, this.progressBar_PamLeft4, this.progressBar_PamLeft5, this.progressBar_PamLeft6 },
+                FecName = this.label_FecLeft
             };
 
             SymmetricalData data0 = new SymmetricalData()
@@ -1363,7 +1366,10 @@ namespace RenroNor
 
             SymmetricalControl ctrl1 = new SymmetricalControl()
             {
-                CinrChart = this.chart_CinrRight
+                CinrChart = this.chart_CinrRight,
+                PamLabelArray = new Label[] { this.label_PamRight1, this.label_PamRight2, this.label_PamRight3, this.label_PamRight4, this.label_PamRight5, this.label_PamRight6 },
+                PamProgressBarArray = new ProgressBar[] { this.progressBar_PamRight1, this.progressBar_PamRight2, this.progressBar_PamRight3, this.progressBar_PamRight4, this.progressBar_PamRight5, this.progressBar_PamRight6 },
+                FecName = this.label_FecRight
             };
 
             SymmetricalData data1 = new SymmetricalData()
@@ -1390,7 +1396,6 @@ namespace RenroNor
                 _Ctrl.CinrChart.Titles.Clear();
                 _Ctrl.CinrChart.Series.Clear();
                 _Ctrl.CinrChart.ChartAreas.Clear();
-                // FecName is a label created in SymmetricalControl and not attached to the window.
                 _Ctrl.FecName.Content = "";
             }
 

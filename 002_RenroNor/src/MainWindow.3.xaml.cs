@@ -207,7 +207,7 @@ namespace RenroNor
                 if (!mBgwCommand.CancellationPending)
                 {
                     // コマンド送受信失敗時
-                    if (cmdGetRouteInfo.CommandErrorCode != CommandErrorCode.None)
+                    if (cmdGetRouteInfo.CommandErrorCode != Command.CommandError.Success)
                         retStr = cmdGetRouteInfo.GetErrorMessage(MacAddr);
                     else if (cmdGetRouteInfo.ResponseList[0].NodeType == 1)
                     {
@@ -279,7 +279,7 @@ namespace RenroNor
                                 if (!mBgwCommand.CancellationPending)
                                 {
                                     // コマンド送受信失敗時
-                                    if (cmdGetRouteInfo.CommandErrorCode != CommandErrorCode.None)
+                                    if (cmdGetRouteInfo.CommandErrorCode != Command.CommandError.Success)
                                         retStr = cmdGetRouteInfo.GetErrorMessage(mDataIns.MasterMAC);
                                 }
                             }
@@ -351,7 +351,7 @@ namespace RenroNor
                         }
                         // A failed read leaves the entry as it was. Its PHY rates may stay at
                         // zero, and the retry step picks those entries up later.
-                        if (cmdGetRouteInfo.CommandErrorCode == CommandErrorCode.None)
+                        if (cmdGetRouteInfo.CommandErrorCode == Command.CommandError.Success)
                         {
                             foreach (var res in cmdGetRouteInfo.ResponseList)
                             {
@@ -488,7 +488,7 @@ namespace RenroNor
                             Thread.Sleep(50);
                         }
                         Retry++;
-                        if (cmdGetRouteInfo.CommandErrorCode == CommandErrorCode.None)
+                        if (cmdGetRouteInfo.CommandErrorCode == Command.CommandError.Success)
                         {
                             foreach (var res in cmdGetRouteInfo.ResponseList)
                             {                                
@@ -667,7 +667,7 @@ namespace RenroNor
                                 getConAppRecordParam.Execute("");
                                 while (getConAppRecordParam.IsBusy())
                                     Thread.Sleep(50);
-                                if (getConAppRecordParam.CommandErrorCode == CommandErrorCode.None)
+                                if (getConAppRecordParam.CommandErrorCode == Command.CommandError.Success)
                                 {
                                     foreach (var res in getConAppRecordParam.ResponseList)
                                     {

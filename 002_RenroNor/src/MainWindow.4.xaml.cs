@@ -111,7 +111,7 @@ namespace RenroNor
                         DstMacAddr = MstDataText.ReadLine();
                         // IsTwoWay is overwritten even when the RT file later turns out to be
                         // missing or invalid.
-                        IsTwoWay = Convert.ToBoolean(MstDataText.ReadLine());
+                        IsTwoWay = System.Convert.ToBoolean(MstDataText.ReadLine());
                     }
                     RTLogPath = LogDatas.Find((string FileName) => FileName.Contains("RT"));
                     if (System.IO.File.Exists(mLogReplayDirectoryPath + "\\" + RTLogPath))
@@ -487,6 +487,7 @@ namespace RenroNor
                         button_Reset.IsEnabled = true;
                         button_Initialize.IsEnabled = true;
                         button_PasswordSetting.IsEnabled = true;
+                        RibbonButtonSetEnabled(true);
                     }
                     break;
                 case 1:                         // 組込み開始/終了は不可
@@ -507,6 +508,7 @@ namespace RenroNor
                     button_Reset.IsEnabled = false;
                     button_Initialize.IsEnabled = false;
                     button_PasswordSetting.IsEnabled = false;
+                    RibbonButtonSetEnabled(false);
                     button_topoMacStyle.IsEnabled = true;
                     toggleButton_topoShowTrmName.IsEnabled = true;
                     button_DispColumnsSelect.IsEnabled = false;

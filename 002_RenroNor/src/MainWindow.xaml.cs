@@ -41,7 +41,7 @@ namespace RenroNor
         private string mLogReplayDirectoryPath = "";                            // ログフォルダパス
         private Dictionary<string, List<string>> mLogReplayDatas = null;        // ログファイル解析データ
         private Dictionary<int, string> mLogFileIndex = null;                   // ログファイル名Index
-        private DLLLoader mFwUpDLL = new DLLLoader();                           // FWアップデーターDLL
+        private DLLLoader mFwUpDLL = new DLLLoader("FwUp", "MainWindow");                         // FWアップデーターDLL
         private DLLLoader mSysCmdDLL = new DLLLoader();                         // コマンド送信ツールDLL
 
         private int ViewNodeId = 1;             // 表示対象の子器ID（子器単位で表示のみ使う）
@@ -62,6 +62,75 @@ namespace RenroNor
 
         // 無線速度テスト
         private SpeedTest SpeedTestWindow;
+
+        // 別スレッドからの画面表示用デリゲート
+        private delegate void DelegateStatusBarShow(string Message);
+        private delegate void DelegateStatusBarSubShow(string Message);
+        private delegate void DelegateMessageStatusShow(string Title, string Message, bool Cancel);
+        private delegate void DelegateMessageStatusClose();
+        private delegate void DelegateMessageStatusProgressShow(string Title, string Message, int Max, int AllMax, bool Cancel);
+        private delegate void DelegateMessageStatusProgressUpdate(string Message, int Value, int AllValue, int Max, int AllMax);
+        private delegate void DelegateMessageStatusProgressClose();
+        private delegate MessageError.Result DelegateMessageErrorShow(string Title, string Message);
+        private delegate MessageError.Result DelegateMessageErrorShowCustomButton(string Title, string Message, string ContinueContent, string AllContinueContent, string AbortContent);
+        private delegate MessageExpander.Result DelegateMessageExpanderShow(string Title, string Message, string ExpanderHeader, string ExpanderMessage, int ButtonNum, string Button1Content, string Button2Content, string Button3Content);
+        private delegate bool DelegateCheckContUpdateFlg();
+
+        /// <summary>
+        /// ノード一覧の列（MainWindow.xamlの列順）
+        /// </summary>
+        private enum MAIN_DG_COLUMNS
+        {
+            POSITION = 0,       // 選択チェックボックス
+            MAC_ADDRESS,
+            HOP,
+            ROUTE_COST,
+            PHYRATE,
+            TX_PHYRATE,
+            RX_PHYRATE,
+            TYPE,
+            TERM_INFORMATION,
+            VERSION,
+            WHITELIST,
+            LIST_NUM,
+            PARENT_MAC,
+            HOP_MAC1,
+            HOP_MAC2,
+            HOP_MAC3,
+            HOP_MAC4,
+            HOP_MAC5,
+            HOP_MAC6,
+            HOP_MAC7,
+            HOP_MAC8,
+            HOP_MAC9,
+            ETHER_ADDRESS,
+            ERROR,
+            ISCHECK,
+            COLOR,
+            NETID,
+            NODETYPE
+        }
+
+        /// <summary>
+        /// 画面状態（mMainWindowState）
+        /// </summary>
+        private enum MAINWINDOW_STATUS
+        {
+            ST_LOGREPLAY = 0,           // 連続更新中
+            ST_LOGREPLAY_END = 1,       // 通常状態・ログ再生終了・一時停止
+            ST_LOGREPLAY_PAUSE = 2,     // ログ再生中（一時停止ボタン表示）
+            ST_LOGREPLAY_RUN = 3        // ログ早送り中
+        }
+
+        /// <summary>
+        /// ログ再生イベント（IsLogReplayに渡すボタン番号）
+        /// </summary>
+        private enum LOGREPLAY_OCCURED
+        {
+            EV_NONE = 0,
+            EV_BACGROUND_UPDATE = 3,    // 再生：次のログへ
+            EV_BUTTON_FAST_FORWARD = 4  // 早送り
+        }
 
         /// <summary>
         /// コンストラクタ
@@ -280,7 +349,7 @@ namespace RenroNor
             // The dialog result updates the per-device error set: success clears the whitelist
             // failure, a successful reboot clears both failures, and each failure is added at most
             // once so the set holds no duplicates.
-            if (window.mErrorClass == Define.ErrorClass.NoError)
+            if (window.mErrorClass == Define.ErrorClass.SuccessWhiteList)
                 mDataIns.ErrorInfo[targetMacAddr].Remove(Define.ErrorClass.FailedWhiteList);
             else if (window.mErrorClass == Define.ErrorClass.SuccessReboot)
             {
@@ -392,7 +461,7 @@ namespace RenroNor
                     if (mDataIns.ErrorInfo.ContainsKey(WhiteListError.Key))
                     {
                         var ErrorClassList = mDataIns.ErrorInfo[WhiteListError.Key];
-                        if (WhiteListError.Value == Define.ErrorClass.NoError)
+                        if (WhiteListError.Value == Define.ErrorClass.SuccessWhiteList)
                             mDataIns.ErrorInfo[WhiteListError.Key].Remove(Define.ErrorClass.FailedWhiteList);
                         else if (WhiteListError.Value == Define.ErrorClass.SuccessReboot)
                         {
@@ -480,7 +549,7 @@ namespace RenroNor
                 if (mDataIns.ErrorInfo.ContainsKey(WhiteListError.Key))
                 {
                     var ErrorClassList = mDataIns.ErrorInfo[WhiteListError.Key];
-                    if (WhiteListError.Value == Define.ErrorClass.NoError)
+                    if (WhiteListError.Value == Define.ErrorClass.SuccessWhiteList)
                         mDataIns.ErrorInfo[WhiteListError.Key].Remove(Define.ErrorClass.FailedWhiteList);
                     else if (WhiteListError.Value == Define.ErrorClass.SuccessReboot)
                     {
@@ -768,6 +837,32 @@ namespace RenroNor
             // The noise window receives the shared route list directly, not the grid copy.
             var window = new NoiseMonitoring(mDataIns.RouteInfoList) { };
 
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// CINRモニタ
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void button_CinrMonitor_Click(object sender, RoutedEventArgs e)
+        {
+            // 選択された1台とその親器を計測対象にする
+            List<RouteInfo> checkTerms = mNodeList.Where(node => node.isChecked).ToList();
+            if (checkTerms.Count == 0)
+            {
+                MessageBox.Show(Define.ERROR_LISTSELECT_NONE, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            if (checkTerms.Count > 1)
+            {
+                MessageBox.Show(Define.ERROR_LISTSELECT_MULTIPLE, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            var window = new CinrMonitor() { Owner = this };
+            window.mBaseMacAddress = checkTerms[0].MacAddr;
+            window.mMasterMacAddress = mDataIns.NetIDList.Find(info => info.RouteInfoList.Exists(node => node.MacAddr == window.mBaseMacAddress)).MasterMAC;
             window.ShowDialog();
         }
 

@@ -205,6 +205,37 @@ namespace RenroNor
         }
 
         /// <summary>
+        /// パスワード設定有無の確認（第4世代以降の端末へアンロックを試す）
+        /// </summary>
+        /// <returns>0：パスワード未設定　1：パスワード設定あり　2：中止</returns>
+        private int GetPasswordSettingStatus(List<string> MacAddrList)
+        {
+            mMacAddressList = MacAddrList;
+
+            foreach (string MacAddr in MacAddrList)
+            {
+                if (Check.Generation(MacAddr) < 4)
+                {
+                    continue;
+                }
+
+                Arp.PlcArpSetting(MacAddr);
+                UnlockMhpConappCmd cmd = new UnlockMhpConappCmd(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+                if (!cmd.Execute("", ""))
+                {
+                    this.Dispatcher.Invoke(new DelegateMessageStatusClose(MessageStatusClose));
+                    MessageBox.Show(cmd.GetErrorMessage(MacAddr), "エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return 2;
+                }
+                if (cmd.Response.Result == 1)
+                {
+                    return 1;
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// パスワード設定
         /// </summary>
         private void BgwCommand_PasswordSet_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -798,7 +829,7 @@ namespace RenroNor
             ShowTerminalCount();
         }
 
-        private void CallBackEventBtnClick(object sender, Topology.BtnClickEventArgs e)
+        private void CallBackEventBtnClick(object sender, Control.Topology.BtnClickEventArgs e)
         {
             int EtherIndex = e.EtherIndex;
             // An index of -1 means the clicked button belongs to no tab, so the current selection

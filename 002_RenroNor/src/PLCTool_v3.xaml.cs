@@ -1107,5 +1107,73 @@ namespace RenroNor
 
             return ret;
         }
+
+        #region 再起動・初期化の再試行
+
+        /// <summary>
+        /// 端末を初期化する（ARPを対象端末に向けてから送信）
+        /// </summary>
+        private bool SendInitializeCommand(string MacAddr)
+        {
+            Arp.PlcArpSetting(MacAddr);
+            var cmd = new RenroNor.command.InitialDefaultWithReset(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            return cmd.Execute("", 0x00);
+        }
+
+        //0：再試行時に成功
+        //1：スキップ
+        //2：キャンセル
+        private int FailedAdapterResetRetry(string Hop, ref List<string> FailedMacAddrList)
+        {
+            var cmd = new RenroNor.command.ResetSys(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            return FailedAdapterRetry(Hop, "再起動", ref FailedMacAddrList, MacAddr =>
+            {
+                Arp.PlcArpSetting(MacAddr);
+                if (!cmd.Execute(""))
+                {
+                    return false;
+                }
+                mDataIns.ErrorInfo[MacAddr].Remove(RenroNor.common.Define.ErrorClass.FailedReboot);
+                return true;
+            });
+        }
+
+        //0：再試行時に成功（リストは空になる）
+        //1：スキップ
+        //2：キャンセル
+        private int FailedAdapterInitRetry(string Hop, ref List<string> FailedMacAddrList)
+        {
+            return FailedAdapterRetry(Hop, "初期化", ref FailedMacAddrList, SendInitializeCommand);
+        }
+
+        /// <summary>
+        /// 失敗した端末への再試行・スキップ・キャンセルの確認を、全端末が成功するか中断するまで繰り返す。
+        /// リストには失敗し続けている端末だけが残る。
+        /// </summary>
+        private int FailedAdapterRetry(string Hop, string Operation, ref List<string> FailedMacAddrList, Func<string, bool> Send)
+        {
+            while (true)
+            {
+                var res = (MessageExpander.Result)Dispatcher.Invoke(new DelegateMessageExpanderShow(MessageExpanderShow), "エラー",
+                    string.Format("{0}端末の{1}に失敗しました。\n接続状態を確認してから再実行してください。", Hop, Operation),
+                    "エラー端末一覧", string.Join("\r\n", FailedMacAddrList), 3, "再試行", "スキップ", "キャンセル");
+                if (res == MessageExpander.Result.Btn2)
+                {
+                    return 1;
+                }
+                if (res != MessageExpander.Result.Btn1)
+                {
+                    return 2;
+                }
+
+                FailedMacAddrList = FailedMacAddrList.Where(MacAddr => !Send(MacAddr)).ToList();
+                if (FailedMacAddrList.Count == 0)
+                {
+                    return 0;
+                }
+            }
+        }
+
+        #endregion
     }
 }

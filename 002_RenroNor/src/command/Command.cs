@@ -1290,7 +1290,7 @@ namespace RenroNor.command
         /// </summary>
         /// <param name="ReciveCommandBody">コマンド本体</param>
         /// <returns>true：送信した全端末からの応答を受けていない false：送信した全端末からの応答を受けた</returns>
-        public bool CmdBodyChk(byte[] ReciveCommandBody)
+        public virtual bool CmdBodyChk(byte[] ReciveCommandBody)
         {
             // Runs on the receive callback thread; the counter is not synchronized, which is
             // consistent only because each reply re-arms one receive at a time.

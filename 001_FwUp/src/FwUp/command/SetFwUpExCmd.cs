@@ -228,7 +228,7 @@ namespace FwUp.command
         /// </summary>
         /// <param name="ReciveCommandBody"></param>
         /// <returns></returns>
-        public bool CmdBodyChk(byte[] ReciveCommandBody)
+        public override bool CmdBodyChk(byte[] ReciveCommandBody)
         {
             bool result = true;
 
