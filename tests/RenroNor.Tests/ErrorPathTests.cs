@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using RenroNor.command;
+using Xunit;
+
+namespace RenroNor.Tests
+{
+    /// <summary>
+    /// What every job rests on when a modem fails it: no answer at all, and an answer the framing
+    /// rejects, each with the message the jobs show (Command.GetErrorMessage).
+    /// </summary>
+    public class ErrorPathTests
+    {
+        [Fact]
+        public void NoModemAnswering_IsTimeOutError()
+        {
+            using (Rig rig = new Rig())
+            {
+                // The ARP entry points at a modem that is not there: nothing answers for 5 s.
+                const string Gone = "02000000B0FF";
+                rig.Point(Gone);
+                GetStatus status = new GetStatus(Rig.Ip, rig.DstPort, rig.SrcPort);
+
+                Assert.False(status.Execute(""));
+                Assert.Equal(Command.CommandError.TimeOutError, status.CommandErrorCode);
+                Assert.Equal("端末[" + Gone + "]からの応答がありませんでした。", status.GetErrorMessage(Gone));
+            }
+        }
+
+        [Fact]
+        public async Task PaddedReply_IsResponseError()
+        {
+            using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
+            {
+                // A GetStatus reply whose 124-byte body is followed by 4 bytes of padding.
+                fake.Client.ReceiveTimeout = 5000;
+                Task answer = Task.Run(() =>
+                {
+                    IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    fake.Receive(ref from);
+                    byte[] reply = Reply(0xA142, new byte[124]);
+                    Array.Resize(ref reply, reply.Length + 4);
+                    fake.Send(reply, reply.Length, from);
+                });
+                int port = ((IPEndPoint)fake.Client.LocalEndPoint).Port;
+                GetStatus status = new GetStatus(Rig.Ip, port, Rig.FreePort());
+
+                Assert.False(status.Execute(""));
+                await answer;
+                Assert.Equal(Command.CommandError.ResponseError, status.CommandErrorCode);
+                Assert.Equal("端末[" + Rig.Master + "]からの正常な応答を受信できませんでした。", status.GetErrorMessage(Rig.Master));
+            }
+        }
+
+        /// <summary>
+        /// A well-formed local reply frame (PROTOCOL: data header, command header 0xF002, body).
+        /// </summary>
+        private static byte[] Reply(ushort Vendor, byte[] Body)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write((ushort)0);
+            w.Write(0xAAAAAAAAu);
+            w.Write(0xAAFFAAFFu);
+            w.Write((byte)3);
+            w.Write((byte)0);
+            w.Write((ushort)(16 + Body.Length));
+            w.Write((ushort)0xF002);
+            w.Write((ushort)0);
+            w.Write((uint)(8 + Body.Length));
+            w.Write(0x0B506017u);
+            w.Write(Vendor);
+            w.Write((ushort)0);
+            w.Write(Body);
+            return ms.ToArray();
+        }
+    }
+}
