@@ -41,7 +41,7 @@ namespace RenroNor
         private string mLogReplayDirectoryPath = "";                            // ログフォルダパス
         private Dictionary<string, List<string>> mLogReplayDatas = null;        // ログファイル解析データ
         private Dictionary<int, string> mLogFileIndex = null;                   // ログファイル名Index
-        private DLLLoader mFwUpDLL = new DLLLoader("FwUp", "MainWindow");                         // FWアップデーターDLL
+        private DLLLoader mFwUpDLL = new DLLLoader("FwUp", "MainWindow");       // FWアップデーターDLL
         private DLLLoader mSysCmdDLL = new DLLLoader();                         // コマンド送信ツールDLL
 
         private int ViewNodeId = 1;             // 表示対象の子器ID（子器単位で表示のみ使う）
