@@ -435,6 +435,7 @@ namespace RenroNor
             checkBox_Network_Filtering.IsEnabled = true;
             comboBox_Filtering_Macaddress.IsEnabled = true;
             button_Open_LogFile.IsEnabled = true;
+            ExtraFunction.IsEnabled = true;
             if (IsAll) {
                 button_SetParam.IsEnabled = true;
                 button_SpeedTest.IsEnabled = true;

@@ -1117,7 +1117,12 @@ namespace RenroNor
         {
             Arp.PlcArpSetting(MacAddr);
             var cmd = new RenroNor.command.InitialDefaultWithReset(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
-            return cmd.Execute("", 0x00);
+            if (!cmd.Execute("", 0x00))
+            {
+                return false;
+            }
+            mDataIns.ErrorInfo[MacAddr].Remove(RenroNor.common.Define.ErrorClass.FailedInitialization);
+            return true;
         }
 
         //0：再試行時に成功

@@ -599,10 +599,9 @@ namespace RenroNor
         private bool CheckPassword()
         {
 
-            // The unlock and password prompt run only when the generation is exactly 4. The lock
-            // at the end of the send runs for generation 4 and above, so a unit above 4 is locked
-            // without first being checked here.
-            if (common.Check.Generation(mNetID) == 4)
+            // The unlock and password prompt run for generation 4 and above, as does the lock at
+            // the end of the send.
+            if (common.Check.Generation(mNetID) >= 4)
             {
                 // ARP送信
                 Arp.PlcArpSetting(mNetID);

@@ -283,6 +283,7 @@ namespace RenroNor
                     {
                         ErrorInfo[mac] = Define.ErrorClass.FailedWhiteList;
                         common.Function.ExportErrorLog(mac, "ホワイトリスト設定の変更に失敗しました。");
+                        cmdErrorMsg = destroyWhiteListRecordCmd.GetErrorMessage(mac);
                         failedMacList.Add(mac);
                         if (showErrMsg)
                         {
@@ -686,7 +687,7 @@ namespace RenroNor
                 foreach (string mac in finalFailedMacAddrList)
                 {
                     ErrorInfo[mac] = Define.ErrorClass.FailedReboot;
-                    common.Function.ExportErrorLog(mac, "ホワイトリスト設定の変更に失敗しました。");
+                    common.Function.ExportErrorLog(mac, "再起動に失敗しました。");
                 }
             }
             return retFlg;
@@ -732,7 +733,8 @@ namespace RenroNor
                         }
                         // The next dialog and retry cover only the devices that failed this round.
                         // For example, 3 failed devices with 1 reset on retry leave 2.
-                        FailedMacAddrList = tmpList;
+                        FailedMacAddrList.Clear();
+                        FailedMacAddrList.AddRange(tmpList);
                         break;
                     case MessageExpander.Result.Btn2:
                         failedFlg = 1;
