@@ -69,10 +69,6 @@ namespace Fluent
                 Uri uri = new Uri(new Uri("pack://application:,,,/"), path);
                 panel.Children.Add(new Image { Source = new BitmapImage(uri), Width = 32, Height = 32 });
             }
-            else if (button.Icon is ImageSource source)
-            {
-                panel.Children.Add(new Image { Source = source, Width = 32, Height = 32 });
-            }
             panel.Children.Add(new TextBlock { Text = Convert.ToString(button.Header), HorizontalAlignment = HorizontalAlignment.Center });
             button.Content = panel;
         }

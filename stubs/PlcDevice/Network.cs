@@ -19,6 +19,14 @@ namespace PlcDevice
         /// </summary>
         public const string NoPassword = "0000000000";
 
+        // The noise monitor's registers (NoiseMonitoring.xaml.cs): the FFT buffer's address, the
+        // FFT switch (2 = on) and the AGC reading; the buffer holds 65536 words.
+        public const uint FftAddress = 0x50010794;
+        public const uint FftControl = 0x50010790;
+        public const uint AgcRegister = 0x5001078C;
+        private const uint FftBuffer = 0x20000000;
+        private const int FftBins = 65536;
+
         private readonly Dictionary<string, string> mKeys;
 
         /// <summary>
@@ -79,8 +87,6 @@ namespace PlcDevice
         public byte LimitFunc;
         /// <summary>Stored white-list records (SetConAppRecordParam).</summary>
         public List<string> WhiteList = new List<string>();
-        /// <summary>Stored partner MAC of the terminal form of SetConAppParam; null when unset.</summary>
-        public string Partner;
         /// <summary>Stored password ("ux_lv0pwd set" / "clear").</summary>
         public string Password;
         /// <summary>Lock state: Lock sets it, a successful Unlock clears it.</summary>
@@ -91,12 +97,16 @@ namespace PlcDevice
         public Dictionary<string, string> Power = new Dictionary<string, string>();
         /// <summary>Stored notch map, 128 hex digits.</summary>
         public string Notch;
-        /// <summary>Memory written by WriteMem; unwritten bytes read as 0.</summary>
+        /// <summary>Memory written by WriteMem and the noise registers; unwritten bytes read as 0.</summary>
         public Dictionary<uint, byte> Memory = new Dictionary<uint, byte>();
         /// <summary>Whether an Ethernet-link search has run since the last restart.</summary>
         public bool Searched;
         /// <summary>The modem whose channel estimation toward this one ran last; null when none.</summary>
         public Modem EstimatedFrom;
+        /// <summary>The firmware image received (SetFwUpCmd / SetFwUpExCmd), kept over restarts.</summary>
+        public List<byte> Firmware = new List<byte>();
+        /// <summary>SecNum of the last firmware chunk received.</summary>
+        public int LastChunk = -1;
 
         /// <summary>
         /// Hops from the master: 0 for the master.
@@ -128,6 +138,31 @@ namespace PlcDevice
             Searched = false;
             EstimatedFrom = null;
             Memory.Clear();
+            Store(FftAddress, FftBuffer);
+        }
+
+        /// <summary>
+        /// FFT on: the AGC register takes the modem's agc, and the buffer its noise spectrum: a
+        /// floor falling from -30 - cinr dB to 20 dB below that across the band, and 20 dB more on
+        /// 128 bins around bin 1024 * (1 + rx % 63).
+        /// </summary>
+        public void MeasureNoise()
+        {
+            Store(AgcRegister, (uint)Agc);
+            int interferer = 1024 * (1 + Rx % 63);
+            for (int bin = 0; bin < FftBins; bin++)
+            {
+                double dB = -30 - Cinr - 20.0 * bin / FftBins + (Math.Abs(bin - interferer) < 64 ? 20 : 0);
+                Store(FftBuffer + 4 * (uint)bin, (uint)(Math.Pow(10, dB / 10) * int.MaxValue));
+            }
+        }
+
+        private void Store(uint Address, uint Value)
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                Memory[Address + (uint)i] = (byte)(Value >> (8 * i));
+            }
         }
 
         /// <summary>
@@ -138,7 +173,6 @@ namespace PlcDevice
             Name = FileName;
             LimitFunc = 0x01;
             WhiteList.Clear();
-            Partner = null;
             Password = NoPassword;
             PowerIndex = "0";
             Power.Clear();

@@ -238,7 +238,13 @@ namespace PlcDevice
                     {
                         Self.Memory[start + (uint)i] = Body[8 + i];
                     }
+                    if (start == Modem.FftControl && BitConverter.ToUInt32(Body, 8) == 2)
+                    {
+                        Self.MeasureNoise();
+                    }
                     return Ok();
+                case 0x6011: return FirmwareChunk(Self, Body, 8);
+                case 0x6021: return FirmwareChunk(Self, Body, 16);
                 default: return null;
             }
         }
@@ -314,7 +320,7 @@ namespace PlcDevice
             {
                 case 0x1000:
                     byte[] param = { 1, Self.LimitFunc };
-                    return node == 1 ? Join(head, param) : Join(head, param, new byte[] { 2 }, MacBytes(Self.Partner ?? "000000000000"), new byte[3]);
+                    return node == 1 ? Join(head, param) : Join(head, param, new byte[] { 2 }, new byte[6], new byte[3]);
                 case 0x1001:
                     int first = BitConverter.ToUInt16(Body, 6);
                     List<string> page = Self.WhiteList.Skip(first).Take(PageSize).ToList();
@@ -326,10 +332,6 @@ namespace PlcDevice
                         return head;
                     }
                     Self.LimitFunc = Body[5];
-                    if (Body.Length >= 13 && Body[6] == 2)
-                    {
-                        Self.Partner = Hex(Body, 7, 6);
-                    }
                     return head;
                 case 0x1101:
                     int count = (BitConverter.ToUInt16(Body, 2) - 8) / 6;
@@ -423,6 +425,29 @@ namespace PlcDevice
                     break;
             }
             return reply == null ? Error : Encoding.ASCII.GetBytes(reply);
+        }
+
+        /// <summary>
+        /// SetFwUpCmd (data after 8 bytes) and SetFwUpExCmd (after 16): SecNum i16 | NextFlg i16 |
+        /// Length i32 | [BlockArea i32 | Crc u32] | data. Chunk 0 starts a new image; any other
+        /// chunk must follow the last one received. The reply is Result | ErrNo | FirmStatus | 0, in
+        /// bytes below 0x80, since the commands read it as characters; FirmStatus is 1 once a chunk
+        /// with NextFlg 0 has come in.
+        /// </summary>
+        private static byte[] FirmwareChunk(Modem Self, byte[] Body, int DataOffset)
+        {
+            int sequence = BitConverter.ToInt16(Body, 0);
+            if (sequence != 0 && sequence != Self.LastChunk + 1)
+            {
+                return new byte[] { 1, 1, 0, 0 };
+            }
+            if (sequence == 0)
+            {
+                Self.Firmware.Clear();
+            }
+            Self.Firmware.AddRange(Body.Skip(DataOffset).Take(BitConverter.ToInt32(Body, 4)));
+            Self.LastChunk = sequence;
+            return new byte[] { 0, 0, (byte)(BitConverter.ToInt16(Body, 2) == 0 ? 1 : 0), 0 };
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Dialogs (Windows API Code Pack), which no registry
-// here serves: the members RenroNor calls, shown through Windows Forms' folder and file dialogs.
+// here serves: the members RenroNor calls, shown through Windows Forms' folder dialog (every caller
+// picks a folder).
 using System;
 using System.Windows.Forms;
 
@@ -16,24 +17,12 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public CommonFileDialogResult ShowDialog()
         {
-            DialogResult result;
-            if (IsFolderPicker)
+            using (var dialog = new FolderBrowserDialog { Description = Title, SelectedPath = InitialDirectory ?? "" })
             {
-                using (var dialog = new FolderBrowserDialog { Description = Title, SelectedPath = InitialDirectory ?? "" })
-                {
-                    result = dialog.ShowDialog();
-                    FileName = dialog.SelectedPath;
-                }
+                DialogResult result = dialog.ShowDialog();
+                FileName = dialog.SelectedPath;
+                return result == DialogResult.OK ? CommonFileDialogResult.Ok : CommonFileDialogResult.Cancel;
             }
-            else
-            {
-                using (var dialog = new OpenFileDialog { Title = Title, InitialDirectory = InitialDirectory ?? "" })
-                {
-                    result = dialog.ShowDialog();
-                    FileName = dialog.FileName;
-                }
-            }
-            return result == DialogResult.OK ? CommonFileDialogResult.Ok : CommonFileDialogResult.Cancel;
         }
 
         public void Dispose()

@@ -1,5 +1,5 @@
 using System;
-using System.Linq;
+using System.Collections.Generic;
 using System.Text;
 using RenroNor.command;
 using Xunit;
@@ -9,7 +9,7 @@ namespace RenroNor.Tests
     /// <summary>
     /// The monitors: one sweep of the CINR monitor between two modems (CinrMonitor.xaml.cs,
     /// remote requests through the modem pointed at), and the noise monitor's level check and FFT
-    /// register access (NoiseMonitoring.xaml.cs).
+    /// register sequence on two modems (NoiseMonitoring.xaml.cs).
     /// </summary>
     public class MonitorTests
     {
@@ -58,29 +58,39 @@ namespace RenroNor.Tests
         }
 
         [Fact]
-        public void NoiseMonitor_ChecksTheCommandLevelThenDrivesTheFftRegisters()
+        public void NoiseMonitor_ChecksTheCommandLevelThenReadsEachModemsAgcAndSpectrum()
         {
             using (Rig rig = new Rig())
             {
-                rig.Point(Rig.Master);
-                Assert.True(RenroNor.common.Check.Generation(Rig.Master) >= 4);
-                SystemCmd level = new SystemCmd(Rig.Ip, rig.DstPort, rig.SrcPort);
-                Assert.True(level.Execute("", "ux_cmdlvl get"));
-                Assert.True(int.Parse(Encoding.ASCII.GetString(level.Response.CmdString).Replace("\0", "")) >= 3);
+                List<uint[]> spectra = new List<uint[]>();
+                foreach (var m in new[] { new { Mac = Rig.Master, Agc = 30 }, new { Mac = Rig.T1, Agc = 42 } })
+                {
+                    rig.Point(m.Mac);
+                    SystemCmd level = new SystemCmd(Rig.Ip, rig.DstPort, rig.SrcPort);
+                    Assert.True(level.Execute("", "ux_cmdlvl get"));
+                    Assert.True(int.Parse(Encoding.ASCII.GetString(level.Response.CmdString).Replace("\0", "")) >= 3);
 
-                ReadMem read = new ReadMem(Rig.Ip, rig.DstPort, rig.SrcPort);
-                WriteMem write = new WriteMem(Rig.Ip, rig.DstPort, rig.SrcPort);
-                Assert.True(read.Execute("", 0x50010794, 4, 4));
-                Assert.Equal(1024, read.Response.Data.Length);
-                Assert.True(write.Execute("", 0x50010798, 4, 4, BitConverter.GetBytes(0x210)));
-                Assert.Equal(0, write.Response.Result);
-                Assert.True(write.Execute("", 0x50010790, 4, 4, BitConverter.GetBytes(0x2)));
+                    // NoiseMonitoring's sequence: the buffer's address, mode 0x210, FFT on, the AGC,
+                    // then 256 blocks of 1024 bytes from the buffer.
+                    ReadMem read = new ReadMem(Rig.Ip, rig.DstPort, rig.SrcPort);
+                    WriteMem write = new WriteMem(Rig.Ip, rig.DstPort, rig.SrcPort);
+                    Assert.True(read.Execute("", 0x50010794, 4, 4));
+                    int address = BitConverter.ToInt32(read.Response.Data, 0);
+                    Assert.True(write.Execute("", 0x50010798, 4, 4, BitConverter.GetBytes(0x210)));
+                    Assert.True(write.Execute("", 0x50010790, 4, 4, BitConverter.GetBytes(0x2)));
+                    Assert.True(read.Execute("", 0x5001078C, 4, 4));
+                    Assert.Equal(m.Agc, BitConverter.ToInt32(read.Response.Data, 0));
 
-                Assert.True(read.Execute("", 0x50010798, 4, 4));
-                Assert.Equal(0x210, BitConverter.ToInt32(read.Response.Data, 0));
-                Assert.Equal((uint)0x50010798, read.Response.Address);
-                Assert.True(read.Execute("", 0x50010790, 1024, 4));
-                Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, read.Response.Data.Take(8));
+                    uint[] spectrum = new uint[65536];
+                    for (int j = 0; j < 256; j++)
+                    {
+                        Assert.True(read.Execute("", address + 1024 * j, 1024, 4));
+                        Buffer.BlockCopy(read.Response.Data, 0, spectrum, 1024 * j, 1024);
+                    }
+                    Assert.Contains(spectrum, w => w != 0);
+                    spectra.Add(spectrum);
+                }
+                Assert.NotEqual(spectra[0], spectra[1]);
             }
         }
     }

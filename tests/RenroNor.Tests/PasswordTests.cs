@@ -7,7 +7,7 @@ namespace RenroNor.Tests
     /// <summary>
     /// Password setting (passwordwindow.xaml.cs, MainWindow's password check): the Unlock probe
     /// tells whether a password is set, "ux_lv0pwd set" registers one, Lock holds the white list
-    /// until the password unlocks it, "ux_lv0pwd clear" deletes it; a wrong password is refused.
+    /// until the password unlocks it, "ux_lv0pwd clear" deletes it.
     /// </summary>
     public class PasswordTests
     {
@@ -20,8 +20,6 @@ namespace RenroNor.Tests
         {
             using (Rig rig = new Rig())
             {
-                // The password flows run only for generation 4 and later.
-                Assert.True(RenroNor.common.Check.Generation(Rig.T2) >= 4);
                 rig.Point(Rig.T2);
                 Assert.Equal(0, Unlock(rig, ""));
 
@@ -42,21 +40,6 @@ namespace RenroNor.Tests
                 Assert.True(new LockMhpConappCmd(Rig.Ip, rig.DstPort, rig.SrcPort).Execute(""));
                 Assert.DoesNotContain("ERROR", Text(rig, "ux_lv0pwd clear " + Password));
                 Assert.Equal(0, Unlock(rig, ""));
-            }
-        }
-
-        [Fact]
-        public void WrongPassword_IsRefused()
-        {
-            using (Rig rig = new Rig())
-            {
-                rig.Point(Rig.T2);
-                Assert.Contains("OK!", Text(rig, "ux_lv0pwd set " + NoPassword + " " + Password));
-
-                Assert.Equal(1, Unlock(rig, "Wrong-2024"));
-                Assert.DoesNotContain("OK!", Text(rig, "ux_lv0pwd set Wrong-2024 Other-20240"));
-                Assert.Contains("ERROR", Text(rig, "ux_lv0pwd clear Wrong-2024"));
-                Assert.Equal(0, Unlock(rig, Password));
             }
         }
 

@@ -4,23 +4,29 @@ using Xunit;
 namespace RenroNor.Tests
 {
     /// <summary>
-    /// Reset and initialise (PLCTool_v3.xaml.cs): the far terminals first, the master last, each
-    /// pointed at in turn; initialise brings back the values a modem started with.
+    /// Reset and initialise (PLCTool_v3.xaml.cs): reset restarts the modem pointed at; initialise
+    /// brings back the values a modem started with.
     /// </summary>
     public class ResetInitTests
     {
         [Fact]
-        public void Reset_RestartsEveryModemFarthestFirst()
+        public void Reset_RestartsTheModemPointedAt()
         {
             using (Rig rig = new Rig())
             {
+                rig.Point(Rig.Master);
+                Assert.True(new StartSearchEthlinkedPlc(Rig.Ip, rig.DstPort, rig.SrcPort).Execute());
+                GetEthlinkedPlc ether = new GetEthlinkedPlc(Rig.Ip, rig.DstPort, rig.SrcPort);
+                Assert.True(ether.Execute());
+                Assert.NotEmpty(ether.Response.MacAddr);
+
                 ResetSys reset = new ResetSys(Rig.Ip, rig.DstPort, rig.SrcPort);
-                foreach (string mac in new[] { Rig.T3, Rig.T1, Rig.T2, Rig.Master })
-                {
-                    rig.Point(mac);
-                    Assert.True(reset.Execute(""), mac);
-                    Assert.Equal(0, reset.Response.Result);
-                }
+                Assert.True(reset.Execute(""));
+                Assert.Equal(0, reset.Response.Result);
+
+                // The restarted modem has forgotten the search it made before.
+                Assert.True(ether.Execute());
+                Assert.Empty(ether.Response.MacAddr);
             }
         }
 
