@@ -21,9 +21,9 @@ namespace PlcDevice
 
         // The noise monitor's registers (NoiseMonitoring.xaml.cs): the FFT buffer's address, the
         // FFT switch (2 = on) and the AGC reading; the buffer holds 65536 words.
-        public const uint FftAddress = 0x50010794;
+        private const uint FftAddress = 0x50010794;
         public const uint FftControl = 0x50010790;
-        public const uint AgcRegister = 0x5001078C;
+        private const uint AgcRegister = 0x5001078C;
         private const uint FftBuffer = 0x20000000;
         private const int FftBins = 65536;
 
