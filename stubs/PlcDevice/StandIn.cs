@@ -430,16 +430,15 @@ namespace PlcDevice
         /// <summary>
         /// SetFwUpCmd (data after 8 bytes) and SetFwUpExCmd (after 16): SecNum i16 | NextFlg i16 |
         /// Length i32 | [BlockArea i32 | Crc u32] | data. Chunk 0 starts a new image; any other
-        /// chunk must follow the last one received. The reply is Result | ErrNo | FirmStatus | 0, in
-        /// bytes below 0x80, since the commands read it as characters; FirmStatus is 1 once a chunk
-        /// with NextFlg 0 has come in.
+        /// chunk must follow the last one received. The reply is Result | ErrNo | FirmStatus, each an
+        /// i32; FirmStatus is 1 once a chunk with NextFlg 0 has come in.
         /// </summary>
         private static byte[] FirmwareChunk(Modem Self, byte[] Body, int DataOffset)
         {
             int sequence = BitConverter.ToInt16(Body, 0);
             if (sequence != 0 && sequence != Self.LastChunk + 1)
             {
-                return new byte[] { 1, 1, 0, 0 };
+                return Join(BitConverter.GetBytes(1), BitConverter.GetBytes(1), BitConverter.GetBytes(0));
             }
             if (sequence == 0)
             {
@@ -447,7 +446,7 @@ namespace PlcDevice
             }
             Self.Firmware.AddRange(Body.Skip(DataOffset).Take(BitConverter.ToInt32(Body, 4)));
             Self.LastChunk = sequence;
-            return new byte[] { 0, 0, (byte)(BitConverter.ToInt16(Body, 2) == 0 ? 1 : 0), 0 };
+            return Join(BitConverter.GetBytes(0), BitConverter.GetBytes(0), BitConverter.GetBytes(BitConverter.ToInt16(Body, 2) == 0 ? 1 : 0));
         }
 
         /// <summary>

@@ -87,6 +87,7 @@ namespace RenroNor.common
             // Returns 0 both when the entry was deleted and when no matching entry exists, so
             // callers treat "not present" as success.
             int Ret = 0;
+            IntPtr bytes = IntPtr.Zero;
             try
             {
                 IPAddress IP = IPAddress.Parse(IpAddr);
@@ -98,9 +99,11 @@ namespace RenroNor.common
                 // ARPテーブルのサイズを取得期
                 NativeMethods.GetIpNetTable(IntPtr.Zero, ref iSize, true);
                 // ARPテーブルの内容を取得するためにバッファをアロケート
-                IntPtr bytes = Marshal.AllocHGlobal(iSize);
+                bytes = Marshal.AllocHGlobal(iSize);
 
-                if (NativeMethods.GetIpNetTable(bytes, ref iSize, true) == 0)
+                // A failed table query is returned as the error.
+                Ret = NativeMethods.GetIpNetTable(bytes, ref iSize, true);
+                if (Ret == 0)
                 {
                     MIB_IPNETROW Row = new MIB_IPNETROW();
                     // The table starts with a 4-byte row count, followed by the rows packed back
@@ -123,11 +126,9 @@ namespace RenroNor.common
                         Offset = IntPtr.Add(Offset, Marshal.SizeOf(typeof(MIB_IPNETROW)));
                     }
                 }
-                // Not reached if an exception is thrown earlier; the catch swallows it and Ret
-                // keeps its last value.
-                Marshal.FreeHGlobal(bytes);
             }
-            catch { }
+            catch { Ret = -1; }
+            finally { Marshal.FreeHGlobal(bytes); }
 
             return Ret;
         }
@@ -144,11 +145,12 @@ namespace RenroNor.common
         public static int SetArpTable(string IpAddr, string MacAddr, int Index)
         {
             int Ret = -1;
+            IntPtr bytes = IntPtr.Zero;
             try
             {
                 // Buffer size equals the 24-byte row layout; the writes below fill it field by
                 // field.
-                IntPtr bytes = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPNETROW)));
+                bytes = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPNETROW)));
 
                 IntPtr TmpBytes = bytes;
                 Marshal.WriteInt32(TmpBytes, Index);
@@ -159,7 +161,7 @@ namespace RenroNor.common
                 TmpBytes = IntPtr.Add(TmpBytes, 4);
 
                 // If the MAC string is invalid, MacAddrToBytes returns null, Copy throws, and the
-                // method returns -1.
+                // method frees the row and returns -1.
                 Marshal.Copy(Convert.MacAddrToBytes(MacAddr), 0, TmpBytes, 6);
                 // Advance 8, not 6, to skip the full 8-byte PhysAddr field.
                 TmpBytes = IntPtr.Add(TmpBytes, 8);
@@ -179,10 +181,9 @@ namespace RenroNor.common
                 {
                     Ret = 0;
                 }
-
-                Marshal.FreeHGlobal(bytes);
             }
             catch { }
+            finally { Marshal.FreeHGlobal(bytes); }
 
             return Ret;
         }

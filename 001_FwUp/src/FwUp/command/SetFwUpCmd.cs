@@ -67,14 +67,12 @@ namespace FwUp.command
             }
 
             /// <summary>
-            /// BinaryReader defaults to UTF-8, so Result is the first decoded character, not a
-            /// 32-bit integer. An empty body makes [0] throw.
+            /// Result is a little-endian 32-bit integer. A shorter body throws EndOfStreamException.
             /// </summary>
             public void Deserialize(MemoryStream ms)
             {
                 BinaryReader reader = new BinaryReader(ms);
-                int d = (int)ms.Length;
-                this.Result = reader.ReadChars(d)[0];
+                this.Result = reader.ReadInt32();
             }
         }
 
@@ -219,9 +217,17 @@ namespace FwUp.command
         {
             bool result = true;
 
-            this.Response = BinaryToResponse(ReciveCommandBody);
+            try
+            {
+                this.Response = BinaryToResponse(ReciveCommandBody);
+            }
+            catch (EndOfStreamException)
+            {
+                // A body too short for Result is a failed reply.
+                this.Response = new RESPONSE() { Result = -1 };
+            }
 
-            // A nonzero first character is treated as a format error before the base checks run.
+            // A nonzero Result is treated as a format error before the base checks run.
             if (this.Response.Result != 0)
             {
                 result = false;

@@ -77,17 +77,15 @@ namespace FwUp.command
             }
 
             /// <summary>
-            /// The first three decoded characters map to Result, ErrNo and FirmStatus, using the
-            /// default UTF-8 decoding. A body that decodes to fewer than three characters throws.
+            /// Result, ErrNo and FirmStatus are three little-endian 32-bit integers. A shorter body
+            /// throws EndOfStreamException.
             /// </summary>
             public void Deserialize(MemoryStream ms)
             {
                 BinaryReader reader = new BinaryReader(ms);
-                int d = (int)ms.Length;
-                char[] chars = reader.ReadChars(d);
-                this.Result = chars[0];
-                ErrNo = chars[1];
-                FirmStatus = chars[2];
+                this.Result = reader.ReadInt32();
+                ErrNo = reader.ReadInt32();
+                FirmStatus = reader.ReadInt32();
             }
         }
 
@@ -232,7 +230,15 @@ namespace FwUp.command
         {
             bool result = true;
 
-            this.Response = BinaryToResponse(ReciveCommandBody);
+            try
+            {
+                this.Response = BinaryToResponse(ReciveCommandBody);
+            }
+            catch (EndOfStreamException)
+            {
+                // A body too short for the three fields is a failed reply.
+                this.Response = new RESPONSE() { Result = -1 };
+            }
 
             // Only Result is checked here. ErrNo and FirmStatus are kept in Response but are not
             // used to decide the outcome.

@@ -39,6 +39,7 @@ namespace RenroNor.common
         public static int DeleteArpTable(string IpAddr)
         {
             int result = 0;
+            IntPtr pTable = IntPtr.Zero;
             try
             {
                 IPAddress ip = IPAddress.Parse(IpAddr);
@@ -49,8 +50,10 @@ namespace RenroNor.common
                 // return code is ignored.
                 NativeMethods.GetIpNetTable(IntPtr.Zero, ref size, true);
 
-                IntPtr pTable = Marshal.AllocHGlobal(size);
-                if (NativeMethods.GetIpNetTable(pTable, ref size, true) == 0)
+                pTable = Marshal.AllocHGlobal(size);
+                // A failed table query is returned as the error.
+                result = NativeMethods.GetIpNetTable(pTable, ref size, true);
+                if (result == 0)
                 {
                     // The table starts with a 4-byte row count, and fixed-size MIB_IPNETROW
                     // entries follow it.
@@ -70,11 +73,9 @@ namespace RenroNor.common
                         pRow = IntPtr.Add(pRow, Marshal.SizeOf(typeof(MIB_IPNETROW)));
                     }
                 }
-                // This is skipped if an exception is thrown after the allocation. The catch
-                // swallows all errors and returns the current result.
-                Marshal.FreeHGlobal(pTable);
             }
-            catch { }
+            catch { result = -1; }
+            finally { Marshal.FreeHGlobal(pTable); }
             return result;
         }
 
@@ -95,11 +96,12 @@ namespace RenroNor.common
         public static int SetArpTable(String IpAddr, String MacAddr, Int32 Index)
         {
             int result = -1;
+            IntPtr pRow = IntPtr.Zero;
 
             try
             {
                 /// ARP情報を設定する
-                IntPtr pRow = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPNETROW)));
+                pRow = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPNETROW)));
                 IntPtr pTmp = pRow;
                 /// Index の設定
                 Marshal.WriteInt32(pTmp, (int)Index);
@@ -130,9 +132,9 @@ namespace RenroNor.common
                 {
                     result = 0;
                 }
-                Marshal.FreeHGlobal(pRow);
             }
             catch { }
+            finally { Marshal.FreeHGlobal(pRow); }
             return result;
         }
 
