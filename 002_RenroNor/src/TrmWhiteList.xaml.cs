@@ -149,8 +149,8 @@ namespace RenroNor
                         // This is cleared before each send, so only a completed send lets the
                         // window close without the confirm prompt.
                         mIsSendWLCompleted = false;
+                        // The window is enabled again only in BgwCommand_SetValue_RunWorkerCompleted.
                         SetValue(CmdSendList, ConMstAddr);
-                        this.IsEnabled = true;
                     }
                 }
                 else
@@ -265,7 +265,7 @@ namespace RenroNor
             }
             if (getConAppRecordParam.CommandErrorCode != Command.CommandError.Success)
             {
-                ErrMessage = getConAppRecordParam.GetErrorMessage(mNetID);
+                ErrMessage = getConAppRecordParam.GetErrorMessage(MacAddr);
                 MessageBox.Show(ErrMessage, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
@@ -542,8 +542,14 @@ namespace RenroNor
                 // Disposing and clearing the worker lets a later Get or Send create a fresh one.
                 mBgwCommand.Dispose();
                 mBgwCommand = null;
+                // A worker that threw shows its error and keeps the window open.
+                if (e.Error != null)
+                {
+                    MessageStatusClose();
+                    MessageBox.Show(e.Error.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 // An empty Result is the only success signal, and only then does the window close.
-                if (string.IsNullOrEmpty((string)e.Result))
+                else if (string.IsNullOrEmpty((string)e.Result))
                 {
                     mIsSendWLCompleted = true;
                     Close();
