@@ -383,10 +383,16 @@ namespace RenroNor
                 mBgwCommand.Dispose();
                 mBgwCommand = null;
 
+                // A worker that threw shows its error and keeps the window open.
+                if (e.Error != null)
+                {
+                    MessageStatusClose();
+                    MessageBox.Show(e.Error.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
                 // Only an empty result marks the operation as complete, which lets Window_Closing
-                // skip its confirmation. A cancelled worker leaves e.Result unset here, and an
-                // unset result also counts as empty.
-                if (string.IsNullOrEmpty((string)e.Result))
+                // skip its confirmation. A cancelled worker carries no result, and it counts as
+                // empty.
+                else if (e.Cancelled || string.IsNullOrEmpty((string)e.Result))
                 {
                     mIsSendWLCompleted = true;
                     this.Close();
