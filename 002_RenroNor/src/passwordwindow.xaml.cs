@@ -424,11 +424,10 @@ namespace RenroNor
 
             if (Result)
             {
-                // Devices skipped for generation below 4 never reach NotPasswordMacAddressList, so
-                // a full mismatch is reported only when every listed device was actually checked
-                // and rejected. With an empty mMacAddressList both counts are 0, so this branch
-                // fires too.
-                if (NotPasswordMacAddressList.Count == mMacAddressList.Count)
+                // A full mismatch is reported when at least one device rejected the password and
+                // none accepted it. Devices below generation 4 are never checked; in check mode
+                // they count as accepted, in set or delete mode they are left out.
+                if (0 < NotPasswordMacAddressList.Count && SuccessMacAddress.Count == 0)
                 {
                     MessageBox.Show("パスワードが間違っています。\n正しいパスワードを入力してください。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                     this.Dispatcher.Invoke(new DelegateMessageStatusClose(MessageStatusClose));
@@ -646,10 +645,21 @@ namespace RenroNor
         /// <summary>
         /// Shared completion handler for all three workers. It shows a success message only when at
         /// least one device changed; a true result with no successes closes the dialog without one.
-        /// A false result re-enables the dialog so the user can retry.
+        /// A false result re-enables the dialog so the user can retry; a worker that threw shows
+        /// its error and counts as false.
         /// </summary>
         private void BgwCommand_SetPassword_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                mProcResult = false;
+                MessageStatusClose();
+                if (mProgressMessage != null && mProgressMessage.IsVisible)
+                {
+                    CloseProgressMessage();
+                }
+                MessageBox.Show(e.Error.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             if (mProcResult)
             {
                 if (mSuccessMacAddrList.Count > 0)
