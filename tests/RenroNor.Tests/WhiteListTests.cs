@@ -28,6 +28,20 @@ namespace RenroNor.Tests
         }
 
         [Fact]
+        public void MasterWhiteList_LongerThanOneFragment_WritesEveryRecord()
+        {
+            using (Rig rig = new Rig())
+            {
+                // 240 records: a fragment of 238 flagged as not the last, then the last 2.
+                List<string> macs = Enumerable.Range(0, 240).Select(i => "0200000C" + i.ToString("X4")).ToList();
+                rig.Point(Rig.Master);
+                Write(rig, macs);
+
+                Assert.Equal(macs, Records(rig));
+            }
+        }
+
+        [Fact]
         public void TerminalWhiteList_PinsTheTerminalToItsMaster()
         {
             using (Rig rig = new Rig())

@@ -42,7 +42,8 @@ namespace RenroNor.command
         }
         /// <summary>
         /// Starts the send in the background and returns at once; poll IsBusy and read Response
-        /// once it is false. Calling this again while busy replaces mBgwCommand with a new worker.
+        /// once it is false. Calling this again while busy replaces mBgwCommand with a new worker,
+        /// which IsBusy then follows.
         /// </summary>
         public void Execute(string PlcMacAddress, List<string> PlcMacAddrList)
         {
@@ -77,9 +78,8 @@ namespace RenroNor.command
             }
         }
         /// <summary>
-        /// Sends one request covering the first batch of addresses. StartEntry is set from the
-        /// reply's TotalEntryNum but is not used again, so at most the first 238 entries go out in
-        /// a single call.
+        /// Sends the addresses in fragments of at most 238, each starting at the reply's
+        /// TotalEntryNum of the one before, until the last fragment or a failure.
         /// </summary>
         private void BgwCommand_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -101,49 +101,54 @@ namespace RenroNor.command
             int StartEntry = 0;
             FlagmentFlg = 1;
             RESPONSE Response = new RESPONSE();
-            if (mBgwCommand.CancellationPending)
+            do
             {
-                e.Cancel = true;
-            }
-            else
-            {
-                // A list shorter than 238 fits in one request, so the fragment flag drops to 0 to
-                // mark the final fragment. A list of exactly 238 or more keeps the flag at 1 and
-                // is cut to 238. An empty list sends a header-only request with flag 0.
-                if (AllEntryNum - StartEntry < (int)DefineNum.MAX_SEND_NUM)
+                if (((BackgroundWorker)sender).CancellationPending)
                 {
-                    FlagmentFlg = 0;
-                    SendNum = AllEntryNum - StartEntry;
+                    e.Cancel = true;
                 }
                 else
                 {
-                    SendNum = (int)DefineNum.MAX_SEND_NUM;
-                }
+                    // The last fragment, shorter than 238, drops the fragment flag to 0. A full
+                    // batch of 238 keeps the flag at 1 and the next fragment starts where the
+                    // device's TotalEntryNum says; a list that ends on a full batch closes with a
+                    // header-only request with flag 0, as does an empty list.
+                    if (AllEntryNum - StartEntry < (int)DefineNum.MAX_SEND_NUM)
+                    {
+                        FlagmentFlg = 0;
+                        SendNum = AllEntryNum - StartEntry;
+                    }
+                    else
+                    {
+                        SendNum = (int)DefineNum.MAX_SEND_NUM;
+                    }
 
-                List<string> TempPlcMacAddrList = new List<string>();
-                for (int i = StartEntry; i < (StartEntry + SendNum); i++)
-                {
-                    TempPlcMacAddrList.Add(PlcMacAddrList[i]);
-                }
+                    List<string> TempPlcMacAddrList = new List<string>();
+                    for (int i = StartEntry; i < (StartEntry + SendNum); i++)
+                    {
+                        TempPlcMacAddrList.Add(PlcMacAddrList[i]);
+                    }
 
-                // Example: 10 addresses give 10 * 6 + 8 = 68; a full batch gives 238 * 6 + 8 =
-                // 1436, which fits the ushort field.
-                Length = (SendNum * (int)DefineNum.MAC_ADDR_LEN) + (int)DefineNum.CMD_REQ_LEN;
+                    // Example: 10 addresses give 10 * 6 + 8 = 68; a full batch gives 238 * 6 + 8 =
+                    // 1436, which fits the ushort field.
+                    Length = (SendNum * (int)DefineNum.MAC_ADDR_LEN) + (int)DefineNum.CMD_REQ_LEN;
 
-                ret = Execute(PlcMacAddress, Length, FlagmentFlg, StartEntry, TempPlcMacAddrList, out Response);
-                if (ret)
-                {
-                    StartEntry = Response.TotalEntryNum;
+                    ret = Execute(PlcMacAddress, Length, FlagmentFlg, StartEntry, TempPlcMacAddrList, out Response);
+                    if (ret)
+                    {
+                        StartEntry = Response.TotalEntryNum;
+                    }
                 }
             }
+            while (ret && FlagmentFlg == 1 && !e.Cancel);
             // Published only after the exchange, so a reader sees either the previous Response or
             // a complete new one.
             this.Response = Response;
             e.Result = ret;
         }
         /// <summary>
-        /// Disposes the worker and clears the field so IsBusy reports false and a later Execute
-        /// builds a fresh worker.
+        /// Disposes the finished worker and, unless a later Execute has replaced it, clears the
+        /// field so IsBusy reports false and a later Execute builds a fresh worker.
         /// </summary>
         private void BgwCommand_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
@@ -151,8 +156,11 @@ namespace RenroNor.command
             {
                 CommandErrorCode = CommandError.Cancel;
             }
-            mBgwCommand.Dispose();
-            mBgwCommand = null;
+            ((BackgroundWorker)sender).Dispose();
+            if (mBgwCommand == sender)
+            {
+                mBgwCommand = null;
+            }
         }
 
         /// <summary>
