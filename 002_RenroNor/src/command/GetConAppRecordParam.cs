@@ -35,7 +35,7 @@ namespace RenroNor.command
                 this.TotalEntryNum      = 0;
                 this.StartEntry         = 0;
                 this.EntryNum           = 0;
-                new List<PLC_MAC_ADDR>();
+                this.PlcMacAddr         = new List<PLC_MAC_ADDR>();
             }
 
             /// <summary>
@@ -126,7 +126,7 @@ namespace RenroNor.command
 
         /// <summary>
         /// Returns at once. Poll IsBusy, then read ResponseList. Calling this again while a run is
-        /// busy replaces mBgwCommand.
+        /// busy replaces mBgwCommand, which IsBusy then follows.
         /// </summary>
         public void Execute(string PlcMacAddress)
         {
@@ -168,15 +168,15 @@ namespace RenroNor.command
             bool Result         = false;
             this.LastCommand    = "GET_CONAPP_RECORDPARAM";
 
-            // The list is cleared and filled on the worker thread, so a reader on another thread
-            // can see a partial list.
-            this.ResponseList.Clear();
+            // Each run fills its own list and publishes it when done, so two runs do not fill
+            // one list at once.
+            List<RESPONSE> ResponseList = new List<RESPONSE>();
 
             int StartEntry      = 0;
             RESPONSE Response   = new RESPONSE();
             do
             {
-                if (this.mBgwCommand.CancellationPending                )
+                if (((BackgroundWorker)sender).CancellationPending      )
                 {
                     e.Cancel = true;
                     break;
@@ -189,7 +189,7 @@ namespace RenroNor.command
                     break;
                 }
 
-                this.ResponseList.Add(Response);
+                ResponseList.Add(Response);
 
                 // The next request starts at the first entry not yet received. For example, with
                 // 25 entries in total and pages of 10, requests start at 0, 10 and 20.
@@ -198,18 +198,22 @@ namespace RenroNor.command
             while (Response.TotalEntryNum > StartEntry);
 
             // The result is false if any page failed. Pages already read stay in ResponseList.
+            this.ResponseList = ResponseList;
             e.Result = Result;
         }
         private void BgwCommand_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Cancellation is reported through CommandErrorCode. The worker is then disposed and
-            // cleared, so IsBusy reports false.
+            // Cancellation is reported through CommandErrorCode. The worker is then disposed and,
+            // unless a later Execute has replaced it, cleared, so IsBusy reports false.
             if(e.Cancelled == true)
             {
                 this.CommandErrorCode = CommandError.Cancel;
             }
-            this.mBgwCommand.Dispose();
-            this.mBgwCommand = null;
+            ((BackgroundWorker)sender).Dispose();
+            if (this.mBgwCommand == sender)
+            {
+                this.mBgwCommand = null;
+            }
         }
 
         private bool Execute(string PlcMacAddress,int StartEntry, out RESPONSE Response)
