@@ -105,7 +105,7 @@ namespace RenroNor.command
                 if (_bRet)
                 {
                     // A reply body shorter than 4 bytes makes Deserialize throw; the catch returns
-                    // false with an empty response, leaving CommandErrorCode unchanged.
+                    // false with an empty response and ResponseError.
                     Response = BinaryToResponse(_BinRes);
 
                     // A nonzero Result means the terminal answered but reported failure; it is
@@ -120,6 +120,8 @@ namespace RenroNor.command
             }
             catch
             {
+                // A throw after a valid exchange is a bad reply; one before it, a bad request.
+                this.CommandErrorCode = _bRet ? CommandError.ResponseError : CommandError.RequestError;
                 _bRet = false;
 
                 Response = new RESPONSE();

@@ -57,9 +57,9 @@ namespace RenroNor.command
                 if (uRet == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
-                    // A reply of "ERROR" fails here. Any other text, including a multi-character
-                    // one, still returns true with IndexNum left empty.
-                    if ("ERROR" == Response.Result)
+                    // A reply of "ERROR", or any other text that gives no one-character index,
+                    // fails here.
+                    if ("ERROR" == Response.Result || "" == Response.IndexNum)
                     {
                         uRet = false;
                         CommandErrorCode = CommandError.ResponseError;

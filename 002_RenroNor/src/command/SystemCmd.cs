@@ -55,8 +55,6 @@ namespace RenroNor.command
                 if (ret)
                 {
                     Response = BinaryToResponse(ReciveCommandBody);
-                    // ResponseError is set on every received reply, even though ret stays true.
-                    this.CommandErrorCode = CommandError.ResponseError;
                 }
             }
             catch
