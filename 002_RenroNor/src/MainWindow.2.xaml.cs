@@ -127,9 +127,12 @@ namespace RenroNor
                 // example "01022024153045_MS.csv" becomes 01/02/2024 15:30:45.001.
                 if (DateTime.TryParseExact(tmp, "MMddyyyyHHmmssfff", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out outputDate))
                 {
-                    // SortedDictionary.Add throws on a duplicate key, so two non-MS, non-RT files,
-                    // or two MS files, sharing the same 14-character prefix would make this
-                    // handler throw.
+                    // Two files of the same kind sharing the same 14-character prefix get the same
+                    // key; the later name is moved on by a tick so that both are kept in name order.
+                    while (sortDic.ContainsKey(outputDate))
+                    {
+                        outputDate = outputDate.AddTicks(1);
+                    }
                     sortDic.Add(outputDate, fileName);
                 }
             }
@@ -763,10 +766,14 @@ namespace RenroNor
             // コモンダイアログからフォルダを指定する。(Win 7 以上)
             using (var fd = new CommonOpenFileDialog { Title = "フォルダを選択してください", IsFolderPicker = true })
             {
-                // When the user cancels, this returns before the scroll position is restored and
-                // before the FolderBrowserDialog object is disposed.
+                // When the user cancels, the scroll position is restored and the
+                // FolderBrowserDialog object is disposed before returning.
                 if (fd.ShowDialog() != CommonFileDialogResult.Ok)
                 {
+                    // 移動前のスクロール位置に戻す
+                    this.ScrollViewer_Topology.ScrollToHorizontalOffset(horizontalOffsetValue);
+                    this.ScrollViewer_Topology.ScrollToVerticalOffset(verticalOffsetValue);
+                    result.Dispose();
                     //メニュー可能化
                     this.IsEnabled = true;
                     return;
@@ -855,10 +862,10 @@ namespace RenroNor
 
                 if (TabPanel_Topology.Visibility == Visibility.Visible)
                 {
-                    // If SelectedItem is null, the header access throws NullReferenceException,
-                    // which this catch does not handle. The cast failure this catch handles occurs
-                    // only when the item is not a TabItem.
-                    id = ((TabItem)TabPanel_Topology.SelectedItem).Header.ToString();
+                    // If SelectedItem is null (no tab), id stays null and no network matches
+                    // below. The cast failure this catch handles occurs only when the item is not
+                    // a TabItem.
+                    id = ((TabItem)TabPanel_Topology.SelectedItem)?.Header.ToString();
                 }
 
                 if (!string.IsNullOrEmpty(this.mDataIns.LogFilePath))
@@ -885,12 +892,17 @@ namespace RenroNor
                 foreach (NetIdInfo info in this.mDataIns.NetIDList)
                 {
                     // When the topology tab is hidden or no network matches, netidInfo stays a new
-                    // empty NetIdInfo, and its RouteInfoList is what gets logged.
+                    // empty NetIdInfo, and nothing is saved.
                     if (info.MasterMAC == id)
                     {
                         netidInfo = info;
                         break;
                     }
+                }
+                if (0 == netidInfo.RouteInfoList.Count)
+                {
+                    MessageBox.Show("トポロジーが表示されていません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
                 //traceRouteの可否をfalseにする
                 this.mIsMultiContUpdate = false;
@@ -987,6 +999,11 @@ namespace RenroNor
                 //メモリが足りないとき
                 MessageBox.Show(ex.Message, "マルチホップHD-PLC管理ツール", MessageBoxButton.OK, MessageBoxImage.Error);
                 ret = false;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                //ファイルに書き込めないとき
+                MessageBox.Show(ex.Message, "マルチホップHD-PLC管理ツール", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             return ret;
@@ -1404,12 +1421,14 @@ namespace RenroNor
                 //UnicastIPAddress情報を取得
                 UnicastIPAddressInformationCollection ipUniIpAddr = ipprop.UnicastAddresses;
                 string nicIp = null;
+                byte[] nicMask = null;
                 foreach (UnicastIPAddressInformation ipAddrInfo in ipUniIpAddr)
                 {
                     //アドレスファミリがIPv4のみ取得
                     if (ipAddrInfo.Address.AddressFamily.ToString() == "InterNetwork")
                     {
                         nicIp = ipAddrInfo.Address.ToString();
+                        nicMask = ipAddrInfo.IPv4Mask.GetAddressBytes();
                         break;
                     }
                 }
@@ -1418,7 +1437,7 @@ namespace RenroNor
                     string[] nicSplitIp = nicIp.Split('.');
                     string[] dstSplitIp = this.mDataIns.DstIP.Split('.');
                     //NICのIPアドレスと通信先のIPアドレスが同一ネットワークであるか
-                    if ((nicSplitIp[0] == dstSplitIp[0]) && (nicSplitIp[1] == dstSplitIp[1]) && (nicSplitIp[2] == dstSplitIp[2]))
+                    if (Enumerable.Range(0, 4).All(i => (byte.Parse(nicSplitIp[i]) & nicMask[i]) == (byte.Parse(dstSplitIp[i]) & nicMask[i])))
                     {
                         this.mDataIns.ArpNicIndex = ipprop.GetIPv4Properties().Index;
                         ret = true;

@@ -107,6 +107,9 @@ namespace RenroNor
                                 Dispatcher.Invoke(new DelegateStatusBarSubShow(StatusBarSubShow), resultStr);
                             else
                                 System.Windows.MessageBox.Show(resultStr, "エラー", MessageBoxButton.OK, MessageBoxImage.Stop);
+                            // The retry error has been shown and the update goes on, so it is not
+                            // kept as the worker's result.
+                            resultStr = "";
                         }
                     }
 

@@ -875,8 +875,8 @@ namespace RenroNor
 
                 Canvas_topology.Clear();
                 Canvas_topology.Show(mDataIns.NetIDList[TabPanel_Topology.SelectedIndex].RouteInfoList);
-                // The handler is added on each reload without being removed, so one click may fire
-                // it several times.
+                // The handler is removed before it is added, so reloads do not stack it.
+                Canvas_topology.BtnClickEvent -= new RenroNor.Control.Topology.BtnClickEventHandler(this.CallBackEventBtnClick);
                 Canvas_topology.BtnClickEvent += new RenroNor.Control.Topology.BtnClickEventHandler(this.CallBackEventBtnClick);
             }
         }

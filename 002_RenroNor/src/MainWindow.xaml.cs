@@ -560,10 +560,13 @@ namespace RenroNor
                     {
                         mDataIns.ErrorInfo[WhiteListError.Key].Add(Define.ErrorClass.FailedWhiteList);
                     }
-                    else if ((!ErrorClassList.Contains(Define.ErrorClass.FailedReboot)) && (WhiteListError.Value == Define.ErrorClass.FailedReboot))
+                    else if (WhiteListError.Value == Define.ErrorClass.FailedReboot)
                     {
                         mDataIns.ErrorInfo[WhiteListError.Key].Remove(Define.ErrorClass.FailedWhiteList);
-                        mDataIns.ErrorInfo[WhiteListError.Key].Add(Define.ErrorClass.FailedReboot);
+                        if (!ErrorClassList.Contains(Define.ErrorClass.FailedReboot))
+                        {
+                            mDataIns.ErrorInfo[WhiteListError.Key].Add(Define.ErrorClass.FailedReboot);
+                        }
                     }
                 }
             }

@@ -98,6 +98,7 @@ namespace RenroNor
                 // NetIDList entry.
                 Canvas_topology.Show(mDataIns.NetIDList[TabPanel_Topology.SelectedIndex].RouteInfoList);
 
+                Canvas_topology.BtnClickEvent -= CallBackEventBtnClick;
                 Canvas_topology.BtnClickEvent += CallBackEventBtnClick;
 
             }
@@ -391,9 +392,9 @@ namespace RenroNor
             else
                 v = LeftTime.Minutes + 1;
 
-            // Above one hour, a rounded value of 60 rolls into the next hour, e.g. 1h59m30s shows
-            // "2時間". A value of 0 means a whole number of hours.
-            if (3600 < LeftTime.TotalSeconds)
+            // From one hour up, a rounded value of 60 rolls into the next hour, e.g. 1h59m30s shows
+            // "2時間". A value of 0 means a whole number of hours, e.g. exactly 3600 s shows "1時間".
+            if (3600 <= LeftTime.TotalSeconds)
             {
                 if ("0" == v.ToString())
                 {
@@ -411,7 +412,7 @@ namespace RenroNor
             else if (60 < LeftTime.TotalSeconds)
             {
                 // Between one minute and one hour, e.g. 90 s gives Minutes 1 and Seconds 30, so v
-                // is 2 and "2分" is shown. Exactly 3600 s falls here with v 60 and shows "1時間".
+                // is 2 and "2分" is shown. Above 59 min, e.g. 59m30s, v is 60 and "1時間" is shown.
                 if ("60" == v.ToString())
                 {
                     this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：1時間");
@@ -623,7 +624,7 @@ namespace RenroNor
                     if (2 <= nRetryCount)
                     {
                         nRetryCount = 0;
-                        MessageError.Result ress = (MessageError.Result)this.Dispatcher.Invoke(new DelegateMessageErrorShowCustomButton(MessageErrorShow_CustomButton), "エラー", String.Format("リンクコストを取得できませんでした。{0}リトライしますか？ {1}/{2} 台目", ErrRouteInfo.MacAddr, i.ToString(), ErrRouteInfoList.Count.ToString()), "リトライ", "スキップ", "すべてスキップ");
+                        MessageError.Result ress = (MessageError.Result)this.Dispatcher.Invoke(new DelegateMessageErrorShowCustomButton(MessageErrorShow_CustomButton), "エラー", String.Format("リンクコストを取得できませんでした。{0}リトライしますか？ {1}/{2} 台目", ErrRouteInfo.MacAddr, (i + 1).ToString(), ErrRouteInfoList.Count.ToString()), "リトライ", "スキップ", "すべてスキップ");
                         if (MessageError.Result.AllContinue == ress)
                         {
                             break;
@@ -645,6 +646,15 @@ namespace RenroNor
                             cmd.Cancel();
                         }
                         Thread.Sleep(50);
+                    }
+                    // Only a reply with a non-zero rate counts as read; its rates are applied to
+                    // the node and end the retries for it.
+                    if ((0 == cmd.CommandErrorCode) && (0 < cmd.ResponseList.Count) && (0 < cmd.ResponseList[0].Entry.Count)
+                        && ((0 < cmd.ResponseList[0].Entry[0].LinkCostSend) || (0 < cmd.ResponseList[0].Entry[0].LinkCostReceive)))
+                    {
+                        ErrRouteInfo.TxPhyrate = cmd.ResponseList[0].Entry[0].LinkCostSend;
+                        ErrRouteInfo.RxPhyrate = cmd.ResponseList[0].Entry[0].LinkCostReceive;
+                        NextRoutePacket = true;
                     }
                 }
                 while ((0 != cmd.CommandErrorCode) || (0 == cmd.ResponseList.Count) || (0 == cmd.ResponseList[0].Entry.Count) || (false == NextRoutePacket));

@@ -23,11 +23,13 @@ namespace RenroNor
             this.textBlock_about_CopyRight.Text += copyright;
 
             // LICENSE.txt
-            System.IO.Stream licenseTxtStream = Application.GetResourceStream(new Uri(string.Format("/{0};component/Resources/LICENSE.txt", System.Reflection.Assembly.GetExecutingAssembly()), UriKind.Relative)).Stream;
+            System.IO.Stream licenseTxtStream = Application.GetResourceStream(new Uri(string.Format("/{0};component/Resources/LICENSE.txt", myAssembly.GetName().Name), UriKind.Relative)).Stream;
             // Reads LICENSE.txt embedded as a resource under Resources; the resource must be
             // included in the build or GetResourceStream fails.
-            System.IO.StreamReader licenseTxt = new System.IO.StreamReader(licenseTxtStream);
-            textBox_about_license.Text = licenseTxt.ReadToEnd();
+            using (System.IO.StreamReader licenseTxt = new System.IO.StreamReader(licenseTxtStream))
+            {
+                textBox_about_license.Text = licenseTxt.ReadToEnd();
+            }
         }
 
         private void button_about_close_Click(object sender, RoutedEventArgs e)
