@@ -757,8 +757,10 @@ namespace RenroNor.command
                     }
 
                     // Closed on both success and timeout; a pending BeginReceive then ends in
-                    // ObjectDisposedException, which ReceiveCallbackCommmon catches.
+                    // ObjectDisposedException, which ReceiveCallbackCommmon catches, as does a late
+                    // Set on the disposed handle.
                     Udp.AsyncClose();
+                    ReciveWaitHandle.Dispose();
                 }
             }
             else
@@ -826,8 +828,9 @@ namespace RenroNor.command
         /// <param name="SendCommandBody">コマンド本体(送信)</param>
         /// <param name="nodeList">端末一覧</param>
         /// <param name="Index">ARPテーブル用 Interfaceインデックス番号</param>
+        /// <param name="timeout">タイムアウト値</param>
         /// <returns></returns>
-        public bool MultiExecute(string PlcMacAddress, byte[] SendCommandBody, List<string> nodeList, int Index)
+        public bool MultiExecute(string PlcMacAddress, byte[] SendCommandBody, List<string> nodeList, int Index, int timeout)
         {
             CommandErrorCode = CommandError.Success;
             RequestCnt = nodeList.Count;
@@ -840,23 +843,40 @@ namespace RenroNor.command
 
             if (_ret)
             {
-                // Unlike the direct multi-send, receiving starts before sending, no wait handle is
-                // created here and nothing waits or closes; completion is only counted through
-                // CmdBodyChk, which calls Set on ReciveWaitHandle and so needs it set up by an
-                // earlier call.
-                Udp.AsyncReceive(new System.AsyncCallback(ReceiveCallbackRemote));
+                _ret = Udp.AsyncOpen();
 
-                foreach (var Mac in nodeList)
+                if (_ret)
                 {
-                    _ret = this.SetArp(Mac, SendIp, Index);
+                    // Unlike the direct multi-send, receiving starts before sending; the wait
+                    // handle is created first because CmdBodyChk calls Set on it.
+                    ReciveWaitHandle = new System.Threading.ManualResetEvent(false);
+                    Udp.AsyncReceive(new System.AsyncCallback(ReceiveCallbackRemote));
 
-                    if (!_ret)
+                    foreach (var Mac in nodeList)
                     {
-                        CommandErrorCode = CommandError.RequestError;
-                        break;
+                        _ret = this.SetArp(Mac, SendIp, Index);
+
+                        if (!_ret)
+                        {
+                            CommandErrorCode = CommandError.RequestError;
+                            break;
+                        }
+
+                        Udp.AsyncSned(sdata);
                     }
 
-                    Udp.AsyncSned(sdata);
+                    if (_ret)
+                    {
+                        _ret = ReciveWaitHandle.WaitOne(timeout);
+
+                        if (!_ret)
+                        {
+                            CommandErrorCode = CommandError.TimeOutError;
+                        }
+                    }
+
+                    Udp.AsyncClose();
+                    ReciveWaitHandle.Dispose();
                 }
             }
             else

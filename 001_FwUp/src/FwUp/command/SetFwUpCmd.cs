@@ -155,15 +155,14 @@ namespace FwUp.command
 
                 byte[] cmd = RequestToBinary(Request);
 
-                // A null or empty MAC uses the overload that takes a timeout. The MAC overload
-                // takes no timeout.
+                // A null or empty MAC sends directly; a MAC relays each send through that modem.
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
                     result = base.MultiExecute(cmd, nodeList, index, timeout);
                 }
                 else
                 {
-                    result = base.MultiExecute(PlcMacAddress, cmd, nodeList, index);
+                    result = base.MultiExecute(PlcMacAddress, cmd, nodeList, index, timeout);
                 }
             }
             catch

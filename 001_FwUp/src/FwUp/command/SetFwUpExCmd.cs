@@ -176,7 +176,7 @@ namespace FwUp.command
                 }
                 else
                 {
-                    result = base.MultiExecute(PlcMacAddress, cmd, nodeList, index);
+                    result = base.MultiExecute(PlcMacAddress, cmd, nodeList, index, timeout);
                 }
             }
             catch
