@@ -10,7 +10,8 @@ namespace RenroNor.Tests
 {
     /// <summary>
     /// What every job rests on when a modem fails it: no answer at all, and an answer the framing
-    /// rejects, each with the message the jobs show (Command.GetErrorMessage).
+    /// rejects, each with the message the jobs show (Command.GetErrorMessage); replies whose body
+    /// is shorter or longer than the command reads.
     /// </summary>
     public class ErrorPathTests
     {
@@ -53,6 +54,57 @@ namespace RenroNor.Tests
                 Assert.Equal(Command.CommandError.ResponseError, status.CommandErrorCode);
                 Assert.Equal("端末[" + Rig.Master + "]からの正常な応答を受信できませんでした。", status.GetErrorMessage(Rig.Master));
             }
+        }
+
+        [Fact]
+        public async Task RouteReplyShorterThanItsHeader_IsResponseError()
+        {
+            using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
+            {
+                // A GetRouteInfo page whose body ends inside its 12-byte header.
+                Task answer = Answer(fake, Reply(0xCF12, new byte[4]));
+                GetRouteInfo route = new GetRouteInfo(Rig.Ip, ((IPEndPoint)fake.Client.LocalEndPoint).Port, Rig.FreePort());
+                route.Execute("");
+                Rig.WaitWhile(route.IsBusy);
+                await answer;
+
+                Assert.Equal(Command.CommandError.ResponseError, route.CommandErrorCode);
+            }
+        }
+
+        [Fact]
+        public async Task CinrMapOfMoreThan432Values_KeepsThe432Carriers()
+        {
+            using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
+            {
+                // Result, 3 reserved bytes, then 462 values of 100.
+                byte[] body = new byte[4 + 2 * 462];
+                for (int i = 4; i < body.Length; i += 2)
+                {
+                    body[i] = 100;
+                }
+                Task answer = Answer(fake, Reply(0xA632, body));
+                GetCinrmap2to28 cinr = new GetCinrmap2to28(Rig.Ip, ((IPEndPoint)fake.Client.LocalEndPoint).Port, Rig.FreePort());
+
+                Assert.True(cinr.Execute());
+                await answer;
+                Assert.Equal(432, cinr.Response.Cinr.Length);
+                Assert.All(cinr.Response.Cinr, c => Assert.Equal(100, c));
+            }
+        }
+
+        /// <summary>
+        /// Answers the next request to the fake modem with one reply.
+        /// </summary>
+        private static Task Answer(UdpClient Fake, byte[] Reply)
+        {
+            Fake.Client.ReceiveTimeout = 5000;
+            return Task.Run(() =>
+            {
+                IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                Fake.Receive(ref from);
+                Fake.Send(Reply, Reply.Length, from);
+            });
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace RenroNor.command
 
             /// <summary>
             /// EndOfStreamException is swallowed here. A short reply therefore keeps the values
-            /// read so far, and later entries stay zero.
+            /// read so far, and later entries stay zero; values past the 432 carriers are not read.
             /// </summary>
             public void Deserialize(MemoryStream ms)
             {
@@ -33,7 +33,7 @@ namespace RenroNor.command
                     this.Result     = Reader.ReadByte();
                     this.Reserved   = Reader.ReadBytes(3);          //予約
 
-                    for (int i = 0; i < 462; i++)
+                    for (int i = 0; i < 432; i++)
                     {
                         this.Cinr[i] = Reader.ReadUInt16();
                     }

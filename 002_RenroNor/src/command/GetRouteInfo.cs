@@ -292,6 +292,7 @@ namespace RenroNor.command
             catch
             {
                 uRet = false;
+                CommandErrorCode = CommandError.ResponseError;
                 Response = new RESPONSE();
             }
 

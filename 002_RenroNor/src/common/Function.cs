@@ -68,7 +68,8 @@ namespace RenroNor.common
                 info.netID = NetID;
                 info.hop = "0";
 
-                // Assumes at least one response; an empty ResponseList would throw here.
+                // A run that ends with Success holds at least one response: every failed page sets
+                // CommandErrorCode, checked above.
                 info.nodeType = common.Convert.NodeType(GetRouteInfo.ResponseList[0].NodeType);
                 InfoList.Add(info);
             }
