@@ -185,6 +185,11 @@ namespace PlcDevice
                 case 0xA141: return Status(Self);
                 case 0xA4A1: return Join(Ok(), BitConverter.GetBytes(32u), Field(Self.Name, 32));
                 case 0xA491:
+                    // The name field is 1024 bytes after the 12-byte parameter header.
+                    if (Body.Length != 12 + 1024)
+                    {
+                        return Failed();
+                    }
                     Self.Name = Encoding.UTF8.GetString(Body, 12, Math.Min(1024, Body.Length - 12)).TrimEnd('\0');
                     return Ok();
                 case 0xB051:
@@ -348,10 +353,11 @@ namespace PlcDevice
                     Self.Locked = true;
                     return head;
                 case 0xFF02:
-                    // An empty password field (0xFF filled) asks whether a password is set.
+                    // A 32-byte password field and a 0 byte; an empty field (0xFF filled) asks whether
+                    // a password is set.
                     bool probe = Body.Length > 4 && Body[4] == 0xFF;
                     string given = probe ? Modem.NoPassword : Encoding.ASCII.GetString(Body.Skip(4).TakeWhile(b => b != 0).ToArray());
-                    bool accepted = given == Self.Password;
+                    bool accepted = Body.Length == 4 + 32 + 1 && given == Self.Password;
                     Self.Locked &= !accepted;
                     head[2] = (byte)(accepted ? 0 : 1);
                     return head;

@@ -49,5 +49,15 @@ namespace RenroNor.Tests
                 Assert.Equal(notch, map.Response.NotchMap);
             }
         }
+
+        [Fact]
+        public void TerminalNameWithNonAsciiCharacters_KeepsTheNameFieldSize()
+        {
+            using (Rig rig = new Rig())
+            {
+                // "Küche" is 5 characters but 6 bytes; the name field stays 1024 bytes.
+                Assert.True(new SetFlashParam(Rig.Ip, rig.DstPort, rig.SrcPort).Execute("", "Küche"));
+            }
+        }
     }
 }

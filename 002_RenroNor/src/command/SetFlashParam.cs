@@ -115,9 +115,9 @@ namespace RenroNor.command
             }
             /// <summary>
             /// The fixed header is followed by the name as characters and zero padding up to 1024
-            /// bytes in total for the name field. BinaryWriter's char write uses UTF-8, so
-            /// non-ASCII names take more than one byte each and overrun 1024. A name longer than
-            /// 1024 gets no padding.
+            /// bytes in total for the name field. BinaryWriter's char write uses UTF-8, so the
+            /// padding counts the name's UTF-8 bytes. A name longer than 1024 bytes gets no
+            /// padding.
             /// </summary>
             public void Serialize(MemoryStream ms)
             {
@@ -127,7 +127,7 @@ namespace RenroNor.command
                 writer.Write(this.ParamCode);
                 writer.Write(this.UserParamSize);
                 writer.Write(TermName.ToCharArray());
-                for (int i = 0; i < 1024 - TermName.Length; i++)
+                for (int i = 0; i < 1024 - System.Text.Encoding.UTF8.GetByteCount(TermName); i++)
                 {
                     writer.Write(Padding);
                 }

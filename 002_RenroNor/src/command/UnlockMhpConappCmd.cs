@@ -121,9 +121,8 @@ namespace RenroNor.command
 
             /// <summary>
             /// Layout: type, param, 2 reserved bytes, then a 32-byte password field and a final 0
-            /// byte. An empty password sends 31 bytes of 0xFF before the final 0, which is one byte
-            /// fewer than the non-empty case. A password of n characters gets 32 - n zero bytes
-            /// plus the terminator, and one longer than 32 gets none.
+            /// byte. An empty password fills the field with 0xFF. A password of n characters gets
+            /// 32 - n zero bytes plus the terminator, and one longer than 32 gets none.
             /// </summary>
             public void Serialize(MemoryStream ms)
             {
@@ -133,7 +132,7 @@ namespace RenroNor.command
                 writer.Write(Reserved);
                 if (Password.Length == 0)
                 {
-                    for (int i = 0; i < (32 - 1); i++)
+                    for (int i = 0; i < 32; i++)
                     {
                         writer.Write((Byte)0xFF);
                     }
