@@ -121,9 +121,9 @@ namespace RenroNor
                 this.FecNameQueue.Enqueue(this.FecName + " (32PAM:" + (this.PamEnableBit == 32 ? "On)" : "Off)"));
 
                 // Drops the oldest entries until at most SweepNum remain; SweepNum 0 means no
-                // limit. The loop bound changes as items are dequeued, so it trims about half the
-                // excess per call; one call after each enqueue is enough to keep the limit.
-                for (int i = 0; i < this.CinrQueue.Count; i++)
+                // limit. The loop runs once per queued entry, so a lowered SweepNum is reached in
+                // one call.
+                for (int i = this.CinrQueue.Count; i > 0; i--)
                 {
                     if (SweepNum == 0 || this.CinrQueue.Count <= SweepNum)
                     {
@@ -503,10 +503,20 @@ namespace RenroNor
 
                 // Written in Shift_JIS so the Japanese text in the rows opens as text in that
                 // encoding.
-                using (StreamWriter sw = new StreamWriter(fileName, false, Encoding.GetEncoding("Shift_JIS")))
+                try
                 {
-                    sw.Write(sb.ToString());
-                    sw.Flush();
+                    using (StreamWriter sw = new StreamWriter(fileName, false, Encoding.GetEncoding("Shift_JIS")))
+                    {
+                        sw.Write(sb.ToString());
+                        sw.Flush();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // For example the file is open and locked by another program.
+                    MessageBox.Show(ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.Dispatcher.Invoke(new DelegateShowStatusMessage(this.ShowStatusMessage), "保存に失敗しました。");
+                    return;
                 }
 
                 //終了表示
@@ -767,10 +777,9 @@ namespace RenroNor
                     return false;
                 }
 
-                // The integer division by 1024 happens before the cast to double, so the fraction
-                // is already dropped and the rounding step has nothing to round; e.g. 52000/1024
-                // becomes 50.
-                _Data.Phyrate = (int)Math.Round((double)(_GetCePhyRate.Response.Phyrate / 1024), 0, MidpointRounding.AwayFromZero);
+                // The raw rate is divided by 1024 as a double and rounded half away from zero;
+                // e.g. 52000/1024 (50.78) becomes 51.
+                _Data.Phyrate = (int)Math.Round((double)_GetCePhyRate.Response.Phyrate / 1024, 0, MidpointRounding.AwayFromZero);
 
                 // 検査依頼書に記載なしの時間待ち
                 Thread.Sleep(300);
@@ -858,9 +867,9 @@ namespace RenroNor
                 for (int i = 0; i < length; i++)
                 {
                     // Raw value is scaled against 65535 and converted to dB as -10·log10; e.g.
-                    // 6554 gives about 10 dB and 65535 gives 0 dB. A raw 0 gives log10(0), which
-                    // is negative infinity, before the rounding and the int cast.
-                    var mCinrNew = (int)Math.Round(-10 * Math.Log10((double)(_GetCinrmap2to28.Response.Cinr[i] / 65535f)), 0);
+                    // 6554 gives about 10 dB and 65535 gives 0 dB. A raw 0 is taken as 1, the
+                    // highest CINR the map can carry (about 48 dB), as log10(0) has no value.
+                    var mCinrNew = (int)Math.Round(-10 * Math.Log10((double)(Math.Max(1, (int)_GetCinrmap2to28.Response.Cinr[i]) / 65535f)), 0);
                     cinrArrayTmpArray[i] = mCinrNew;
                 }
 
@@ -1139,9 +1148,9 @@ namespace RenroNor
                 // This sleep comes before the remaining time is computed, so every cycle waits at
                 // least about 300 ms even when the interval is zero.
                 Thread.Sleep(300);
-                // mInterval / 1000 is integer division, so sub-second intervals count as 0 s and
-                // the wait ends on the first pass; e.g. 1500 ms waits about 1 s.
-                var hogeTmpTimeSpan = TimeSpan.FromSeconds(this.mInterval / 1000 - nowTime.TotalSeconds);
+                // mInterval is in milliseconds and keeps its fraction of a second; e.g. 1500 ms
+                // waits about 1.5 s.
+                var hogeTmpTimeSpan = TimeSpan.FromSeconds(this.mInterval / 1000.0 - nowTime.TotalSeconds);
 
                 if (0.0 >= hogeTmpTimeSpan.TotalSeconds) { break; }
 
@@ -1232,8 +1241,8 @@ namespace RenroNor
                     Text = string.Format(
                         this.ChartSubTitle,
                         this.SymmetricalDataArray[i].Phyrate.ToString(),
-                        this.SymmetricalDataArray[i].GetMinPhyrate(this.mIsShowMinMax).ToString(),
-                        this.SymmetricalDataArray[i].GetMaxPhyrate(this.mIsShowMinMax).ToString(),
+                        this.SymmetricalDataArray[i].GetMinPhyrate(this.mIsShowMinMax && this.mSweep != 1).ToString(),
+                        this.SymmetricalDataArray[i].GetMaxPhyrate(this.mIsShowMinMax && this.mSweep != 1).ToString(),
                         this.SymmetricalDataArray[i].Agc.ToString())
                 };
 

@@ -610,7 +610,7 @@ namespace RenroNor
                 {
                     // Keeps the last SweepNum runs including the new one. With SweepNum 0 or less,
                     // the queue is emptied and only the new run remains.
-                    if (mNoiseSpectrumDataQueue.Count <= (SweepNum - 1))
+                    if (mNoiseSpectrumDataQueue.Count <= Math.Max(SweepNum - 1, 0))
                     {
                         break;
                     }

@@ -70,15 +70,19 @@ namespace RenroNor {
         //!< ログ保存ボタンイベントハンドラ
         private void button_SaveMessages_Click(object sender, RoutedEventArgs e) {
             System.Windows.Forms.SaveFileDialog saveFile = new System.Windows.Forms.SaveFileDialog();
-            saveFile.FileName = DateTime.Now.ToString("yyyyMMddhhmmss") + "_SpeedTest.txt";
+            saveFile.FileName = DateTime.Now.ToString("yyyyMMddHHmmss") + "_SpeedTest.txt";
             saveFile.Filter = "テキスト(*.txt)|*.txt";
             if (saveFile.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
                 string saveFilePath = saveFile.FileName;
                 string text = textBox_Messages.Text;
                 // FileMode.Create overwrites an existing file of the same name.
-                using (FileStream fs = new FileStream(saveFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
-                using (StreamWriter sw = new StreamWriter(fs)) {
-                    sw.Write(text);
+                try {
+                    using (FileStream fs = new FileStream(saveFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                    using (StreamWriter sw = new StreamWriter(fs)) {
+                        sw.Write(text);
+                    }
+                } catch (Exception ex) {
+                    MessageBox.Show(ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -226,7 +230,7 @@ namespace RenroNor {
         //!< バックグランド配線：処理
         private void BgwCommand_SpeedTest_DoWork(object sender, DoWorkEventArgs e) {
             string sttTime = System.DateTime.Now.ToString();
-            Ping PingSender = new Ping();
+            using Ping PingSender = new Ping();
             // The payload is zero-filled. Its size was limited to 43800–65500 before the run
             // started.
             byte[] PingData = new byte[PacketDataSize];
@@ -234,7 +238,11 @@ namespace RenroNor {
             int TimesEx = 0;
 
             //--宛先用ARP登録
-            PingDstArpSetting(DstIpAddr, DstMacAddr, mDataIns.ArpNicIndex);
+            // Without the entry the pings would reach whatever device the table points to.
+            if (!PingDstArpSetting(DstIpAddr, DstMacAddr, mDataIns.ArpNicIndex)) {
+                this.Dispatcher.Invoke(new Delegate_MessagesShow(this.MessagesShow), "ARPテーブルの登録に失敗しました。\n");
+                return;
+            }
 
             // The worker thread cannot touch the TextBox directly, so output is marshalled to the
             // UI thread. Invoke is synchronous, so log lines appear in the order they were sent.
@@ -288,10 +296,13 @@ namespace RenroNor {
                 // Estimated throughput treats half the average round trip as the one-way time for
                 // PacketDataSize bytes. Bytes per ms times 8 gives kbit/s, and dividing by 1000
                 // gives Mbps, truncated to one decimal. Example: 65500 bytes with a 10 ms average
-                // gives 65500 / 5 * 8 / 1000 = 104.8 Mbps.
+                // gives 65500 / 5 * 8 / 1000 = 104.8 Mbps. A 0 ms average cannot be measured
+                // and leaves it 0.
                 double speedEffect = 0;
                 //実効速度計測（１往復なので１往復当たりのデータ量を半分に計算）
-                speedEffect = Math.Floor(PacketDataSize / (speedAvg / 2) * 8 / 1000 * 10) / 10;
+                if (speedAvg > 0) {
+                    speedEffect = Math.Floor(PacketDataSize / (speedAvg / 2) * 8 / 1000 * 10) / 10;
+                }
 
                 //--結果出力
                 this.Dispatcher.Invoke(new Delegate_MessagesShow(this.MessagesShow), string.Format("送信回数={0}, 成功={1}, 失敗={2}, 失敗率={3}%\n", numSend, Times.Count(), TimesEx, exRate) +
@@ -314,6 +325,10 @@ namespace RenroNor {
                 Arp.DeleteArpTable(DstIpAddr);
             } else {
                 PingDstArpSetting(DstIpAddr, PrevArpMacAddr, mDataIns.ArpNicIndex);
+            }
+            // A ping that throws (e.g. a negative timeout) ends the worker with no result output.
+            if (e.Error != null) {
+                MessageBox.Show(e.Error.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             // Set to null after disposal; the next Execute creates a new worker.

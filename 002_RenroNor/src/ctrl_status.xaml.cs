@@ -134,8 +134,14 @@ namespace RenroNor
                 return;
             }
             // The IPv4 interface index is what SetArpTable receives and what is stored as
-            // ArpNicIndex.
-            int NicIndex = NetAdapter.GetIPProperties().GetIPv4Properties().Index;
+            // ArpNicIndex. An adapter without IPv4 (e.g. an IPv6-only tunnel) has none.
+            IPv4InterfaceProperties IPv4Properties = NetAdapter.Supports(NetworkInterfaceComponent.IPv4) ? NetAdapter.GetIPProperties().GetIPv4Properties() : null;
+            if (null == IPv4Properties)
+            {
+                MessageBox.Show("送信元NICにIPv4が設定されていません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            int NicIndex = IPv4Properties.Index;
 
             // IPv4アドレスフォーマット
             string DstIP = string.Format("{0}.{1}.{2}.{3}",

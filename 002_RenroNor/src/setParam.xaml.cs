@@ -1599,6 +1599,8 @@ namespace RenroNor
             int listIndex = listBox_setParam_carrier_getIndex.Items.IndexOf(index);
 
             listBox_setParam_carrier_getIndex.SelectedIndex = listIndex;
+            // The loaded index replaces any read before, as the save file name's suffix.
+            mCarrierIndex = index;
         }
 
         /// <summary>
