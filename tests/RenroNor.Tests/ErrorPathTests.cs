@@ -37,15 +37,9 @@ namespace RenroNor.Tests
             using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
             {
                 // A GetStatus reply whose 124-byte body is followed by 4 bytes of padding.
-                fake.Client.ReceiveTimeout = 5000;
-                Task answer = Task.Run(() =>
-                {
-                    IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                    fake.Receive(ref from);
-                    byte[] reply = Reply(0xA142, new byte[124]);
-                    Array.Resize(ref reply, reply.Length + 4);
-                    fake.Send(reply, reply.Length, from);
-                });
+                byte[] reply = Reply(0xA142, new byte[124]);
+                Array.Resize(ref reply, reply.Length + 4);
+                Task answer = Answer(fake, reply);
                 int port = ((IPEndPoint)fake.Client.LocalEndPoint).Port;
                 GetStatus status = new GetStatus(Rig.Ip, port, Rig.FreePort());
 
