@@ -67,6 +67,22 @@ namespace RenroNor.Tests
         }
 
         [Fact]
+        public async Task WhiteListReadRefusedWithItsHeadOnly_IsResponseError()
+        {
+            using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
+            {
+                // CommandType 10, CommandParam 01, Result 1, NodeType 1, and nothing after it.
+                Task answer = Answer(fake, Reply(0xCF52, new byte[] { 0x10, 0x01, 0x01, 0x01 }));
+                GetConAppRecordParam read = new GetConAppRecordParam(Rig.Ip, ((IPEndPoint)fake.Client.LocalEndPoint).Port, Rig.FreePort());
+                read.Execute("");
+                Rig.WaitWhile(read.IsBusy);
+                await answer;
+
+                Assert.Equal(Command.CommandError.ResponseError, read.CommandErrorCode);
+            }
+        }
+
+        [Fact]
         public async Task CinrMapOfMoreThan432Values_KeepsThe432Carriers()
         {
             using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))

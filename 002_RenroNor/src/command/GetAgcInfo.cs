@@ -107,6 +107,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = _bRet ? CommandError.ResponseError : CommandError.RequestError;
                 _bRet = false;
                 Response = new RESPONSE();
             }

@@ -121,7 +121,8 @@ namespace RenroNor.command
             catch
             {
                 // Any exception, including one from a short reply, gives false and a default
-                // response. CommandErrorCode is not changed here.
+                // response, with ResponseError after a valid exchange and RequestError before one.
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result = false;
                 Response = new RESPONSE();
             }

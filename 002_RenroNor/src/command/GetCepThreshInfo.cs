@@ -112,6 +112,7 @@ namespace RenroNor.command
             catch
             {
                 // On any exception the caller gets false and an all-default table.
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result = false;
                 Response = new RESPONSE();
             }

@@ -111,6 +111,7 @@ namespace RenroNor.command
             }
             catch
             {
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result = false;
                 Response = new RESPONSE();
             }

@@ -261,6 +261,7 @@ namespace RenroNor.command
             }
             catch
             {
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result      = false;
                 Response    = new RESPONSE();
             }

@@ -124,6 +124,7 @@ namespace RenroNor.command
             {
                 // Any exception, such as a reply shorter than 40 bytes, gives false and an empty
                 // name.
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result = false;
                 Response = new RESPONSE();
             }

@@ -132,6 +132,7 @@ namespace RenroNor.command
             catch
             {
                 // On an exception, every address string is reset to empty.
+                this.CommandErrorCode = Result ? CommandError.ResponseError : CommandError.RequestError;
                 Result = false;
                 Response = new RESPONSE();
             }

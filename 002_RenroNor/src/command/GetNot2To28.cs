@@ -70,6 +70,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
                 uRet = false;
                 Response = new RESPONSE();
             }

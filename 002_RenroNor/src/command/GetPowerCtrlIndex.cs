@@ -68,6 +68,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
                 uRet = false;
                 Response = new RESPONSE();
             }

@@ -60,6 +60,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				// After an exception, Response is a fresh RESPONSE whose Result is 1, so callers
 				// never see a stale success.

@@ -62,6 +62,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				Response = new RESPONSE();
 			}

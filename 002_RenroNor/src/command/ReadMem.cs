@@ -57,6 +57,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				Response = new ReadMem.RESPONSE();
 			}

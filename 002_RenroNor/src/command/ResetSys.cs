@@ -57,6 +57,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				// Unlike InitialDefaultWithReset, a fresh RESPONSE here has Result 0, so after a
 				// failure only the return value tells the two apart.

@@ -106,6 +106,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				Response = new SetConAppParam.RESPONSE();
 			}

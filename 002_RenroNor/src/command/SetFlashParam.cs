@@ -68,6 +68,7 @@ namespace RenroNor.command
             }
             catch
             {
+                this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
                 ret = false;
                 Response = new RESPONSE();
             }

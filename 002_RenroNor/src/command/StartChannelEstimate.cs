@@ -60,6 +60,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				Response = new StartChannelEstimate.RESPONSE();
 			}

@@ -56,6 +56,7 @@ namespace RenroNor.command
 			}
 			catch
 			{
+				this.CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
 				ret = false;
 				Response = new StartSearchEthlinkedPlc.RESPONSE();
 			}

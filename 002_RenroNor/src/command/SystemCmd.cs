@@ -59,6 +59,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
                 ret = false;
                 Response = new RESPONSE();
             }

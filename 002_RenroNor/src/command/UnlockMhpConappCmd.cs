@@ -77,6 +77,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
                 ret = false;
                 Response = new RESPONSE();
             }

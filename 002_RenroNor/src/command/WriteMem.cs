@@ -88,6 +88,7 @@ namespace RenroNor.command
             }
             catch
             {
+                CommandErrorCode = result ? CommandError.ResponseError : CommandError.RequestError;
                 result = false;
                 Response = new RESPONSE();
             }
