@@ -863,9 +863,17 @@ namespace RenroNor
                 return;
             }
 
+            // A node replayed from a log, or one whose network a running refresh has not read again
+            // yet, has no network entry and no master to measure against.
+            NetIdInfo netInfo = mDataIns.NetIDList.Find(info => info.RouteInfoList.Exists(node => node.MacAddr == checkTerms[0].MacAddr));
+            if (netInfo == null)
+            {
+                MessageBox.Show("選択された端末のネットワーク情報がありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var window = new CinrMonitor() { Owner = this };
             window.mBaseMacAddress = checkTerms[0].MacAddr;
-            window.mMasterMacAddress = mDataIns.NetIDList.Find(info => info.RouteInfoList.Exists(node => node.MacAddr == window.mBaseMacAddress)).MasterMAC;
+            window.mMasterMacAddress = netInfo.MasterMAC;
             window.ShowDialog();
         }
 

@@ -821,7 +821,7 @@ namespace RenroNor
             // This acts only in view style 1, only for the TabControl's own SelectionChanged
             // (child selectors raise the same routed event), and only for a valid tab index.
             if ((1 == this.gallery_ViewStyle.SelectedIndex) && (e.OriginalSource is System.Windows.Controls.TabControl) &&
-                                                                                      (-1 < TabIndex) && (0 < mDataIns.NetIDList.Count))
+                                                                                      (-1 < TabIndex) && (TabIndex < mDataIns.NetIDList.Count))
             {
                 Canvas_topology.Show(mDataIns.NetIDList[TabIndex].RouteInfoList);
 

@@ -216,7 +216,10 @@ namespace RenroNor
                 WriteMem writeMemInstance = new WriteMem(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
 
                 // FFTデータ開始アドレス取得、FFTモード設定
-                readMemInstance.Execute("", 0x50010794, 4, 4);
+                if (!readMemInstance.Execute("", 0x50010794, 4, 4))
+                {
+                    throw new Exception(readMemInstance.GetErrorMessage(macaddr));
+                }
                 byte[] wbuf = readMemInstance.Response.Data;
                 // The first read gives the device-side start address of the FFT buffer, assembled
                 // little-endian; the loop below advances this copy by 1024 per block.
@@ -230,7 +233,10 @@ namespace RenroNor
                 wbuf[3] = (byte)((data >> 24) & 0x00FF);
                 // The mode register must be written before FFT operation is enabled on the next
                 // write; this order is kept.
-                writeMemInstance.Execute("", 0x50010798, 4, 4, wbuf);
+                if (!writeMemInstance.Execute("", 0x50010798, 4, 4, wbuf))
+                {
+                    throw new Exception(writeMemInstance.GetErrorMessage(macaddr));
+                }
 
                 // FFT動作許可
                 data = (uint)0x2;
@@ -238,7 +244,10 @@ namespace RenroNor
                 wbuf[1] = (byte)((data >>  8) & 0x00FF);
                 wbuf[2] = (byte)((data >> 16) & 0x00FF);
                 wbuf[3] = (byte)((data >> 24) & 0x00FF);
-                writeMemInstance.Execute("", 0x50010790, 4, 4, wbuf);
+                if (!writeMemInstance.Execute("", 0x50010790, 4, 4, wbuf))
+                {
+                    throw new Exception(writeMemInstance.GetErrorMessage(macaddr));
+                }
 
                 // 待機後、AGC値取得
                 for (int i = 0; i < 4; i++)
@@ -247,7 +256,10 @@ namespace RenroNor
                     progress += 10;
                     Dispatcher.Invoke(new DelegateUpdateProgressbar(UpdateProgressbar), progress);
                 }
-                readMemInstance.Execute("", 0x5001078C, 4, 4);
+                if (!readMemInstance.Execute("", 0x5001078C, 4, 4))
+                {
+                    throw new Exception(readMemInstance.GetErrorMessage(macaddr));
+                }
                 wbuf = readMemInstance.Response.Data;
                 data = ((((uint)wbuf[3]) << 24) + (((uint)wbuf[2]) << 16) + (((uint)wbuf[1]) << 8) + wbuf[0]);
                 int irom = (int)data;
@@ -260,7 +272,10 @@ namespace RenroNor
                 {
                     // Each read is 1024 bytes, i.e. 256 little-endian 32-bit words, and the
                     // address steps by the same 1024 so blocks are contiguous.
-                    readMemInstance.Execute("", tmp1, 1024, 4);
+                    if (!readMemInstance.Execute("", tmp1, 1024, 4))
+                    {
+                        throw new Exception(readMemInstance.GetErrorMessage(macaddr));
+                    }
                     wbuf = readMemInstance.Response.Data;
                     // Post-increment reports the old value, so progress rises from 40 to 295 over
                     // the 256 blocks, matching the bar's Maximum of 295.

@@ -757,7 +757,8 @@ namespace RenroNor
                     break;
                 case 5:
                     //スライダの位置でボタン押下
-                    mLogFileNum = (int)this.SliderMoviePosition.Value;
+                    // The slider also stops at 0, before the first file, which has no entry.
+                    mLogFileNum = Math.Max(1, (int)this.SliderMoviePosition.Value);
                     break;
                 default:
                     break;

@@ -548,8 +548,9 @@ namespace RenroNor
                     MessageStatusClose();
                     MessageBox.Show(e.Error.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-                // An empty Result is the only success signal, and only then does the window close.
-                else if (string.IsNullOrEmpty((string)e.Result))
+                // An empty Result marks the send as complete and closes the window. A cancelled
+                // worker carries no result, and it counts as empty.
+                else if (e.Cancelled || string.IsNullOrEmpty((string)e.Result))
                 {
                     mIsSendWLCompleted = true;
                     Close();
