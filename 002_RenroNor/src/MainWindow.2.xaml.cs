@@ -908,7 +908,11 @@ namespace RenroNor
                 this.mIsMultiContUpdate = false;
 
                 //現在のトポロジー情報を保存
-                this.CreateLogFile(netidInfo.RouteInfoList, DateTime.Now.ToString("MMddyyyyHHmmss"), filePath);
+                if (!this.CreateLogFile(netidInfo.RouteInfoList, DateTime.Now.ToString("MMddyyyyHHmmss"), filePath))
+                {
+                    MessageBox.Show("保存に失敗しました。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 MessageBox.Show("保存しました。", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
             }

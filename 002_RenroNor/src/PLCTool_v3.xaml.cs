@@ -884,15 +884,16 @@ namespace RenroNor
             Dispatcher.Invoke(new DelegateStatusBarSubShow(StatusBarSubShow), NowDateTime);
         }
 
-        private void CreateLogFile(List<RouteInfo> RouteInfo, string NowDateTime, string FilePath)
+        private bool CreateLogFile(List<RouteInfo> RouteInfo, string NowDateTime, string FilePath)
         {
-            // No file is written for an empty list, or when the first entry is a terminal.
-            if (0 == RouteInfo.Count()) return;
+            // No file is written for an empty list, or when the first entry is a terminal; the
+            // result is false then, as it is when a file can't be written.
+            if (0 == RouteInfo.Count()) return false;
             // Terminal(子機)の場合は、ログファイルを作成しない。
             if (RouteInfo[0].nodeType == RenroNor.common.RouteInfo.NodeType.Terminal)
-                return ;
+                return false;
             // 親機(Master)の場合は、ログファイルを作成する。
-            CreateLogFile_Route(RouteInfo, NowDateTime, FilePath);
+            return CreateLogFile_Route(RouteInfo, NowDateTime, FilePath);
         }
 
         private bool CreateLogFile_Route(List<RouteInfo> RouteInfo, string NowDateTime, string FilePath)
