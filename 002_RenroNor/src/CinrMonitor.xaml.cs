@@ -336,7 +336,8 @@ namespace RenroNor
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            //とくになし
+            // A run still going stops with the window, as it does on Stop.
+            this.mBgwCommand?.CancelAsync();
         }
 
         /// <summary>
