@@ -51,33 +51,26 @@ namespace RenroNor.Tests
         }
 
         [Fact]
-        public async Task RouteReplyShorterThanItsHeader_IsResponseError()
+        public async Task PagedReadRepliesShorterThanTheirHeader_AreResponseError()
         {
             using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
             {
+                int port = ((IPEndPoint)fake.Client.LocalEndPoint).Port;
                 // A GetRouteInfo page whose body ends inside its 12-byte header.
                 Task answer = Answer(fake, Reply(0xCF12, new byte[4]));
-                GetRouteInfo route = new GetRouteInfo(Rig.Ip, ((IPEndPoint)fake.Client.LocalEndPoint).Port, Rig.FreePort());
+                GetRouteInfo route = new GetRouteInfo(Rig.Ip, port, Rig.FreePort());
                 route.Execute("");
                 Rig.WaitWhile(route.IsBusy);
                 await answer;
-
-                Assert.Equal(Command.CommandError.ResponseError, route.CommandErrorCode);
-            }
-        }
-
-        [Fact]
-        public async Task WhiteListReadRefusedWithItsHeadOnly_IsResponseError()
-        {
-            using (UdpClient fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, Rig.FreePort())))
-            {
-                // CommandType 10, CommandParam 01, Result 1, NodeType 1, and nothing after it.
-                Task answer = Answer(fake, Reply(0xCF52, new byte[] { 0x10, 0x01, 0x01, 0x01 }));
-                GetConAppRecordParam read = new GetConAppRecordParam(Rig.Ip, ((IPEndPoint)fake.Client.LocalEndPoint).Port, Rig.FreePort());
+                // A white-list read refused with its head only: CommandType 10, CommandParam 01,
+                // Result 1, NodeType 1.
+                answer = Answer(fake, Reply(0xCF52, new byte[] { 0x10, 0x01, 0x01, 0x01 }));
+                GetConAppRecordParam read = new GetConAppRecordParam(Rig.Ip, port, Rig.FreePort());
                 read.Execute("");
                 Rig.WaitWhile(read.IsBusy);
                 await answer;
 
+                Assert.Equal(Command.CommandError.ResponseError, route.CommandErrorCode);
                 Assert.Equal(Command.CommandError.ResponseError, read.CommandErrorCode);
             }
         }
