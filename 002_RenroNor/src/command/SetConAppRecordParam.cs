@@ -166,7 +166,8 @@ namespace RenroNor.command
         /// <summary>
         /// Sends one fragment. An empty target address uses the base overload without an address,
         /// and a non-zero device Result is turned into ResponseError. Any exception, including a
-        /// short reply, yields false and an empty Response.
+        /// short reply, yields false and an empty Response; after a valid exchange it is a
+        /// ResponseError too.
         /// </summary>
         private bool Execute(string PlcMacAddress, int Length, int FlagmentFlg, int StartEntry, List<string> PlcMacAddr, out RESPONSE Response)
         {
