@@ -1,6 +1,6 @@
 // Stand-in for the HD-PLC power-line modems, which are not here: answers, on a loopback UDP
 // address, every command RenroNor sends, laid out as RenroNor's command classes parse it
-// (002_RenroNor/src/command). Replies are built from the network file and the stored values.
+// (RenroNor/command). Replies are built from the network file and the stored values.
 using System;
 using System.Collections.Generic;
 using System.IO;
