@@ -327,7 +327,7 @@ namespace FwUp
         
         //MAX_SYNC_NUM件ずつのnodeListに対してFW更新コマンドを発行する。RepeatCntはメッセージ用
         private Boolean SetFWCmdSequence(DoWorkEventArgs e, FileStream fs, List<string> CmdSendList,int RepeatCnt) {
-            Boolean bBoot = true;
+            Boolean bResult = true;
             string strMessage = "";
             int readLength;
             uint uiCrc = ~0U;
@@ -382,14 +382,14 @@ namespace FwUp
                     }
 
                     SetFwUpExCmd setFwUpExCmd = new SetFwUpExCmd(this.DstIP, this.DstPort, this.SrcPort);
-                    bBoot = setFwUpExCmd.Execute(null, cnt, nextFlg, readLength, blockArea, _crc, data, CmdSendList, ArpNicIndex, timeout);
+                    bResult = setFwUpExCmd.Execute(null, cnt, nextFlg, readLength, blockArea, _crc, data, CmdSendList, ArpNicIndex, timeout);
                     errMessage = setFwUpExCmd.GetErrorMessage("何れかの端末から");
                 }
                 else
                 {
                     // FWUPコマンド発行
                     SetFwUpCmd setFWCmd = new SetFwUpCmd(this.DstIP, this.DstPort, this.SrcPort);
-                    bBoot = setFWCmd.Execute(null, cnt, nextFlg, readLength, data, CmdSendList, ArpNicIndex, timeout);
+                    bResult = setFWCmd.Execute(null, cnt, nextFlg, readLength, data, CmdSendList, ArpNicIndex, timeout);
                     errMessage = setFWCmd.GetErrorMessage("何れかの端末から");
                 }
 
@@ -397,10 +397,10 @@ namespace FwUp
                 if (mBgwCommand.CancellationPending)
                 {
                     e.Cancel = true;
-                    bBoot = false;
+                    bResult = false;
                     break;
                 }
-                if (bBoot == false)
+                if (bResult == false)
                 {
                     // 送信失敗時の処理
                     strMessage = errMessage;
@@ -412,7 +412,7 @@ namespace FwUp
             // This overwrites any Result set earlier, so after several batches only the last
             // batch's message remains.
             e.Result = strMessage;
-            return bBoot;
+            return bResult;
         }
 
         // 送信完了

@@ -245,8 +245,7 @@ namespace FwUp.command
             if (this.Response.Result != 0)
             {
                 result = false;
-                CommandError tmpError = CommandError.ResponseError;
-                this.CommandErrorCode = tmpError;
+                this.CommandErrorCode = CommandError.ResponseError;
             }
             else
             {

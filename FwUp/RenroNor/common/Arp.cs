@@ -17,21 +17,21 @@ namespace RenroNor.common
 
             IPAddress ip = IPAddress.Parse(IpAddr);
             uint dest = BitConverter.ToUInt32(ip.GetAddressBytes(), 0);
-            byte[] bYte = new byte[6];
-            int len = bYte.Length;
+            byte[] pMacAddr = new byte[6];
+            int len = pMacAddr.Length;
 
             // Source 0 lets the system choose the interface. On return len holds the resolved
             // address length, but all six bytes are formatted regardless.
-            rc = NativeMethods.SendARP((int)dest, 0, bYte, ref len);
+            rc = NativeMethods.SendARP((int)dest, 0, pMacAddr, ref len);
             if (rc == 0)
             {
                 MacAddr = string.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}",
-                                        bYte[0],
-                                        bYte[1],
-                                        bYte[2],
-                                        bYte[3],
-                                        bYte[4],
-                                        bYte[5]);
+                                        pMacAddr[0],
+                                        pMacAddr[1],
+                                        pMacAddr[2],
+                                        pMacAddr[3],
+                                        pMacAddr[4],
+                                        pMacAddr[5]);
             }
             return rc;
         }
@@ -104,7 +104,7 @@ namespace RenroNor.common
                 pRow = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPNETROW)));
                 IntPtr pTmp = pRow;
                 /// Index の設定
-                Marshal.WriteInt32(pTmp, (int)Index);
+                Marshal.WriteInt32(pTmp, Index);
                 pTmp = IntPtr.Add(pTmp, 4);
                 /// 物理アドレスの長さ設定
                 Marshal.WriteInt32(pTmp, 6);
