@@ -171,7 +171,7 @@ namespace RenroNor.common
 
             // https://docs.microsoft.com/en-us/windows/win32/api/iphlpapi/nf-iphlpapi-getipnettable?redirectedfrom=MSDN
             [DllImport("iphlpapi.dll", EntryPoint = "GetIpNetTable")]
-            public static extern int GetIpNetTable(IntPtr pTcpTable, ref int pdwSize, bool bOrder);
+            public static extern int GetIpNetTable(IntPtr pIpNetTable, ref int pdwSize, bool bOrder);
 
             // https://docs.microsoft.com/ja-jp/windows/win32/api/iphlpapi/nf-iphlpapi-createipnetentry
             [DllImport("Iphlpapi.dll", EntryPoint = "CreateIpNetEntry")]
