@@ -417,7 +417,7 @@ namespace RenroNor.command
         /// </summary>
         /// <param name="Data">SEQUANCE</param>
         /// <returns>REMOTE_RESPONSEに</returns>
-        public REMOTE_RESPONSE RemoteResponseToBinary(byte[] Data)
+        public REMOTE_RESPONSE BinaryToRemoteResponse(byte[] Data)
         {
             REMOTE_RESPONSE _ret = new REMOTE_RESPONSE();
 
@@ -1055,33 +1055,33 @@ namespace RenroNor.command
 
                 // The inner frame drops the first 2 bytes (Reserved1) of the data header, so it
                 // starts at FormatIndicationCodeMain: 12 + 16 + body bytes.
-                byte[] _command1 = new byte[(_header.Length - 2) + _command.Length + CommandBody.Length];
+                byte[] _innerFrame = new byte[(_header.Length - 2) + _command.Length + CommandBody.Length];
 
                 // Source offset 2 skips the reserved field; the replies are restored to full
                 // length by CheckReciveRemote prefixing 2 zero bytes.
-                System.Array.Copy(_header, 2, _command1, 0, _header.Length - 2);
-                System.Array.Copy(_command, 0, _command1, _header.Length - 2, _command.Length);
-                System.Array.Copy(CommandBody, 0, _command1, (_header.Length - 2) + _command.Length, CommandBody.Length);
+                System.Array.Copy(_header, 2, _innerFrame, 0, _header.Length - 2);
+                System.Array.Copy(_command, 0, _innerFrame, _header.Length - 2, _command.Length);
+                System.Array.Copy(CommandBody, 0, _innerFrame, (_header.Length - 2) + _command.Length, CommandBody.Length);
 
                 // comLength is the inner frame length, e.g. body 6 gives 12 + 16 + 6 = 34.
-                byte[] _request = RemoteRepuestToBinary(PlcMacAddress, _command1.Length);
+                byte[] _request = RemoteRepuestToBinary(PlcMacAddress, _innerFrame.Length);
 
-                byte[] _command0 = new byte[_request.Length + _command1.Length];
+                byte[] _remotePayload = new byte[_request.Length + _innerFrame.Length];
 
-                System.Array.Copy(_request, 0, _command0, 0, _request.Length);
-                System.Array.Copy(_command1, 0, _command0, _request.Length, _command1.Length);
+                System.Array.Copy(_request, 0, _remotePayload, 0, _request.Length);
+                System.Array.Copy(_innerFrame, 0, _remotePayload, _request.Length, _innerFrame.Length);
 
                 // The outer frame wraps remote request header plus inner frame: with body 6,
                 // payload 20 + 34 = 54, outer CommandLength 8 + 54 = 62, data header Length 16 +
                 // 54 = 70, total 84 bytes.
-                byte[] _command2 = CommandHeaderToBinary(CommandID_Req, VendorCommandID_RmtReq, _command0.Length);
-                byte[] _header2 = DataHeaderToBinary(_command2.Length + _command0.Length);
+                byte[] _outerCommand = CommandHeaderToBinary(CommandID_Req, VendorCommandID_RmtReq, _remotePayload.Length);
+                byte[] _outerHeader = DataHeaderToBinary(_outerCommand.Length + _remotePayload.Length);
 
-                Data = new byte[_header2.Length + _command2.Length + _command0.Length];
+                Data = new byte[_outerHeader.Length + _outerCommand.Length + _remotePayload.Length];
 
-                System.Array.Copy(_header2, 0, Data, 0, _header2.Length);
-                System.Array.Copy(_command2, 0, Data, _header2.Length, _command2.Length);
-                System.Array.Copy(_command0, 0, Data, _header2.Length + _command2.Length, _command0.Length);
+                System.Array.Copy(_outerHeader, 0, Data, 0, _outerHeader.Length);
+                System.Array.Copy(_outerCommand, 0, Data, _outerHeader.Length, _outerCommand.Length);
+                System.Array.Copy(_remotePayload, 0, Data, _outerHeader.Length + _outerCommand.Length, _remotePayload.Length);
 
                 _ret = true;
             }
@@ -1169,7 +1169,7 @@ namespace RenroNor.command
 
             try
             {
-                REMOTE_RESPONSE _remote_response = RemoteResponseToBinary(Data);
+                REMOTE_RESPONSE _remote_response = BinaryToRemoteResponse(Data);
                 if ((_remote_response.comLength == Data.Length - _remote_response.Size))
                 {
                     // The 2 zero bytes restore the Reserved1 field stripped on the relayed path,
@@ -1331,8 +1331,8 @@ namespace RenroNor.command
         /// 応答データ取得処理事前定義
         /// </summary>
         /// <param name="ReciveData">受信データ</param>
-        /// <param name="readAttribute">応答データ本体</param>
+        /// <param name="ReciveCommandBody">応答データ本体</param>
         /// <returns>処理結果</returns>
-        private delegate bool GetResult(byte[] ReciveData, out byte[] readAttribute);
+        private delegate bool GetResult(byte[] ReciveData, out byte[] ReciveCommandBody);
     }
 }
