@@ -1125,9 +1125,8 @@ namespace RenroNor.command
                     COMMAND_HEADER _commandheader = BinaryToCommandHeader(Data, _dataheader.Size);
 
                     // CommandLength must equal the bytes after the first 8 of the command header;
-                    // e.g. a 36-byte datagram needs CommandLength 36 - 14 = 22 and yields a 22 - 8
-                    // = 14? no: body = 22 - 8 = 14 bytes is impossible with a 16-byte header, so
-                    // body = CommandLength - 8 bytes copied from offset 30.
+                    // e.g. a 36-byte datagram needs CommandLength 36 - 14 - 8 = 14, and the body is
+                    // the CommandLength - 8 = 6 bytes copied from offset 30.
                     if (_commandheader.CommandID == CommandID_Res &&
                         _commandheader.VendorID == 0x0B506017 &&
                         _commandheader.VendorCommandID == VendorCommandID &&
