@@ -173,27 +173,27 @@ namespace RenroNor.common
             // HDPLCモジュールが対象外の場合、第N世代用MACアドレス範囲リストのチェック。
             int ret = 3;
 
-            List<string[]> list = new List<string[]>();
+            List<string[]> gen4Ranges = new List<string[]>();
 
             // 第4世代
-            list.Add(new string[] { "02000000b000", "02000000c099" });
-            list.Add(new string[] { "00c08f973450", "00c08f97f79f" });
+            gen4Ranges.Add(new string[] { "02000000b000", "02000000c099" });
+            gen4Ranges.Add(new string[] { "00c08f973450", "00c08f97f79f" });
 
-            List<string[]> list2 = new List<string[]>();
+            List<string[]> gen5Ranges = new List<string[]>();
 
             // 第5世代
-            list2.Add(new string[] { "02000001A000", "02000001A100" });
+            gen5Ranges.Add(new string[] { "02000001A000", "02000001A100" });
 
 
             // 第4世代用のチェック
-            foreach (string[] s in list)
+            foreach (string[] s in gen4Ranges)
             {
-                long l1 = System.Convert.ToInt64(s[0], 16);
-                long l2 = System.Convert.ToInt64(s[1], 16);
+                long rangeStart = System.Convert.ToInt64(s[0], 16);
+                long rangeEnd = System.Convert.ToInt64(s[1], 16);
                 // Parsed once per range entry; the result is the same each time.
-                long l3 = System.Convert.ToInt64(Value, 16);
+                long macValue = System.Convert.ToInt64(Value, 16);
 
-                if (l1 <= l3 && l2 >= l3)
+                if (rangeStart <= macValue && rangeEnd >= macValue)
                 {
                     ret = 4;
                     break;
@@ -203,13 +203,13 @@ namespace RenroNor.common
             // 第4世代以外の場合、第5世代であるか確認する
             if (ret == 3)
             {
-                foreach (string[] s in list2)
+                foreach (string[] s in gen5Ranges)
                 {
-                    long l1 = System.Convert.ToInt64(s[0], 16);
-                    long l2 = System.Convert.ToInt64(s[1], 16);
-                    long l3 = System.Convert.ToInt64(Value, 16);
+                    long rangeStart = System.Convert.ToInt64(s[0], 16);
+                    long rangeEnd = System.Convert.ToInt64(s[1], 16);
+                    long macValue = System.Convert.ToInt64(Value, 16);
 
-                    if (l1 <= l3 && l2 >= l3)
+                    if (rangeStart <= macValue && rangeEnd >= macValue)
                     {
                         ret = 5;
                         break;
