@@ -254,7 +254,7 @@ namespace RenroNor.common
         {
             // Maps hop count to the route field holding the upper node: hop 0 or 1 returns netID,
             // hop n (2 to 10) returns route(n-1).
-            Dictionary<string, string> hadder = new Dictionary<string, string>
+            Dictionary<string, string> upperNodeByHop = new Dictionary<string, string>
             {
                 { "", "" },
                 { "0" , netID },
@@ -271,7 +271,7 @@ namespace RenroNor.common
             };
 
             // Any hop value outside "" and "0" to "10" throws KeyNotFoundException.
-            return hadder[hop];
+            return upperNodeByHop[hop];
         }
 
         /// <summary>
