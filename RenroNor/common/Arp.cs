@@ -14,7 +14,7 @@ namespace RenroNor.common
             [DllImport("iphlpapi.dll", ExactSpelling = true)]
             public static extern int SendARP(int DestIP, int SrcIp, [Out] byte[] pMacAddr, ref int PhyAddrLen);
             [DllImport("iphlpapi.dll")]
-            public static extern int GetIpNetTable(IntPtr pTcpTable, ref int pdwSize, bool bOrder);
+            public static extern int GetIpNetTable(IntPtr pIpNetTable, ref int pdwSize, bool bOrder);
             [DllImport("Iphlpapi.dll")]
             public static extern int CreateIpNetEntry(IntPtr pArpEntry);
             [DllImport("iphlpapi.dll")]
