@@ -58,8 +58,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xB391; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xB392; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xB391; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xB392; } }
 
         public RESPONSE Response { get; set; }
         public GetCePhyRate(string SendIp, int SendPort, int RecivePort) : base(SendIp, SendPort, RecivePort)

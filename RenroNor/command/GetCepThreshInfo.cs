@@ -64,8 +64,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xB541; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xB542; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xB541; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xB542; } }
 
         public RESPONSE Response { get; set; }
         public GetCepThreshInfo(string SendIp, int SendPort, int RecivePort) : base(SendIp, SendPort, RecivePort)

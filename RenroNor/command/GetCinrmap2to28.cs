@@ -63,8 +63,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xA631; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xA632; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xA631; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xA632; } }
 
         public RESPONSE Response { get; set; }
         public GetCinrmap2to28(string SendIp, int SendPort, int RecivePort) : base(SendIp, SendPort, RecivePort)

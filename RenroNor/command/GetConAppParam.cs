@@ -81,8 +81,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xCF51; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xCF52; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xCF51; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xCF52; } }
 
         private RESPONSE    mResponse;
         public  RESPONSE    Response  {  get  {   return this.mResponse; } }

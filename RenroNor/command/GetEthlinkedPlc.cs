@@ -9,8 +9,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class GetEthlinkedPlc :Command
 	{
-		public override ushort	VendorCommandID_Req	{get{return (ushort)0xB061;}} // 45153(0xB061)
-		public override ushort	VendorCommandID_Res {get{return (ushort)0xB062;}} // 45154(0xB062)
+		public override ushort	VendorCommandID_Req	{get{return 0xB061;}} // 45153(0xB061)
+		public override ushort	VendorCommandID_Res {get{return 0xB062;}} // 45154(0xB062)
 
 		public GetEthlinkedPlc.RESPONSE Response {get ; set; } 
 

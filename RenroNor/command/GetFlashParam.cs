@@ -65,8 +65,8 @@ namespace RenroNor.command
                 Writer.Write(this.ParamCode);
             }
         }
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xA4A1; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xA4A2; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xA4A1; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xA4A2; } }
         public GetFlashParam(string SendIp, int SendPort, int RecivePort) : base(SendIp, SendPort, RecivePort)
         {
             this.Response = new RESPONSE();

@@ -73,8 +73,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xB571; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xB572; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xB571; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xB572; } }
 
         public RESPONSE Response { get; set; }
 

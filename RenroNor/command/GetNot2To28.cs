@@ -12,8 +12,8 @@ namespace RenroNor.command
         /// These IDs are shared by all the text commands in these files; the reply is told apart
         /// only by its body, not by the ID.
         /// </summary>
-        public override ushort VendorCommandID_Req { get { return (ushort)0xDFF1; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xDFF2; } }
+        public override ushort VendorCommandID_Req { get { return 0xDFF1; } }
+        public override ushort VendorCommandID_Res { get { return 0xDFF2; } }
 
         public RESPONSE Response { get; set; }
 

@@ -10,8 +10,8 @@ namespace RenroNor.command
     /// </summary>
     class GetPowerCtrlIndex : Command
     {
-        public override ushort VendorCommandID_Req { get { return (ushort)0xDFF1; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xDFF2; } }
+        public override ushort VendorCommandID_Req { get { return 0xDFF1; } }
+        public override ushort VendorCommandID_Res { get { return 0xDFF2; } }
 
         public RESPONSE Response { get; set; }
 

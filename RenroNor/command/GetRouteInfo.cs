@@ -15,8 +15,8 @@ namespace RenroNor.command
     {
         private BackgroundWorker mBgwCommand = null;
 
-        public override ushort VendorCommandID_Req { get { return (ushort)0xCF11; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xCF12; } }
+        public override ushort VendorCommandID_Req { get { return 0xCF11; } }
+        public override ushort VendorCommandID_Res { get { return 0xCF12; } }
 
         /// <summary>
         /// The list is filled from the worker thread. Read it only after IsBusy() returns false.

@@ -12,8 +12,8 @@ namespace RenroNor.command
     /// </summary>
     class GetStatus : Command
     {
-        public override ushort VendorCommandID_Req { get { return (ushort)0xA141; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xA142; } }
+        public override ushort VendorCommandID_Req { get { return 0xA141; } }
+        public override ushort VendorCommandID_Res { get { return 0xA142; } }
 
         public RESPONSE Response { get; set; }
 

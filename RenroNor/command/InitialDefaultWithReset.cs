@@ -6,8 +6,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class InitialDefaultWithReset :Command
 	{
-		public override ushort VendorCommandID_Req  {get{return (ushort)0xb011;}} // 45073(0xB011)
-		public override ushort VendorCommandID_Res {get{return (ushort)0xb012;}} // 45074(0xB012)
+		public override ushort VendorCommandID_Req  {get{return 0xb011;}} // 45073(0xB011)
+		public override ushort VendorCommandID_Res {get{return 0xb012;}} // 45074(0xB012)
 
 		public InitialDefaultWithReset.RESPONSE Response {get ; set; } 
 

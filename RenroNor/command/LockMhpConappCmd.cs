@@ -8,8 +8,8 @@ namespace RenroNor.command
     /// </summary>
     class LockMhpConappCmd : Command
     {
-        public override ushort VendorCommandID_Req {  get { return (ushort)0xCF51;} } // 53073(0xCF51)
-        public override ushort VendorCommandID_Res { get { return (ushort)0xCF52; } } // 53074(0xCF52)
+        public override ushort VendorCommandID_Req {  get { return 0xCF51;} } // 53073(0xCF51)
+        public override ushort VendorCommandID_Res { get { return 0xCF52; } } // 53074(0xCF52)
 
 		private RESPONSE mResponse = null;
         public RESPONSE Response { get { return mResponse; } }

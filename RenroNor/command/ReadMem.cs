@@ -9,8 +9,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class ReadMem :Command
 	{
-		public override ushort VendorCommandID_Req	{get{return (ushort)0xc111;}} // 49425(0xC111)
-		public override ushort VendorCommandID_Res {get{return (ushort)0xc112;}} // 49426(0xC112)
+		public override ushort VendorCommandID_Req	{get{return 0xc111;}} // 49425(0xC111)
+		public override ushort VendorCommandID_Res {get{return 0xc112;}} // 49426(0xC112)
 
 		public ReadMem.RESPONSE Response {get ; set; } 
 

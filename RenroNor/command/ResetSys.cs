@@ -8,8 +8,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class ResetSys :Command
 	{
-		public override ushort	VendorCommandID_Req	{get{return (ushort)0x4001;} } // 16385(0x4001)
-		public override ushort	VendorCommandID_Res {get{return (ushort)0x4002;} } // 16386(0x4002)
+		public override ushort	VendorCommandID_Req	{get{return 0x4001;} } // 16385(0x4001)
+		public override ushort	VendorCommandID_Res {get{return 0x4002;} } // 16386(0x4002)
 
 		public ResetSys.RESPONSE Response {get ; set; } 
 

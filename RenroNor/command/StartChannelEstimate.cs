@@ -8,8 +8,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class StartChannelEstimate :Command
 	{
-		public override ushort	VendorCommandID_Req	{get{return (ushort)0xA0E1;}} // 41185(0xA0E1)
-		public override ushort	VendorCommandID_Res {get{return (ushort)0xA0E2;}} // 41186(0xA0E2)
+		public override ushort	VendorCommandID_Req	{get{return 0xA0E1;}} // 41185(0xA0E1)
+		public override ushort	VendorCommandID_Res {get{return 0xA0E2;}} // 41186(0xA0E2)
 
 		public StartChannelEstimate.RESPONSE Response {get ; set; } 
 

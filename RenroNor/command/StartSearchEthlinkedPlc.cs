@@ -9,8 +9,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class StartSearchEthlinkedPlc :Command
 	{
-		public override ushort	VendorCommandID_Req	{get{return (ushort)0xB051;}} // 45137(0xB051)
-		public override ushort	VendorCommandID_Res {get{return (ushort)0xB052;}} // 45138(0xB052)
+		public override ushort	VendorCommandID_Req	{get{return 0xB051;}} // 45137(0xB051)
+		public override ushort	VendorCommandID_Res {get{return 0xB052;}} // 45138(0xB052)
 
 		public StartSearchEthlinkedPlc.RESPONSE Response {get ; set; } 
 
