@@ -32,15 +32,15 @@ namespace RenroNor.command
             LastCommand = "uf_not2to28 get";
 
             RESPONSE Response;
-            bool uRet = Execute(PlcMacAddress, out Response);
+            bool ret = Execute(PlcMacAddress, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -50,32 +50,32 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // The device signals failure with the text "ERROR" in the body, not with a
                     // status byte.
                     if ("ERROR" == Response.Result)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)

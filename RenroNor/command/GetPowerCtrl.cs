@@ -33,15 +33,15 @@ namespace RenroNor.command
             LastCommand = "uf_powerctrl get";
 
             RESPONSE Response;
-            bool uRet = Execute(PlcMacAddress, IndexNum, AreaNum, out Response);
+            bool ret = Execute(PlcMacAddress, IndexNum, AreaNum, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, string IndexNum, string AreaNum, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -53,32 +53,32 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // Result is "ERROR" only when the 8-byte short form carries that text.
                     // Otherwise Deserialize sets it to Success.
                     if ("ERROR" == Response.Result)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)

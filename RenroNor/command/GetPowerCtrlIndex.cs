@@ -30,15 +30,15 @@ namespace RenroNor.command
             LastCommand = "uf_powerctrlindex get";
 
             RESPONSE Response;
-            bool uRet = Execute(PlcMacAddress, out Response);
+            bool ret = Execute(PlcMacAddress, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -48,32 +48,32 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // A reply of "ERROR", or any other text that gives no one-character index,
                     // fails here.
                     if ("ERROR" == Response.Result || "" == Response.IndexNum)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)

@@ -166,12 +166,12 @@ namespace RenroNor.command
 
         public bool IsBusy()
         {
-            bool uRet = false;
+            bool ret = false;
             if (mBgwCommand != null)
             {
-                uRet = mBgwCommand.IsBusy;
+                ret = mBgwCommand.IsBusy;
             }
-            return uRet;
+            return ret;
         }
         /// <summary>
         /// Cancellation is cooperative. It is seen only between pages, so a request already in
@@ -192,7 +192,7 @@ namespace RenroNor.command
         private void BgwCommand_DoWork(object sender, DoWorkEventArgs e)
         {
             string PlcMacAddress = (string)e.Argument;
-            bool uRet = false;
+            bool ret = false;
 
             // Cleared here, so a new run never mixes with an earlier table. On a failed page, the
             // pages before it stay in the list.
@@ -209,9 +209,9 @@ namespace RenroNor.command
                     break;
                 }
                 response = new RESPONSE();
-                uRet = Execute(PlcMacAddress, commandType, startEntry, out response);
+                ret = Execute(PlcMacAddress, commandType, startEntry, out response);
                 // A failed page ends the run, and e.Result carries false for it.
-                if (uRet == false)
+                if (ret == false)
                 {
                     break;
                 }
@@ -233,7 +233,7 @@ namespace RenroNor.command
                 }
             }
             
-            e.Result = uRet;
+            e.Result = ret;
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace RenroNor.command
 
         private bool Execute(string PlcMacAddress, byte CommandType, int StartEntry, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -266,37 +266,37 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     if (Response.Result != 0)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                     // The reply must echo the requested offset. A mismatched page is rejected so
                     // entries are not stored at the wrong position.
                     if (Response.StartEntry != StartEntry)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                uRet = false;
+                ret = false;
                 CommandErrorCode = CommandError.ResponseError;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)

@@ -27,15 +27,15 @@ namespace RenroNor.command
         {
             RESPONSE Response;
             LastCommand = "GET_STATUS";
-            bool uRet = Execute(PlcMacAddress, out Response);
+            bool ret = Execute(PlcMacAddress, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -46,32 +46,32 @@ namespace RenroNor.command
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
                     // An empty MAC uses the base overload that targets no specific device.
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // A nonzero first byte means the device reported failure. The parsed fields
                     // are still returned in Response.
                     if (Response.Result != 0)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)
