@@ -126,8 +126,8 @@ namespace RenroNor.command
                 // BinaryWriter.Write(char[]) writes the characters with no length prefix. This
                 // makes the body exactly the text bytes, as the device reads it.
                 BinaryWriter writer = new BinaryWriter(ms);
-                string tmpCmdBytes = CmdName + " " + MapIndex;
-                writer.Write(tmpCmdBytes.ToCharArray());
+                string Message = CmdName + " " + MapIndex;
+                writer.Write(Message.ToCharArray());
             }
         }
 

@@ -126,8 +126,8 @@ namespace RenroNor.command
                 BinaryWriter writer = new BinaryWriter(ms);
                 // Field order on the wire is command, index, area. The device parses the values by
                 // position.
-                string tmpCmdBytes = CmdName + " " + IndexNum + " " + AreaNum;
-                writer.Write(tmpCmdBytes.ToCharArray());
+                string Message = CmdName + " " + IndexNum + " " + AreaNum;
+                writer.Write(Message.ToCharArray());
             }
         }
 

@@ -90,9 +90,9 @@ namespace RenroNor.command
 
             // The argument array order must match Execute: [0] target adapter address, [1] address
             // list.
-            object[] dm = (object[])e.Argument;
-            string PlcMacAddress = (string)dm[0];
-            List<string> PlcMacAddrList = (List<string>)dm[1];
+            object[] Args = (object[])e.Argument;
+            string PlcMacAddress = (string)Args[0];
+            List<string> PlcMacAddrList = (List<string>)Args[1];
             bool ret = false;
 
             LastCommand = "SET_CONAPP_RECORDPARAM";
