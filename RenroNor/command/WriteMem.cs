@@ -117,9 +117,9 @@ namespace RenroNor.command
                 // size and 2 of alignment, then the data.
                 BinaryWriter BinWriter = new BinaryWriter(ms);
 
-                BinWriter.Write((uint)Address);
-                BinWriter.Write((ushort)Size);
-                BinWriter.Write((ushort)Alignment);
+                BinWriter.Write(Address);
+                BinWriter.Write(Size);
+                BinWriter.Write(Alignment);
                 BinWriter.Write(Data);
             }
         }
