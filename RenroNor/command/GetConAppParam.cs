@@ -67,8 +67,8 @@ namespace RenroNor.command
             {
                 // CommandType 0x10 with CommandParam 0x00 selects this query. The body is 4 bytes:
                 // two single bytes and a 2-byte zero.
-                this.CommandType                = (byte)0x10;
-                this.CommandParam               = (byte)0x00;
+                this.CommandType                = 0x10;
+                this.CommandParam               = 0x00;
                 this.Reserved                   = 0;
             }
 

@@ -94,12 +94,12 @@ namespace RenroNor.command
             public REQUEST()
             {
                 // The body is 1+1+2+1+1+2 = 8 bytes, which equals the Length value sent in it.
-                this.CommandType                = (byte)0x10;
-                this.CommandParam               = (byte)0x01;
-                this.Length                     = (UInt16)0x08;
-                this.ParamId                    = (byte)0x03;
-                this.Reserved                   = (byte)0x00;
-                this.StartEntry                 = (UInt16)0x00;
+                this.CommandType                = 0x10;
+                this.CommandParam               = 0x01;
+                this.Length                     = 0x08;
+                this.ParamId                    = 0x03;
+                this.Reserved                   = 0x00;
+                this.StartEntry                 = 0x00;
             }
 
             public void Serialize(MemoryStream ms)

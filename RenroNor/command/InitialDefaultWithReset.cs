@@ -102,9 +102,9 @@ namespace RenroNor.command
 			public byte[] Reserved { get; set; }			// 予約領域
 			public REQUEST()
 			{
-				Mode = (byte)0x00;
+				Mode = 0x00;
 				Reserved =  new byte[]{
-					(byte)0x00,(byte)0x00,(byte)0x00,
+					0x00,0x00,0x00,
 				};
 			}
 			#region " バイナリ変換 "
@@ -123,7 +123,7 @@ namespace RenroNor.command
 			public RESPONSE()
 			{
 				// Defaults to 1 (failed) so an undecoded reply never reads as success.
-				Result = (byte)0x01;
+				Result = 0x01;
 			}
 			#region " バイナリ変換 "
 			public void Deserialize( System.IO.MemoryStream ms )

@@ -106,9 +106,9 @@ namespace RenroNor.command
 			public ushort   Reserved { get; set; }	// 予約領域
 			public REQUEST()
 			{
-				CommandType = (byte)0xff;
-				CommandParam = (byte)0x01;
-				Reserved = (ushort)0x0000;
+				CommandType = 0xff;
+				CommandParam = 0x01;
+				Reserved = 0x0000;
 			}
 			#region " バイナリ変換 "
 			public void Serialize( System.IO.MemoryStream ms )
@@ -132,10 +132,10 @@ namespace RenroNor.command
 
 			public RESPONSE()
 			{
-				CommandType = (byte)0x00;
-				CommandParam = (byte)0x00;
-				Result = (byte)0x00;
-				NodeType = (byte)0x00;
+				CommandType = 0x00;
+				CommandParam = 0x00;
+				Result = 0x00;
+				NodeType = 0x00;
 			}
 			#region " バイナリ変換 "
 			/// <summary>

@@ -98,9 +98,9 @@ namespace RenroNor.command
 			public ushort	Alignment { get; set; }
 			public REQUEST()
 			{
-				Address		= (uint)0;
-				Size		= (ushort)0;
-				Alignment	= (ushort)0;
+				Address		= 0;
+				Size		= 0;
+				Alignment	= 0;
 			}
 
 			public void Serialize( System.IO.MemoryStream ms )
@@ -119,9 +119,9 @@ namespace RenroNor.command
 			public Byte[]	Data { get; set; }
 			public RESPONSE()
 			{
-				this.Address	= (uint)0;
-				this.Size		= (ushort)0;
-				this.Alignment	= (ushort)0;
+				this.Address	= 0;
+				this.Size		= 0;
+				this.Alignment	= 0;
 				this.Data		= new Byte[1024];
 			}
 

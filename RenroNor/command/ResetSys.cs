@@ -99,7 +99,7 @@ namespace RenroNor.command
 
 			public REQUEST()
 			{
-				Reserved = (UInt32)0x00000000;
+				Reserved = 0x00000000;
 			}
 
 			public void Serialize( System.IO.MemoryStream ms )

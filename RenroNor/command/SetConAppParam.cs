@@ -47,11 +47,11 @@ namespace RenroNor.command
 				// Parameter value 0 is never sent; only 1 or 2 go on the wire.
 				if (Enabled == true)
 				{
-					para1.Value = (byte)0x02;
+					para1.Value = 0x02;
 				}
 				else
 				{
-					para1.Value = (byte)0x01;
+					para1.Value = 0x01;
 				}
 
 				// ２．インターフェース省略時、接続相手MACアドレスパラメータ作成
@@ -141,9 +141,9 @@ namespace RenroNor.command
 		{
 			public REQUEST()
 			{
-				CommandType = (byte)0x11;
-				CommandParam = (byte)0x00;
-				Length = (ushort)0;
+				CommandType = 0x11;
+				CommandParam = 0x00;
+				Length = 0;
 				Parameter = new List<object>();
 			}
 
@@ -242,10 +242,10 @@ namespace RenroNor.command
 		{
 			public RESPONSE()
 			{
-				this.CommandType = (byte)0x00;
-				this.CommandParam = (byte)0x00;
-				this.Result = (byte)0x00;
-				this.NodeType = (byte)0x00;
+				this.CommandType = 0x00;
+				this.CommandParam = 0x00;
+				this.Result = 0x00;
+				this.NodeType = 0x00;
 			}
 			public byte CommandType { get; set; }				// CommandType
 			public byte CommandParam { get; set; }				// CommandParam
