@@ -67,8 +67,8 @@ namespace RenroNor.command
             {
                 // CommandType 0x10 with CommandParam 0x00 selects this query. The body is 4 bytes:
                 // two single bytes and a 2-byte zero.
-                this.CommandType                = (byte)0x10;
-                this.CommandParam               = (byte)0x00;
+                this.CommandType                = 0x10;
+                this.CommandParam               = 0x00;
                 this.Reserved                   = 0;
             }
 
@@ -81,8 +81,8 @@ namespace RenroNor.command
             }
         }
 
-        public override UInt16 VendorCommandID_Req { get { return (UInt16)0xCF51; } }
-        public override UInt16 VendorCommandID_Res { get { return (UInt16)0xCF52; } }
+        public override UInt16 VendorCommandID_Req { get { return 0xCF51; } }
+        public override UInt16 VendorCommandID_Res { get { return 0xCF52; } }
 
         private RESPONSE    mResponse;
         public  RESPONSE    Response  {  get  {   return this.mResponse; } }

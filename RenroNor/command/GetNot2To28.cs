@@ -12,8 +12,8 @@ namespace RenroNor.command
         /// These IDs are shared by all the text commands in these files; the reply is told apart
         /// only by its body, not by the ID.
         /// </summary>
-        public override ushort VendorCommandID_Req { get { return (ushort)0xDFF1; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xDFF2; } }
+        public override ushort VendorCommandID_Req { get { return 0xDFF1; } }
+        public override ushort VendorCommandID_Res { get { return 0xDFF2; } }
 
         public RESPONSE Response { get; set; }
 
@@ -32,15 +32,15 @@ namespace RenroNor.command
             LastCommand = "uf_not2to28 get";
 
             RESPONSE Response;
-            bool uRet = Execute(PlcMacAddress, out Response);
+            bool ret = Execute(PlcMacAddress, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -50,32 +50,32 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // The device signals failure with the text "ERROR" in the body, not with a
                     // status byte.
                     if ("ERROR" == Response.Result)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)
@@ -126,8 +126,8 @@ namespace RenroNor.command
                 // BinaryWriter.Write(char[]) writes the characters with no length prefix. This
                 // makes the body exactly the text bytes, as the device reads it.
                 BinaryWriter writer = new BinaryWriter(ms);
-                string tmpCmdBytes = CmdName + " " + MapIndex;
-                writer.Write(tmpCmdBytes.ToCharArray());
+                string Message = CmdName + " " + MapIndex;
+                writer.Write(Message.ToCharArray());
             }
         }
 

@@ -13,8 +13,8 @@ namespace RenroNor.command
         /// <summary>
         /// Same request/response IDs as the other text commands; only the command text differs.
         /// </summary>
-        public override ushort VendorCommandID_Req { get { return (ushort)0xDFF1; } }
-        public override ushort VendorCommandID_Res { get { return (ushort)0xDFF2; } }
+        public override ushort VendorCommandID_Req { get { return 0xDFF1; } }
+        public override ushort VendorCommandID_Res { get { return 0xDFF2; } }
 
         public RESPONSE Response { get; set; }
 
@@ -33,15 +33,15 @@ namespace RenroNor.command
             LastCommand = "uf_powerctrl get";
 
             RESPONSE Response;
-            bool uRet = Execute(PlcMacAddress, IndexNum, AreaNum, out Response);
+            bool ret = Execute(PlcMacAddress, IndexNum, AreaNum, out Response);
             this.Response = Response;
 
-            return uRet;
+            return ret;
         }
 
         private bool Execute(string PlcMacAddress, string IndexNum, string AreaNum, out RESPONSE Response)
         {
-            bool uRet = false;
+            bool ret = false;
             Response = new RESPONSE();
 
             try
@@ -53,32 +53,32 @@ namespace RenroNor.command
                 byte[] ReciveBinary;
                 if (string.IsNullOrEmpty(PlcMacAddress))
                 {
-                    uRet = Execute(SendBinary, out ReciveBinary);
+                    ret = Execute(SendBinary, out ReciveBinary);
                 }
                 else
                 {
-                    uRet = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
+                    ret = Execute(PlcMacAddress, SendBinary, out ReciveBinary);
                 }
-                if (uRet == true)
+                if (ret == true)
                 {
                     Response = BinaryToResponse(ReciveBinary);
                     // Result is "ERROR" only when the 8-byte short form carries that text.
                     // Otherwise Deserialize sets it to Success.
                     if ("ERROR" == Response.Result)
                     {
-                        uRet = false;
+                        ret = false;
                         CommandErrorCode = CommandError.ResponseError;
                     }
                 }
             }
             catch
             {
-                CommandErrorCode = uRet ? CommandError.ResponseError : CommandError.RequestError;
-                uRet = false;
+                CommandErrorCode = ret ? CommandError.ResponseError : CommandError.RequestError;
+                ret = false;
                 Response = new RESPONSE();
             }
 
-            return uRet;
+            return ret;
         }
 
         private byte[] RequestToBinary(REQUEST Request)
@@ -126,8 +126,8 @@ namespace RenroNor.command
                 BinaryWriter writer = new BinaryWriter(ms);
                 // Field order on the wire is command, index, area. The device parses the values by
                 // position.
-                string tmpCmdBytes = CmdName + " " + IndexNum + " " + AreaNum;
-                writer.Write(tmpCmdBytes.ToCharArray());
+                string Message = CmdName + " " + IndexNum + " " + AreaNum;
+                writer.Write(Message.ToCharArray());
             }
         }
 

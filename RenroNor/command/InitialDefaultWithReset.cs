@@ -6,8 +6,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class InitialDefaultWithReset :Command
 	{
-		public override ushort VendorCommandID_Req  {get{return (ushort)0xb011;}} // 45073(0xB011)
-		public override ushort VendorCommandID_Res {get{return (ushort)0xb012;}} // 45074(0xB012)
+		public override ushort VendorCommandID_Req  {get{return 0xb011;}} // 45073(0xB011)
+		public override ushort VendorCommandID_Res {get{return 0xb012;}} // 45074(0xB012)
 
 		public InitialDefaultWithReset.RESPONSE Response {get ; set; } 
 
@@ -102,9 +102,9 @@ namespace RenroNor.command
 			public byte[] Reserved { get; set; }			// 予約領域
 			public REQUEST()
 			{
-				Mode = (byte)0x00;
+				Mode = 0x00;
 				Reserved =  new byte[]{
-					(byte)0x00,(byte)0x00,(byte)0x00,
+					0x00,0x00,0x00,
 				};
 			}
 			#region " バイナリ変換 "
@@ -123,7 +123,7 @@ namespace RenroNor.command
 			public RESPONSE()
 			{
 				// Defaults to 1 (failed) so an undecoded reply never reads as success.
-				Result = (byte)0x01;
+				Result = 0x01;
 			}
 			#region " バイナリ変換 "
 			public void Deserialize( System.IO.MemoryStream ms )

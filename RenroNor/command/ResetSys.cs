@@ -8,8 +8,8 @@ namespace RenroNor.command
 	/// </summary>
 	internal class ResetSys :Command
 	{
-		public override ushort	VendorCommandID_Req	{get{return (ushort)0x4001;} } // 16385(0x4001)
-		public override ushort	VendorCommandID_Res {get{return (ushort)0x4002;} } // 16386(0x4002)
+		public override ushort	VendorCommandID_Req	{get{return 0x4001;} } // 16385(0x4001)
+		public override ushort	VendorCommandID_Res {get{return 0x4002;} } // 16386(0x4002)
 
 		public ResetSys.RESPONSE Response {get ; set; } 
 
@@ -99,7 +99,7 @@ namespace RenroNor.command
 
 			public REQUEST()
 			{
-				Reserved = (UInt32)0x00000000;
+				Reserved = 0x00000000;
 			}
 
 			public void Serialize( System.IO.MemoryStream ms )
