@@ -192,7 +192,7 @@ namespace RenroNor
             Spinner_LcT2.Maximum = Math.Min(255, Canvas_topology.LcT1);
             Spinner_LcT2.Minimum = 0;
 
-            (gallery_ViewStyle as Fluent.Gallery).SelectedIndex = 1;
+            gallery_ViewStyle.SelectedIndex = 1;
             
             // ログ再生用
             mLogReplayDatas = new Dictionary<string, List<string>>();
@@ -301,7 +301,7 @@ namespace RenroNor
             string targetMacAddr;
             // Gallery index 1 is the per-network topology view, where the open tab selects the
             // network and the first route entry of that network gives the target.
-            if (1 == (gallery_ViewStyle as Fluent.Gallery).SelectedIndex)
+            if (1 == gallery_ViewStyle.SelectedIndex)
             {
                 //ネットワーク（topologyタブ）毎に表示しているとき
                 //Ethernetのインデックスを取得
@@ -398,7 +398,7 @@ namespace RenroNor
         private void button_EditTrmWhiteList_Click(object sender, RoutedEventArgs e)
         {
             string targetMacAddr, warningMsg;
-            if (1 == (gallery_ViewStyle as Fluent.Gallery).SelectedIndex)
+            if (1 == gallery_ViewStyle.SelectedIndex)
             {
                 //ネットワーク（topologyタブ）毎に表示しているとき
                 //Ethernetのインデックスを取得
@@ -508,7 +508,7 @@ namespace RenroNor
         private void button_WhiteListDelete_Click(object sender, RoutedEventArgs e)
         {
             string targetMacAddr;
-            if (1 == (gallery_ViewStyle as Fluent.Gallery).SelectedIndex)
+            if (1 == gallery_ViewStyle.SelectedIndex)
             {
                 //ネットワーク（topologyタブ）毎に表示しているとき
                 //Ethernetのインデックスを取得
