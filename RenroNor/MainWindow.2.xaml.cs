@@ -107,25 +107,25 @@ namespace RenroNor
                 // The prefix must be exactly the timestamp written by CreateLogFile,
                 // "MMddyyyyHHmmss". Files whose prefix does not parse are skipped without any
                 // message.
-                string tmp = fileName.Substring(0, 14);
+                string dateText = fileName.Substring(0, 14);
                 if (fileName.Contains("MS"))
                 {
-                    tmp += "001";
+                    dateText += "001";
                 }
                 else if (fileName.Contains("RT"))
                 {
-                    tmp += "002";
+                    dateText += "002";
                 }
                 else
                 {
-                    tmp += "003";
+                    dateText += "003";
                 }
 
                 // The 14-character prefix is read as MMddyyyyHHmmss, and the three suffix digits
                 // fill the millisecond field so that files with the same timestamp still get
                 // distinct keys, ordered MS (001), then RT (002), then everything else (003). For
                 // example "01022024153045_MS.csv" becomes 01/02/2024 15:30:45.001.
-                if (DateTime.TryParseExact(tmp, "MMddyyyyHHmmssfff", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out outputDate))
+                if (DateTime.TryParseExact(dateText, "MMddyyyyHHmmssfff", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out outputDate))
                 {
                     // Two files of the same kind sharing the same 14-character prefix get the same
                     // key; the later name is moved on by a tick so that both are kept in name order.
@@ -760,8 +760,8 @@ namespace RenroNor
             this.ScrollViewer_Topology.ScrollToLeftEnd();
 
             // メッセージ表示(フォルダ指定)
-            var result = new System.Windows.Forms.FolderBrowserDialog();
-            result.Description = "トポロジーを保存するフォルダを指定してください。";
+            var folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            folderDialog.Description = "トポロジーを保存するフォルダを指定してください。";
 
             // コモンダイアログからフォルダを指定する。(Win 7 以上)
             using (var fd = new CommonOpenFileDialog { Title = "フォルダを選択してください", IsFolderPicker = true })
@@ -773,7 +773,7 @@ namespace RenroNor
                     // 移動前のスクロール位置に戻す
                     this.ScrollViewer_Topology.ScrollToHorizontalOffset(horizontalOffsetValue);
                     this.ScrollViewer_Topology.ScrollToVerticalOffset(verticalOffsetValue);
-                    result.Dispose();
+                    folderDialog.Dispose();
                     //メニュー可能化
                     this.IsEnabled = true;
                     return;
@@ -834,7 +834,7 @@ namespace RenroNor
 
             //メニュー可能化
             this.ribbonMenu.IsEnabled = true;
-            result.Dispose();
+            folderDialog.Dispose();
             GC.Collect();
             GC.WaitForPendingFinalizers();
             GC.Collect();
@@ -1417,8 +1417,8 @@ namespace RenroNor
             bool ret = false;
 
             //全てのネットワークアダプターのリストを取得
-            NetworkInterface[] nifail = NetworkInterface.GetAllNetworkInterfaces();
-            foreach (NetworkInterface nif in nifail)
+            NetworkInterface[] allNifs = NetworkInterface.GetAllNetworkInterfaces();
+            foreach (NetworkInterface nif in allNifs)
             {
                 //ネットワークアダプターが持つIpInterface情報を取得
                 IPInterfaceProperties ipprop = nif.GetIPProperties();

@@ -229,8 +229,8 @@ namespace RenroNor
         /// <param name="e"></param>
         private void button_Main_AppSetting_Click(object sender, RoutedEventArgs e)
         {
-            var busySetting = new AppSetting() { Owner = this };
-            busySetting.ShowDialog();
+            var appSetting = new AppSetting() { Owner = this };
+            appSetting.ShowDialog();
         }
 
         /// <summary>
