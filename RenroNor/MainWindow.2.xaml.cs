@@ -174,7 +174,7 @@ namespace RenroNor
         public void button_Run_Pause_Click(object sender, RoutedEventArgs e)
         {
             //現在の状態を確認
-            if (this.mMainWindowState == 1)
+            if (this.mMainWindowState == (int)MAINWINDOW_STATUS.ST_LOGREPLAY_END)
             {
                 //再生中なら一時停止
                 //一時停止状態にする
@@ -292,10 +292,10 @@ namespace RenroNor
         public void button_FastForward_Click(object sender, RoutedEventArgs e)
         {
             //戻る処理実行中でない場合有効に
-            if (this.mMainWindowState != 3)
+            if (this.mMainWindowState != (int)MAINWINDOW_STATUS.ST_LOGREPLAY_RUN)
             {
                 //表示を最後のログ表示にする処理
-                IsLogReplay(4);
+                IsLogReplay((int)LOGREPLAY_OCCURED.EV_BUTTON_FAST_FORWARD);
             }
         }
 

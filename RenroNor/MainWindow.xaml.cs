@@ -198,7 +198,7 @@ namespace RenroNor
             mLogReplayDatas = new Dictionary<string, List<string>>();
             mLogFileIndex = new Dictionary<int, string>();
             // 通常状態
-            mMainWindowState = 1;
+            mMainWindowState = (int)MAINWINDOW_STATUS.ST_LOGREPLAY_END;
             mLogFileNum = 0;
             mOccuredEvent = 0;
             mLogReplayDirectoryPath = "";
