@@ -25,7 +25,7 @@ namespace RenroNor
     {
         void BgwCommand_Update_DoWork(object sender, DoWorkEventArgs e)
         {
-            var IsMacFiltering = (bool)e.Argument;
+            var IsAll = (bool)e.Argument;
             var resultStr = "";
             var dtStart = new DateTime();
             string dtLogFile = "";
@@ -113,7 +113,7 @@ namespace RenroNor
                         }
                     }
 
-                    if (IsMacFiltering)
+                    if (IsAll)
                     {
                         Dispatcher.Invoke(new DelegateMessageStatusProgressUpdate(MessageStatusProgressUpdate), "端末情報を取得しています…", 0, i, RouteInfoList.Count, roopList.Count);
                         System.Threading.Thread.Sleep(100);
@@ -130,14 +130,14 @@ namespace RenroNor
 
                     if (mBgwCommand.CancellationPending) { e.Cancel = true; break; }
 
-                    var datatable = new NetIdInfo();
+                    var netIdInfo = new NetIdInfo();
                     // A network is keyed by the master found during the route read. A standalone
                     // unit is keyed by its own address. RouteInfoList must not be empty here, or
                     // index 0 throws.
                     if (1 < RouteInfoList.Count)                            // ネットワーク
-                        datatable.MasterMAC = mDataIns.MasterMAC;
+                        netIdInfo.MasterMAC = mDataIns.MasterMAC;
                     else                                                    // スタンドアローン
-                        datatable.MasterMAC = RouteInfoList[0].MacAddr;
+                        netIdInfo.MasterMAC = RouteInfoList[0].MacAddr;
                     foreach (var data in RouteInfoList)
                     {
                         // A log is written only when this network contains the directly connected
@@ -152,17 +152,17 @@ namespace RenroNor
                             }
                         }
                     }
-                    datatable.RouteInfoList = new List<RouteInfo>();
+                    netIdInfo.RouteInfoList = new List<RouteInfo>();
                     if (RouteInfoList.Count == 1)
-                        datatable.RouteInfoList.Add(RouteInfoList[0]);
+                        netIdInfo.RouteInfoList.Add(RouteInfoList[0]);
                     else
-                        foreach (var nodelist in RouteInfoList)
+                        foreach (var node in RouteInfoList)
                         {
-                            datatable.RouteInfoList.Add(nodelist);
+                            netIdInfo.RouteInfoList.Add(node);
                         }
-                    mDataIns.NetIDList.Add(datatable);
+                    mDataIns.NetIDList.Add(netIdInfo);
 
-                    if (IsMacFiltering && !IsNetworkFiltering) mMasterMacList.Add(datatable.MasterMAC);
+                    if (IsAll && !IsNetworkFiltering) mMasterMacList.Add(netIdInfo.MasterMAC);
 
                     if (IsNetworkFiltering) break;
                 }
@@ -313,16 +313,16 @@ namespace RenroNor
         /// </summary>
         private bool BgwCommand_CheckIsConnectedToMaster(string MacAddr)
         {
-            var GetStatus = new GetStatus(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
-            if (!GetStatus.Execute(""))
+            var cmdGetStatus = new GetStatus(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            if (!cmdGetStatus.Execute(""))
             {
-                GetStatus.GetErrorMessage(MacAddr);
+                cmdGetStatus.GetErrorMessage(MacAddr);
                 return false;
             }
 
             if (mBgwCommand.CancellationPending) return false;
 
-            if (GetStatus.Response.AuthMode == 1)
+            if (cmdGetStatus.Response.AuthMode == 1)
                 return true;
             else
                 return false;
@@ -582,7 +582,7 @@ namespace RenroNor
             var retStr = "";
             // For a standalone unit the count is 1. Errors then show one plain message box each,
             // and no skip/abort prompt or summary is given.
-            var masterMacNum = RouteInfoList.Count;
+            var nodeCount = RouteInfoList.Count;
             var cmdStartSearch = new StartSearchEthlinkedPlc(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
             var cmdGetStatus = new GetStatus(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
             var cmdGetFlashParam = new GetFlashParam(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
@@ -695,7 +695,7 @@ namespace RenroNor
                 if (!String.IsNullOrEmpty(retStr))
                 {
                     errMacAddr.Add(dataInfo.MacAddr);
-                    if (1 < masterMacNum)
+                    if (1 < nodeCount)
                     {
                         if (mBgwCommand.CancellationPending)
                             break;
@@ -725,7 +725,7 @@ namespace RenroNor
 
             // A network with failures gets a summary of the failed units. The message is returned
             // as an error only when the user aborted, so otherwise the caller goes on.
-            if (0 < errMacAddr.Count && 1 < masterMacNum)
+            if (0 < errMacAddr.Count && 1 < nodeCount)
             {
                 retStr = "コマンド送信を完了しました。\r\n正常にコマンドを送信できなかった端末：\r\n";
                 foreach (var macaddr in errMacAddr)
@@ -750,18 +750,18 @@ namespace RenroNor
                 var wkList = mNodeList.Where(x => x.MacAddr.Equals(item.MacAddr));
                 if (wkList.Count() != 0)
                 {
-                    var oldList = wkList.ToList()[0];
-                    item.IpAddr = oldList.IpAddr;
-                    item.WebUiAddr = oldList.WebUiAddr;
-                    item.SubnetMask = oldList.SubnetMask;
-                    item.DefaultGateway = oldList.DefaultGateway;
-                    item.IpMode = oldList.IpMode;
-                    item.DispIpMode = oldList.DispIpMode;
-                    item.nodeName = oldList.nodeName;
-                    item.SWver = oldList.SWver;
-                    item.ether = oldList.ether;
-                    item.IsConfigWhiteList = oldList.IsConfigWhiteList;
-                    item.WhiteListMacAddrs = oldList.WhiteListMacAddrs;
+                    var oldInfo = wkList.ToList()[0];
+                    item.IpAddr = oldInfo.IpAddr;
+                    item.WebUiAddr = oldInfo.WebUiAddr;
+                    item.SubnetMask = oldInfo.SubnetMask;
+                    item.DefaultGateway = oldInfo.DefaultGateway;
+                    item.IpMode = oldInfo.IpMode;
+                    item.DispIpMode = oldInfo.DispIpMode;
+                    item.nodeName = oldInfo.nodeName;
+                    item.SWver = oldInfo.SWver;
+                    item.ether = oldInfo.ether;
+                    item.IsConfigWhiteList = oldInfo.IsConfigWhiteList;
+                    item.WhiteListMacAddrs = oldInfo.WhiteListMacAddrs;
                 }
             }
             return RouteInfoList;
