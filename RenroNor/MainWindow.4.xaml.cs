@@ -91,7 +91,7 @@ namespace RenroNor
         /// <returns></returns>
         private bool GetLogReplayData(List<string> LogDatas, ref List<RouteInfo> RouteInfoList)
         {
-            bool IsLogFileNumWithinMax = false;
+            bool IsGetLogReplayData = false;
             string MstMacAddr = "";
             string DstMacAddr = "";
             string MstLogPath = "";
@@ -118,23 +118,23 @@ namespace RenroNor
                     {
                         RouteInfoList = GetLogReplayDataRouteInfo(MstMacAddr, mLogReplayDirectoryPath + "\\" + RTLogPath);
                         if (RouteInfoList == null) {
-                            IsLogFileNumWithinMax = false;
+                            IsGetLogReplayData = false;
                         }
                         else {
                             // DstMAC is only updated once the route data has parsed, so a failed
                             // load keeps the previous destination.
                             mDataIns.DstMAC = DstMacAddr;
-                            IsLogFileNumWithinMax = true;
+                            IsGetLogReplayData = true;
                         }
                     }
 				}
             }
             catch {
                 RouteInfoList = null;
-                IsLogFileNumWithinMax = false;
+                IsGetLogReplayData = false;
             }
 
-            return IsLogFileNumWithinMax;
+            return IsGetLogReplayData;
         }
 
         /// <summary>
@@ -173,12 +173,12 @@ namespace RenroNor
                             // Line 0 is treated as a header and skipped. The loop stops after line
                             // 1024, so at most 1024 data rows are read.
                             for (int i = 0; (csvStream.EndOfStream == false); i++) {
-                                List<string> setTmpNode = new List<string>();
+                                List<string> lineFields = new List<string>();
                                 foreach (string dataString in csvStream.ReadLine().Split(',')) {
-                                    setTmpNode.Add(dataString);
+                                    lineFields.Add(dataString);
                                 }
                                 if (i != 0) {
-                                    FileDataList.Add(setTmpNode);
+                                    FileDataList.Add(lineFields);
                                 }
                                 if (i >= 1024) {
                                     break;
@@ -321,14 +321,14 @@ namespace RenroNor
             // e.Argument must be a boxed int holding seconds, or the cast throws.
             int waitTime = (int)e.Argument;
 
-            DateTime StartCtDtTime = DateTime.Now;                        // 開始時間の取得
+            DateTime StartTime = DateTime.Now;                        // 開始時間の取得
 
             // The countdown ends early as soon as any replay event is set. The 300 ms sleep bounds
             // how late that event is noticed.
             while (mOccuredEvent == 0) {
-                TimeSpan TestTime;
-                TestTime = (DateTime.Now - StartCtDtTime);                 // 生存時間(差分時間)の取得 
-                TimeSpan Lefttime = TimeSpan.FromSeconds(waitTime - TestTime.TotalSeconds);
+                TimeSpan ElapsedTime;
+                ElapsedTime = (DateTime.Now - StartTime);                 // 生存時間(差分時間)の取得 
+                TimeSpan Lefttime = TimeSpan.FromSeconds(waitTime - ElapsedTime.TotalSeconds);
 
                 if (0.0 >= Lefttime.TotalSeconds) {                        // 時間の減算
                     break;
@@ -496,8 +496,8 @@ namespace RenroNor
                     // nodeCounter indexes NetIDList in step with the tabs built in
                     // ReloadDataSection. The break only leaves the inner loop, so a later match
                     // overrides an earlier one.
-                    foreach (NetIdInfo buf in mDataIns.NetIDList) {
-                        foreach (RouteInfo target in buf.RouteInfoList) {
+                    foreach (NetIdInfo netIdInfo in mDataIns.NetIDList) {
+                        foreach (RouteInfo target in netIdInfo.RouteInfoList) {
                             if (Canvas_topology.DstMAC == target.MacAddr) {
                                 TabPanel_Topology.SelectedIndex = nodeCounter;
                                 break;
@@ -845,7 +845,7 @@ namespace RenroNor
             dataGrid_NodeList.ItemsSource = mNodeList;
 
             // トポロジー再描画
-            int drawMac = 0;
+            int tabIndex = 0;
             Canvas_topology.DstMAC = mDataIns.DstMAC;
             Canvas_topology.IsTwoway = IsTwoWay;
             Canvas_topology.ErrorInfo = mDataIns.ErrorInfo;
@@ -856,7 +856,7 @@ namespace RenroNor
                 // Tabs follow NetIDList sorted by master MAC. Other code indexes NetIDList by tab
                 // index, so that order must hold.
                 mDataIns.NetIDList.Sort((a, b) => string.Compare(a.MasterMAC, b.MasterMAC));
-                TabPanel_Topology.SelectedIndex = drawMac;
+                TabPanel_Topology.SelectedIndex = tabIndex;
 
                 foreach (NetIdInfo tbItem in mDataIns.NetIDList) {
                     TabItem item = new TabItem();
@@ -867,10 +867,10 @@ namespace RenroNor
                     TabPanel_Topology.Items.Add(item);
                     foreach (RouteInfo target in tbItem.RouteInfoList) {
                         if (Canvas_topology.DstMAC == target.MacAddr) {
-                            TabPanel_Topology.SelectedIndex = drawMac;
+                            TabPanel_Topology.SelectedIndex = tabIndex;
                         }
                     }
-                    drawMac++;
+                    tabIndex++;
                 }
 
                 Canvas_topology.Clear();
