@@ -386,40 +386,40 @@ namespace RenroNor
         {
 
             // Minutes are rounded up and hours are ignored: 2m30s gives 3, and 2m00s gives 2.
-            int v = 0;
+            int RoundedMinutes = 0;
             if (LeftTime.Seconds == 0)
-                v = LeftTime.Minutes;
+                RoundedMinutes = LeftTime.Minutes;
             else
-                v = LeftTime.Minutes + 1;
+                RoundedMinutes = LeftTime.Minutes + 1;
 
             // From one hour up, a rounded value of 60 rolls into the next hour, e.g. 1h59m30s shows
             // "2時間". A value of 0 means a whole number of hours, e.g. exactly 3600 s shows "1時間".
             if (3600 <= LeftTime.TotalSeconds)
             {
-                if ("0" == v.ToString())
+                if ("0" == RoundedMinutes.ToString())
                 {
                     this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + LeftTime.Hours.ToString() + "時間");
                 }
-                else if ("60" == v.ToString())
+                else if ("60" == RoundedMinutes.ToString())
                 {
                     this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + (LeftTime.Hours + 1) + "時間");
                 }
                 else
                 {
-                    this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + LeftTime.Hours.ToString() + "時間" + v.ToString() + "分");
+                    this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + LeftTime.Hours.ToString() + "時間" + RoundedMinutes.ToString() + "分");
                 }
             }
             else if (60 < LeftTime.TotalSeconds)
             {
-                // Between one minute and one hour, e.g. 90 s gives Minutes 1 and Seconds 30, so v
-                // is 2 and "2分" is shown. Above 59 min, e.g. 59m30s, v is 60 and "1時間" is shown.
-                if ("60" == v.ToString())
+                // Between one minute and one hour, e.g. 90 s gives Minutes 1 and Seconds 30, so RoundedMinutes
+                // is 2 and "2分" is shown. Above 59 min, e.g. 59m30s, RoundedMinutes is 60 and "1時間" is shown.
+                if ("60" == RoundedMinutes.ToString())
                 {
                     this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：1時間");
                 }
                 else
                 {
-                    this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + v.ToString() + "分");
+                    this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：" + RoundedMinutes.ToString() + "分");
                 }
             }
             else
@@ -505,27 +505,27 @@ namespace RenroNor
         {
             List<RouteInfo> routeInfoList = new List<RouteInfo>();
 
-            RouteInfo mroute = new RouteInfo();
-            mroute.isChecked = false;
+            RouteInfo selfRoute = new RouteInfo();
+            selfRoute.isChecked = false;
 
             // 自身がマスタだった場合はNetIDがないので先頭にマスタのMACアドレスをセット
             if (1 == getRouteInfo.ResponseList[0].NodeType)
             {
-                mroute.MacAddr = mDataIns.MasterMAC;
-                mroute.netID = mDataIns.MasterMAC;
-                mroute.hop = "";
+                selfRoute.MacAddr = mDataIns.MasterMAC;
+                selfRoute.netID = mDataIns.MasterMAC;
+                selfRoute.hop = "";
             }
             else
             {
-                mroute.MacAddr = MacAddr;
-                mroute.netID = "";
-                mroute.hop = "0";
+                selfRoute.MacAddr = MacAddr;
+                selfRoute.netID = "";
+                selfRoute.hop = "0";
             }
-            mroute.nodeType = common.Convert.NodeType(getRouteInfo.ResponseList[0].NodeType);
-            mroute.SWver = "";
-            mroute.nodeName = "";
-            mroute.routeCost = 0;
-            routeInfoList.Add(mroute);
+            selfRoute.nodeType = common.Convert.NodeType(getRouteInfo.ResponseList[0].NodeType);
+            selfRoute.SWver = "";
+            selfRoute.nodeName = "";
+            selfRoute.routeCost = 0;
+            routeInfoList.Add(selfRoute);
 
             foreach (var response in getRouteInfo.ResponseList)
             {
@@ -607,7 +607,7 @@ namespace RenroNor
                 bool quit = false;
                 GetRouteInfo cmd;
                 int nRetryCount = 0;
-                bool NextRoutePacket = false;
+                bool IsRateRead = false;
                 var ErrRouteInfo = ErrRouteInfoList[i];
                 // The node's ARP entry is set before the repeated route queries for that node.
                 Arp.PlcArpSetting(ErrRouteInfo.MacAddr);
@@ -624,12 +624,12 @@ namespace RenroNor
                     if (2 <= nRetryCount)
                     {
                         nRetryCount = 0;
-                        MessageError.Result ress = (MessageError.Result)this.Dispatcher.Invoke(new DelegateMessageErrorShowCustomButton(MessageErrorShow_CustomButton), "エラー", String.Format("リンクコストを取得できませんでした。{0}リトライしますか？ {1}/{2} 台目", ErrRouteInfo.MacAddr, (i + 1).ToString(), ErrRouteInfoList.Count.ToString()), "リトライ", "スキップ", "すべてスキップ");
-                        if (MessageError.Result.AllContinue == ress)
+                        MessageError.Result result = (MessageError.Result)this.Dispatcher.Invoke(new DelegateMessageErrorShowCustomButton(MessageErrorShow_CustomButton), "エラー", String.Format("リンクコストを取得できませんでした。{0}リトライしますか？ {1}/{2} 台目", ErrRouteInfo.MacAddr, (i + 1).ToString(), ErrRouteInfoList.Count.ToString()), "リトライ", "スキップ", "すべてスキップ");
+                        if (MessageError.Result.AllContinue == result)
                         {
                             break;
                         }
-                        else if (MessageError.Result.Abort == ress)
+                        else if (MessageError.Result.Abort == result)
                         {
                             quit = true;
                             break;
@@ -649,15 +649,15 @@ namespace RenroNor
                     }
                     // Only a reply with a non-zero rate counts as read; its rates are applied to
                     // the node and end the retries for it.
-                    if ((0 == cmd.CommandErrorCode) && (0 < cmd.ResponseList.Count) && (0 < cmd.ResponseList[0].Entry.Count)
+                    if ((Command.CommandError.Success == cmd.CommandErrorCode) && (0 < cmd.ResponseList.Count) && (0 < cmd.ResponseList[0].Entry.Count)
                         && ((0 < cmd.ResponseList[0].Entry[0].LinkCostSend) || (0 < cmd.ResponseList[0].Entry[0].LinkCostReceive)))
                     {
                         ErrRouteInfo.TxPhyrate = cmd.ResponseList[0].Entry[0].LinkCostSend;
                         ErrRouteInfo.RxPhyrate = cmd.ResponseList[0].Entry[0].LinkCostReceive;
-                        NextRoutePacket = true;
+                        IsRateRead = true;
                     }
                 }
-                while ((0 != cmd.CommandErrorCode) || (0 == cmd.ResponseList.Count) || (0 == cmd.ResponseList[0].Entry.Count) || (false == NextRoutePacket));
+                while ((Command.CommandError.Success != cmd.CommandErrorCode) || (0 == cmd.ResponseList.Count) || (0 == cmd.ResponseList[0].Entry.Count) || (false == IsRateRead));
                 if (quit)
                 {
                     break;
