@@ -219,31 +219,31 @@ namespace RenroNor
                     RouteInfoList.Add(masterInfo);
                 }
 
-                foreach (List<string> TmpData in GetData) {
+                foreach (List<string> RowData in GetData) {
                     // Each data row must have exactly 15 fields, one MAC, cost, Tx, Rx, hop at
                     // index 5 and nine route MACs at indexes 6 to 14. Any other count rejects the
                     // whole file with null rather than skipping the row.
-                    if (15 != TmpData.Count()) {
+                    if (15 != RowData.Count()) {
                         RouteInfoList = null;
                         return RouteInfoList;
                     }
                     RouteInfo routeInfo = new RouteInfo();
-                    routeInfo.MacAddr = TmpData[0];
+                    routeInfo.MacAddr = RowData[0];
 
                     ushort RcvCost;
-                    if (ushort.TryParse(TmpData[1], out RcvCost)) {
+                    if (ushort.TryParse(RowData[1], out RcvCost)) {
                         routeInfo.routeCost = RcvCost;
                     }
                     // "-1" fails the ushort parse above and would leave the default cost, so it is
                     // mapped to ushort.MaxValue here. A cost that parses as neither keeps the
                     // RouteInfo default.
-                    if (TmpData[1] == "-1") {
+                    if (RowData[1] == "-1") {
                         routeInfo.routeCost = ushort.MaxValue;
                     }
 
                     ushort Tx;
                     ushort Rx;
-                    if (ushort.TryParse(TmpData[2], out Tx) && ushort.TryParse(TmpData[3], out Rx)) {
+                    if (ushort.TryParse(RowData[2], out Tx) && ushort.TryParse(RowData[3], out Rx)) {
                         routeInfo.TxPhyrate = Tx;
                         routeInfo.RxPhyrate = Rx;
                         // Phyrate is the smaller of Tx and Rx, for example Tx 300 and Rx 250 give
@@ -256,13 +256,13 @@ namespace RenroNor
                     }
 
                     int hop;
-                    if (int.TryParse(TmpData[5], out hop)) {
+                    if (int.TryParse(RowData[5], out hop)) {
                         // Rows with a hop of 11 or more are dropped silently, but a hop that does
                         // not parse rejects the whole file.
                         if (hop >= 11) {
                             continue;
                         } else {
-                            routeInfo.hop = TmpData[5];
+                            routeInfo.hop = RowData[5];
                         }
                     } else {
                         RouteInfoList = null;
@@ -274,32 +274,32 @@ namespace RenroNor
 
                     // A route entry of twelve zeros or a plain "0" means no hop at that position,
                     // and the route field keeps its default.
-                    if (TmpData[6] != "000000000000" && TmpData[6] != "0") {
-                        routeInfo.route1 = TmpData[6];
+                    if (RowData[6] != "000000000000" && RowData[6] != "0") {
+                        routeInfo.route1 = RowData[6];
                     }
-                    if (TmpData[7] != "000000000000" && TmpData[7] != "0") {
-                        routeInfo.route2 = TmpData[7];
+                    if (RowData[7] != "000000000000" && RowData[7] != "0") {
+                        routeInfo.route2 = RowData[7];
                     }
-                    if (TmpData[8] != "000000000000" && TmpData[8] != "0") {
-                        routeInfo.route3 = TmpData[8];
+                    if (RowData[8] != "000000000000" && RowData[8] != "0") {
+                        routeInfo.route3 = RowData[8];
                     }
-                    if (TmpData[9] != "000000000000" && TmpData[9] != "0") {
-                        routeInfo.route4 = TmpData[9];
+                    if (RowData[9] != "000000000000" && RowData[9] != "0") {
+                        routeInfo.route4 = RowData[9];
                     }
-                    if (TmpData[10] != "000000000000" && TmpData[10] != "0") {
-                        routeInfo.route5 = TmpData[10];
+                    if (RowData[10] != "000000000000" && RowData[10] != "0") {
+                        routeInfo.route5 = RowData[10];
                     }
-                    if (TmpData[11] != "000000000000" && TmpData[11] != "0") {
-                        routeInfo.route6 = TmpData[11];
+                    if (RowData[11] != "000000000000" && RowData[11] != "0") {
+                        routeInfo.route6 = RowData[11];
                     }
-                    if (TmpData[12] != "000000000000" && TmpData[12] != "0") {
-                        routeInfo.route7 = TmpData[12];
+                    if (RowData[12] != "000000000000" && RowData[12] != "0") {
+                        routeInfo.route7 = RowData[12];
                     }
-                    if (TmpData[13] != "000000000000" && TmpData[13] != "0") {
-                        routeInfo.route8 = TmpData[13];
+                    if (RowData[13] != "000000000000" && RowData[13] != "0") {
+                        routeInfo.route8 = RowData[13];
                     }
-                    if (TmpData[14] != "000000000000" && TmpData[14] != "0") {
-                        routeInfo.route9 = TmpData[14];
+                    if (RowData[14] != "000000000000" && RowData[14] != "0") {
+                        routeInfo.route9 = RowData[14];
                     }
 
                     routeInfo.isChecked = false;
