@@ -91,7 +91,7 @@ namespace RenroNor
         /// <returns></returns>
         private bool GetLogReplayData(List<string> LogDatas, ref List<RouteInfo> RouteInfoList)
         {
-            bool IsLogFileNumWithinMax = false;
+            bool IsGetLogReplayData = false;
             string MstMacAddr = "";
             string DstMacAddr = "";
             string MstLogPath = "";
@@ -118,23 +118,23 @@ namespace RenroNor
                     {
                         RouteInfoList = GetLogReplayDataRouteInfo(MstMacAddr, mLogReplayDirectoryPath + "\\" + RTLogPath);
                         if (RouteInfoList == null) {
-                            IsLogFileNumWithinMax = false;
+                            IsGetLogReplayData = false;
                         }
                         else {
                             // DstMAC is only updated once the route data has parsed, so a failed
                             // load keeps the previous destination.
                             mDataIns.DstMAC = DstMacAddr;
-                            IsLogFileNumWithinMax = true;
+                            IsGetLogReplayData = true;
                         }
                     }
 				}
             }
             catch {
                 RouteInfoList = null;
-                IsLogFileNumWithinMax = false;
+                IsGetLogReplayData = false;
             }
 
-            return IsLogFileNumWithinMax;
+            return IsGetLogReplayData;
         }
 
         /// <summary>
@@ -173,12 +173,12 @@ namespace RenroNor
                             // Line 0 is treated as a header and skipped. The loop stops after line
                             // 1024, so at most 1024 data rows are read.
                             for (int i = 0; (csvStream.EndOfStream == false); i++) {
-                                List<string> setTmpNode = new List<string>();
+                                List<string> lineFields = new List<string>();
                                 foreach (string dataString in csvStream.ReadLine().Split(',')) {
-                                    setTmpNode.Add(dataString);
+                                    lineFields.Add(dataString);
                                 }
                                 if (i != 0) {
-                                    FileDataList.Add(setTmpNode);
+                                    FileDataList.Add(lineFields);
                                 }
                                 if (i >= 1024) {
                                     break;
@@ -219,31 +219,31 @@ namespace RenroNor
                     RouteInfoList.Add(masterInfo);
                 }
 
-                foreach (List<string> TmpData in GetData) {
+                foreach (List<string> RowData in GetData) {
                     // Each data row must have exactly 15 fields, one MAC, cost, Tx, Rx, hop at
                     // index 5 and nine route MACs at indexes 6 to 14. Any other count rejects the
                     // whole file with null rather than skipping the row.
-                    if (15 != TmpData.Count()) {
+                    if (15 != RowData.Count()) {
                         RouteInfoList = null;
                         return RouteInfoList;
                     }
                     RouteInfo routeInfo = new RouteInfo();
-                    routeInfo.MacAddr = TmpData[0];
+                    routeInfo.MacAddr = RowData[0];
 
                     ushort RcvCost;
-                    if (ushort.TryParse(TmpData[1], out RcvCost)) {
+                    if (ushort.TryParse(RowData[1], out RcvCost)) {
                         routeInfo.routeCost = RcvCost;
                     }
                     // "-1" fails the ushort parse above and would leave the default cost, so it is
                     // mapped to ushort.MaxValue here. A cost that parses as neither keeps the
                     // RouteInfo default.
-                    if (TmpData[1] == "-1") {
+                    if (RowData[1] == "-1") {
                         routeInfo.routeCost = ushort.MaxValue;
                     }
 
                     ushort Tx;
                     ushort Rx;
-                    if (ushort.TryParse(TmpData[2], out Tx) && ushort.TryParse(TmpData[3], out Rx)) {
+                    if (ushort.TryParse(RowData[2], out Tx) && ushort.TryParse(RowData[3], out Rx)) {
                         routeInfo.TxPhyrate = Tx;
                         routeInfo.RxPhyrate = Rx;
                         // Phyrate is the smaller of Tx and Rx, for example Tx 300 and Rx 250 give
@@ -256,13 +256,13 @@ namespace RenroNor
                     }
 
                     int hop;
-                    if (int.TryParse(TmpData[5], out hop)) {
+                    if (int.TryParse(RowData[5], out hop)) {
                         // Rows with a hop of 11 or more are dropped silently, but a hop that does
                         // not parse rejects the whole file.
                         if (hop >= 11) {
                             continue;
                         } else {
-                            routeInfo.hop = TmpData[5];
+                            routeInfo.hop = RowData[5];
                         }
                     } else {
                         RouteInfoList = null;
@@ -274,32 +274,32 @@ namespace RenroNor
 
                     // A route entry of twelve zeros or a plain "0" means no hop at that position,
                     // and the route field keeps its default.
-                    if (TmpData[6] != "000000000000" && TmpData[6] != "0") {
-                        routeInfo.route1 = TmpData[6];
+                    if (RowData[6] != "000000000000" && RowData[6] != "0") {
+                        routeInfo.route1 = RowData[6];
                     }
-                    if (TmpData[7] != "000000000000" && TmpData[7] != "0") {
-                        routeInfo.route2 = TmpData[7];
+                    if (RowData[7] != "000000000000" && RowData[7] != "0") {
+                        routeInfo.route2 = RowData[7];
                     }
-                    if (TmpData[8] != "000000000000" && TmpData[8] != "0") {
-                        routeInfo.route3 = TmpData[8];
+                    if (RowData[8] != "000000000000" && RowData[8] != "0") {
+                        routeInfo.route3 = RowData[8];
                     }
-                    if (TmpData[9] != "000000000000" && TmpData[9] != "0") {
-                        routeInfo.route4 = TmpData[9];
+                    if (RowData[9] != "000000000000" && RowData[9] != "0") {
+                        routeInfo.route4 = RowData[9];
                     }
-                    if (TmpData[10] != "000000000000" && TmpData[10] != "0") {
-                        routeInfo.route5 = TmpData[10];
+                    if (RowData[10] != "000000000000" && RowData[10] != "0") {
+                        routeInfo.route5 = RowData[10];
                     }
-                    if (TmpData[11] != "000000000000" && TmpData[11] != "0") {
-                        routeInfo.route6 = TmpData[11];
+                    if (RowData[11] != "000000000000" && RowData[11] != "0") {
+                        routeInfo.route6 = RowData[11];
                     }
-                    if (TmpData[12] != "000000000000" && TmpData[12] != "0") {
-                        routeInfo.route7 = TmpData[12];
+                    if (RowData[12] != "000000000000" && RowData[12] != "0") {
+                        routeInfo.route7 = RowData[12];
                     }
-                    if (TmpData[13] != "000000000000" && TmpData[13] != "0") {
-                        routeInfo.route8 = TmpData[13];
+                    if (RowData[13] != "000000000000" && RowData[13] != "0") {
+                        routeInfo.route8 = RowData[13];
                     }
-                    if (TmpData[14] != "000000000000" && TmpData[14] != "0") {
-                        routeInfo.route9 = TmpData[14];
+                    if (RowData[14] != "000000000000" && RowData[14] != "0") {
+                        routeInfo.route9 = RowData[14];
                     }
 
                     routeInfo.isChecked = false;
@@ -321,14 +321,14 @@ namespace RenroNor
             // e.Argument must be a boxed int holding seconds, or the cast throws.
             int waitTime = (int)e.Argument;
 
-            DateTime StartCtDtTime = DateTime.Now;                        // 開始時間の取得
+            DateTime StartTime = DateTime.Now;                        // 開始時間の取得
 
             // The countdown ends early as soon as any replay event is set. The 300 ms sleep bounds
             // how late that event is noticed.
             while (mOccuredEvent == 0) {
-                TimeSpan TestTime;
-                TestTime = (DateTime.Now - StartCtDtTime);                 // 生存時間(差分時間)の取得 
-                TimeSpan Lefttime = TimeSpan.FromSeconds(waitTime - TestTime.TotalSeconds);
+                TimeSpan ElapsedTime;
+                ElapsedTime = (DateTime.Now - StartTime);                 // 生存時間(差分時間)の取得 
+                TimeSpan Lefttime = TimeSpan.FromSeconds(waitTime - ElapsedTime.TotalSeconds);
 
                 if (0.0 >= Lefttime.TotalSeconds) {                        // 時間の減算
                     break;
@@ -496,8 +496,8 @@ namespace RenroNor
                     // nodeCounter indexes NetIDList in step with the tabs built in
                     // ReloadDataSection. The break only leaves the inner loop, so a later match
                     // overrides an earlier one.
-                    foreach (NetIdInfo buf in mDataIns.NetIDList) {
-                        foreach (RouteInfo target in buf.RouteInfoList) {
+                    foreach (NetIdInfo netIdInfo in mDataIns.NetIDList) {
+                        foreach (RouteInfo target in netIdInfo.RouteInfoList) {
                             if (Canvas_topology.DstMAC == target.MacAddr) {
                                 TabPanel_Topology.SelectedIndex = nodeCounter;
                                 break;
@@ -845,7 +845,7 @@ namespace RenroNor
             dataGrid_NodeList.ItemsSource = mNodeList;
 
             // トポロジー再描画
-            int drawMac = 0;
+            int tabIndex = 0;
             Canvas_topology.DstMAC = mDataIns.DstMAC;
             Canvas_topology.IsTwoway = IsTwoWay;
             Canvas_topology.ErrorInfo = mDataIns.ErrorInfo;
@@ -856,7 +856,7 @@ namespace RenroNor
                 // Tabs follow NetIDList sorted by master MAC. Other code indexes NetIDList by tab
                 // index, so that order must hold.
                 mDataIns.NetIDList.Sort((a, b) => string.Compare(a.MasterMAC, b.MasterMAC));
-                TabPanel_Topology.SelectedIndex = drawMac;
+                TabPanel_Topology.SelectedIndex = tabIndex;
 
                 foreach (NetIdInfo tbItem in mDataIns.NetIDList) {
                     TabItem item = new TabItem();
@@ -867,10 +867,10 @@ namespace RenroNor
                     TabPanel_Topology.Items.Add(item);
                     foreach (RouteInfo target in tbItem.RouteInfoList) {
                         if (Canvas_topology.DstMAC == target.MacAddr) {
-                            TabPanel_Topology.SelectedIndex = drawMac;
+                            TabPanel_Topology.SelectedIndex = tabIndex;
                         }
                     }
-                    drawMac++;
+                    tabIndex++;
                 }
 
                 Canvas_topology.Clear();
