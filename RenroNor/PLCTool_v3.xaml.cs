@@ -29,13 +29,13 @@ namespace RenroNor
             var EtherAddress = args[2] as string;
 
             string result = "";
-            int maxhop = 0;
+            int retryResult = 0;
 
-            var resetCommandEirorlist_Father = new List<string>();
-            var resetCommandEirorlist = new List<string>();
+            var resetFailedList = new List<string>();
+            var resetCommandErrorList = new List<string>();
             var noRouteList = new List<string>();
             var CommandList = new List<RenroNor.common.RouteInfo>();
-            var SelectedMac = "0";
+            var previousHop = "0";
 
             Dispatcher.Invoke(new DelegateMessageStatusShow(MessageStatusShow), "再起動中", "再起動しています…", true);
 
@@ -105,43 +105,43 @@ namespace RenroNor
                 // Reset on every node so that a 1 left by an earlier hop's retry does not carry
                 // into the later checks. After the loop it holds the last retry result, or 0 if no
                 // retry ran.
-                maxhop = 0;
+                retryResult = 0;
 
                 // The parent (NetID) and the Ether-connected adapter are skipped here and handled
                 // after every other node, each on its own.
                 if (cmdinfo.MacAddr != NetID && cmdinfo.MacAddr != EtherAddress)
                 {
-                    // SelectedMac holds the hop label of the previous node, not a MAC address. It
+                    // previousHop holds the hop label of the previous node, not a MAC address. It
                     // starts at "0", so the first node never triggers a retry because the failure
                     // list is still empty.
-                    if (SelectedMac != cmdinfo.hop && resetCommandEirorlist.Count > 0)
+                    if (previousHop != cmdinfo.hop && resetCommandErrorList.Count > 0)
                     {
-                        maxhop = FailedAdapterResetRetry(SelectedMac + "HOP目", ref resetCommandEirorlist);
-                        if (maxhop == 0)
+                        retryResult = FailedAdapterResetRetry(previousHop + "HOP目", ref resetCommandErrorList);
+                        if (retryResult == 0)
                         {
-                            resetCommandEirorlist = new List<string>();
+                            resetCommandErrorList = new List<string>();
                         }
-                        else if (maxhop == 1)
+                        else if (retryResult == 1)
                         {
-                            resetCommandEirorlist_Father.AddRange(resetCommandEirorlist);
-                            resetCommandEirorlist = new List<string>();
+                            resetFailedList.AddRange(resetCommandErrorList);
+                            resetCommandErrorList = new List<string>();
                         }
-                        else if (maxhop == 2)
+                        else if (retryResult == 2)
                         {
-                            resetCommandEirorlist_Father.AddRange(resetCommandEirorlist);
-                            resetCommandEirorlist = new List<string>();
+                            resetFailedList.AddRange(resetCommandErrorList);
+                            resetCommandErrorList = new List<string>();
                             break;
                         }
                     }
 
-                    SelectedMac = cmdinfo.hop;
+                    previousHop = cmdinfo.hop;
                     // The command object has one fixed destination, so this call is what makes
                     // each Execute reach a different adapter. It must stay before Execute.
                     RenroNor.common.Arp.PlcArpSetting(cmdinfo.MacAddr);
 
                     if (cmd.Execute("") == false)
                     {
-                        resetCommandEirorlist.Add(cmdinfo.MacAddr);
+                        resetCommandErrorList.Add(cmdinfo.MacAddr);
                     }
                     else
                     {
@@ -156,28 +156,28 @@ namespace RenroNor
             // Flushes failures from the last hop, which the hop-change check inside the loop never
             // reaches. The 0/1/2 handling matches the loop, except that nothing remains to break
             // out of.
-            if (resetCommandEirorlist.Count > 0)
+            if (resetCommandErrorList.Count > 0)
             {
-                maxhop = FailedAdapterResetRetry(SelectedMac + "HOP目", ref resetCommandEirorlist);
-                if (maxhop == 0)
+                retryResult = FailedAdapterResetRetry(previousHop + "HOP目", ref resetCommandErrorList);
+                if (retryResult == 0)
                 {
-                    resetCommandEirorlist = new List<string>();
+                    resetCommandErrorList = new List<string>();
                 }
-                else if (maxhop == 1)
+                else if (retryResult == 1)
                 {
-                    resetCommandEirorlist_Father.AddRange(resetCommandEirorlist);
-                    resetCommandEirorlist = new List<string>();
+                    resetFailedList.AddRange(resetCommandErrorList);
+                    resetCommandErrorList = new List<string>();
                 }
-                else if (maxhop == 2)
+                else if (retryResult == 2)
                 {
-                    resetCommandEirorlist_Father.AddRange(resetCommandEirorlist);
-                    resetCommandEirorlist = new List<string>();
+                    resetFailedList.AddRange(resetCommandErrorList);
+                    resetCommandErrorList = new List<string>();
                 }
             }
 
             // Skipped once any retry has returned 2, so the parent and Ether adapter are not sent
             // after a stop.
-            if (maxhop != 2)
+            if (retryResult != 2)
             {
                 if (CommandList.FindIndex(x => x.MacAddr == NetID) >= 0)
                 {
@@ -190,10 +190,10 @@ namespace RenroNor
                     {
                         // The parent is retried on its own list so its result does not mix with
                         // the per-hop batches. Any nonzero result marks it failed.
-                        maxhop = FailedAdapterResetRetry("親器", ref MacAddrList_1);
-                        if (maxhop != 0)
+                        retryResult = FailedAdapterResetRetry("親器", ref MacAddrList_1);
+                        if (retryResult != 0)
                         {
-                            resetCommandEirorlist_Father.Add(NetID);
+                            resetFailedList.Add(NetID);
                         }
                     }
                     else
@@ -207,7 +207,7 @@ namespace RenroNor
 
             // Runs only when an Ether address is given and it differs from NetID, so the same
             // adapter is never reset twice.
-            if (maxhop != 2 && !string.IsNullOrEmpty(EtherAddress) && NetID != EtherAddress)
+            if (retryResult != 2 && !string.IsNullOrEmpty(EtherAddress) && NetID != EtherAddress)
             {
                 RenroNor.common.Arp.PlcArpSetting(EtherAddress);
 
@@ -216,10 +216,10 @@ namespace RenroNor
 
                 if (cmd.Execute("") == false)
                 {
-                    maxhop = FailedAdapterResetRetry("Ether接続", ref MacAddrList_1);
-                    if (maxhop != 0)
+                    retryResult = FailedAdapterResetRetry("Ether接続", ref MacAddrList_1);
+                    if (retryResult != 0)
                     {
-                        resetCommandEirorlist_Father.Add(EtherAddress);
+                        resetFailedList.Add(EtherAddress);
                     }
                 }
                 else
@@ -230,14 +230,14 @@ namespace RenroNor
 
             // Only nodes given up on by a retry (result 1 or 2) are reported and marked. Nodes
             // cleared by a retry stay unmarked.
-            if (resetCommandEirorlist_Father.Count > 0)
+            if (resetFailedList.Count > 0)
             {
                 MessageBox.Show("以下の端末は再起動されませんでした。\r\n" +
                                 "接続状態をご確認の上、再起動を実施してください。\r\n" +
-                                string.Join("\r\n", resetCommandEirorlist_Father),
+                                string.Join("\r\n", resetFailedList),
                                 "再起動が完了していません", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
-                foreach (var macaddr in resetCommandEirorlist_Father)
+                foreach (var macaddr in resetFailedList)
                 {
                     if (mDataIns.ErrorInfo[macaddr].Contains(RenroNor.common.Define.ErrorClass.FailedReboot) == false)
                     {
@@ -522,7 +522,7 @@ namespace RenroNor
                 }
             }
 
-            string TempData = "";
+            string HeldMsFileName = "";
             List<string> DeleteKey = new List<string>();
 
             //同一日時のファイルが2件ある場合、その日時のMSファイルを保持する
@@ -543,10 +543,10 @@ namespace RenroNor
                         {
                             DeleteKey.Add(item);
                         }
-                        else if ("" != TempData)
+                        else if ("" != HeldMsFileName)
                         {
                             //保持しているMSファイルを組み合わせて再生できるようにする
-                            LogFileCategory[item].Add(TempData);
+                            LogFileCategory[item].Add(HeldMsFileName);
                         }
                         else
                         {
@@ -558,7 +558,7 @@ namespace RenroNor
                     // MS source for the single-file timestamps after it.
                     case 2:
                         //この日時のMSファイル名を保持
-                        TempData = item + "MS.csv";
+                        HeldMsFileName = item + "MS.csv";
                         break;
                     // Three or more files under one timestamp are not played.
                     default:
@@ -776,9 +776,9 @@ namespace RenroNor
             //再生位置から再生ファイルのキーを取得
             var getKey = mLogFileIndex[mLogFileNum];
             //再生ファイルのリストを取得
-            var rglog = mLogReplayDatas[getKey];
+            var ReplayFiles = mLogReplayDatas[getKey];
 
-            Ret = GetLogReplayData(rglog, ref ConvertRouteList);
+            Ret = GetLogReplayData(ReplayFiles, ref ConvertRouteList);
             //オブジェクトに読み込みデータを格納
             if (true == Ret)
             {
@@ -935,7 +935,7 @@ namespace RenroNor
                     //List生成 Listのリストに格納する為
                     List<string> InBodyData = new List<string>();
 
-                    string hpw;
+                    string HopValue;
                     string RouteTemp;
 
                     InBodyData.Add(item.MacAddr);
@@ -946,17 +946,17 @@ namespace RenroNor
                     InBodyData.Add("5");
 
                     //親機（Master）の情報
-                    hpw = item.hop;
+                    HopValue = item.hop;
                     // The entry with an empty hop is the parent. Its MAC goes to the MS file, and
                     // it is written with hop "0".
-                    if ("" == hpw)
+                    if ("" == HopValue)
                     {
                         //親機MACアドレスの取得
                         DefParentMacAddr = item.MacAddr;
 
-                        hpw = "0";
+                        HopValue = "0";
                     }
-                    InBodyData.Add(hpw);
+                    InBodyData.Add(HopValue);
 
                     //ルート情報
                     RouteTemp = item.route1;
