@@ -806,9 +806,9 @@ namespace RenroNor
                     messageString = "コマンド送信を完了しました。\r\n" +
                         "正常にコマンドを送信できなかった端末：\r\n";
 
-                    foreach (var ip in errTermMacAddr)
+                    foreach (var errMacAddr in errTermMacAddr)
                     {
-                        messageString += string.Format("{0}\r\n", ip);
+                        messageString += string.Format("{0}\r\n", errMacAddr);
                     }
                     MessageBox.Show(messageString, "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -981,9 +981,9 @@ namespace RenroNor
                     messageString = "コマンド送信を完了しました。\r\n" +
                         "正常にコマンドを送信できなかった端末：\r\n";
 
-                    foreach (var ip in errTermMacAddr)
+                    foreach (var errMacAddr in errTermMacAddr)
                     {
-                        messageString += string.Format("{0}\r\n", ip);
+                        messageString += string.Format("{0}\r\n", errMacAddr);
                     }
                     MessageBox.Show(messageString, "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -1099,38 +1099,38 @@ namespace RenroNor
 
                 foreach (var item in PowerCtrlValAll)
                 {
-                    List<char> bytes = new List<char>();
+                    List<char> chars = new List<char>();
                     foreach (var c in item)
                     {
-                        bytes.Add(c);
+                        chars.Add(c);
                     }
 
                     List<string> carrierItems = new List<string>();
                     // The reply is cut into two-character carrier values. An odd trailing
                     // character is paired with '0' because ElementAtOrDefault returns NUL past the
                     // end.
-                    for (int carrier = 0; carrier < bytes.Count; carrier += CarrierLength)
+                    for (int carrier = 0; carrier < chars.Count; carrier += CarrierLength)
                     {
-                        char tmpVal1 = bytes.ElementAtOrDefault(carrier);
-                        char tmpVal2 = bytes.ElementAtOrDefault(carrier + 1);
+                        char firstChar = chars.ElementAtOrDefault(carrier);
+                        char secondChar = chars.ElementAtOrDefault(carrier + 1);
 
-                        StringBuilder Tmp = new StringBuilder();
+                        StringBuilder carrierValue = new StringBuilder();
 
                         // A NUL character in the reply stands for an unset value and is shown as
                         // '0', so each cell always holds two characters.
-                        if (tmpVal1 == 0x00)
+                        if (firstChar == 0x00)
                         {
-                            tmpVal1 = DefalutValue;
+                            firstChar = DefalutValue;
                         }
-                        if (tmpVal2 == 0x00)
+                        if (secondChar == 0x00)
                         {
-                            tmpVal2 = DefalutValue;
+                            secondChar = DefalutValue;
                         }
 
-                        Tmp.Append(tmpVal1, 1);
-                        Tmp.Append(tmpVal2, 1);
+                        carrierValue.Append(firstChar, 1);
+                        carrierValue.Append(secondChar, 1);
 
-                        carrierItems.Add(Tmp.ToString());
+                        carrierItems.Add(carrierValue.ToString());
                     }
 
                     // DataGridにバインドする配列に変換
@@ -1268,7 +1268,7 @@ namespace RenroNor
             string messageString = "";
 
             // 最大データ領域単位でデータを分割する
-            List<string> powerCtrlValArery = GetPowerCtrlValAreaUnit(PowerCtrlVal);
+            List<string> powerCtrlValAreaList = GetPowerCtrlValAreaUnit(PowerCtrlVal);
 
             // ステータスダイアログ表示
             Dispatcher.Invoke(new DelegateMessageStatusShow(MessageStatusShow), "情報設定中", "キャリア設定値を設定しています…", true);
@@ -1293,7 +1293,7 @@ namespace RenroNor
                     SetPowerCtrl setPowerCtrl = new SetPowerCtrl(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
                     // If the map has fewer areas than CarrierAreaNumMax + 1, ElementAtOrDefault
                     // passes null for the missing areas.
-                    isExecute = setPowerCtrl.Execute("", TerminalIndex, areaIndex.ToString(), powerCtrlValArery.ElementAtOrDefault(areaIndex));
+                    isExecute = setPowerCtrl.Execute("", TerminalIndex, areaIndex.ToString(), powerCtrlValAreaList.ElementAtOrDefault(areaIndex));
                     if (!isExecute)
                     {
                         // エラーメッセージボックス
@@ -1394,9 +1394,9 @@ namespace RenroNor
                     messageString = "コマンド送信を完了しました。\r\n" +
                         "正常にコマンドを送信できなかった端末：\r\n";
 
-                    foreach (var ip in errTermMacAddr)
+                    foreach (var errMacAddr in errTermMacAddr)
                     {
-                        messageString += string.Format("{0}\r\n", ip);
+                        messageString += string.Format("{0}\r\n", errMacAddr);
                     }
                     MessageBox.Show(messageString, "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -1480,7 +1480,7 @@ namespace RenroNor
         private List<string> GetPowerCtrlValAreaUnit(string PowerCtrlVal)
         {
             List<string> powerCtrlValAreaUnitList = new List<string>();
-            StringBuilder Tmp = new StringBuilder();
+            StringBuilder areaValue = new StringBuilder();
 
             List<string> dataList = new List<string>();
             for (int i = 0; i < PowerCtrlVal.Length; i += CarrierLength)
@@ -1490,22 +1490,22 @@ namespace RenroNor
 
             for (int i = 0; i < dataList.Count; i++)
             {
-                Tmp.Append(dataList.ElementAtOrDefault(i));
+                areaValue.Append(dataList.ElementAtOrDefault(i));
 
                 // 領域単位で区切る
                 int mod = (i + 1) % CarrierAreaNumUnit;
                 if (mod == 0)
                 {
-                    powerCtrlValAreaUnitList.Add(Tmp.ToString());
-                    Tmp.Clear();
+                    powerCtrlValAreaUnitList.Add(areaValue.ToString());
+                    areaValue.Clear();
                     continue;
                 }
             }
 
             // 配列の要素数に応じた余り数が分割領域と噛み合わない単位の要素
-            if (0 != Tmp.ToString().Length)
+            if (0 != areaValue.ToString().Length)
             {
-                powerCtrlValAreaUnitList.Add(Tmp.ToString());
+                powerCtrlValAreaUnitList.Add(areaValue.ToString());
             }
 
             return powerCtrlValAreaUnitList;
@@ -1733,7 +1733,7 @@ namespace RenroNor
         private string GetCarrierNocthToSaveData()
         {
             string tmp = string.Empty;
-            List<int> notchIteiImList = new List<int>();
+            List<int> notchStateList = new List<int>();
 
             for (int i = 0; i < this.dataGrid_setParam_carrier_member.Items.Count; i++)
             {
@@ -1742,35 +1742,35 @@ namespace RenroNor
                 {
                     // At most CarrierNumMax (432) values are written, the count IsNotchFormat
                     // demands on load.
-                    if (notchIteiImList.Count() >= CarrierNumMax)
+                    if (notchStateList.Count() >= CarrierNumMax)
                     {
                         break;
                     }
 
                     if (((TextBlock)this.dataGrid_setParam_carrier_member.Columns[j].GetCellContent(row)).IsEnabled)
                     {
-                        notchIteiImList.Add(NotchNotEnable);
+                        notchStateList.Add(NotchNotEnable);
                     }
                     else
                     {
-                        notchIteiImList.Add(NotchEnable);
+                        notchStateList.Add(NotchEnable);
                     }
                 }
             }
 
-            if (null != notchIteiImList)
+            if (null != notchStateList)
             {
-                StringBuilder notchIeiStirng = new StringBuilder();
+                StringBuilder notchStateString = new StringBuilder();
 
-                foreach (var item in notchIteiImList)
+                foreach (var item in notchStateList)
                 {
                     // The "00" format writes each state as "00" or "01". int.Parse on load reads
                     // them back as 0 and 1.
                     var tmpValue = string.Format("{0:00}", item);
-                    notchIeiStirng.Append(tmpValue);
-                    notchIeiStirng.Append(",");
+                    notchStateString.Append(tmpValue);
+                    notchStateString.Append(",");
                 }
-                tmp = notchIeiStirng.ToString().TrimEnd(',');
+                tmp = notchStateString.ToString().TrimEnd(',');
             }
 
             return tmp;
