@@ -249,7 +249,7 @@ namespace RenroNor
             /// Shallow copy: arrays and queues are shared with the source, only value fields and
             /// strings are separate.
             /// </summary>
-            public SymmetricalData DeepCopy()
+            public SymmetricalData ShallowCopy()
             {
                 SymmetricalData SymmetricalDataCopy = new SymmetricalData()
                 {
@@ -602,12 +602,12 @@ namespace RenroNor
             while (!this.mBgwCommand.CancellationPending)
             {
                 // Holds the pre-sweep state so a failed or cancelled sweep puts back the last good
-                // results. DeepCopy shares the arrays and queues, so only reassigned fields are
+                // results. ShallowCopy shares the arrays and queues, so only reassigned fields are
                 // restored.
                 var TmpSymmetricalDataArray = new SymmetricalData[this.SymmetricalDataArray.Length];
                 for (int i = 0; i < this.SymmetricalDataArray.Length; i++)
                 {
-                    TmpSymmetricalDataArray[i] = this.SymmetricalDataArray[i].DeepCopy();
+                    TmpSymmetricalDataArray[i] = this.SymmetricalDataArray[i].ShallowCopy();
                 }
 
                 // 実行中表示
@@ -870,8 +870,8 @@ namespace RenroNor
                     // Raw value is scaled against 65535 and converted to dB as -10·log10; e.g.
                     // 6554 gives about 10 dB and 65535 gives 0 dB. A raw 0 is taken as 1, the
                     // highest CINR the map can carry (about 48 dB), as log10(0) has no value.
-                    var mCinrNew = (int)Math.Round(-10 * Math.Log10((double)(Math.Max(1, (int)_GetCinrmap2to28.Response.Cinr[i]) / 65535f)), 0);
-                    cinrArrayTmpArray[i] = mCinrNew;
+                    var cinrDb = (int)Math.Round(-10 * Math.Log10((double)(Math.Max(1, (int)_GetCinrmap2to28.Response.Cinr[i]) / 65535f)), 0);
+                    cinrArrayTmpArray[i] = cinrDb;
                 }
 
                 // A new array is assigned each sweep rather than filled in place, so arrays
@@ -967,9 +967,9 @@ namespace RenroNor
             // PAM有効・無効フラグ格納配列
             bool[] PamEnableBitArray = new bool[PamArrayTmpArray.Length];
             // FEC種別ごとのThresh合計Byte
-            float[] TmpPamTotalByteArrayArray = new float[FecNameArray.Length];
+            float[] TmpPamTotalByteArray = new float[FecNameArray.Length];
             // FEC種別ごとのPAM合計Bit
-            float[] TmpPamTotalBitArrayArray = new float[FecNameArray.Length];
+            float[] TmpPamTotalBitArray = new float[FecNameArray.Length];
             // Pam別Threshを格納する2次元配列 
             int[][] TmpThreshCntByPamArray = new int[FecNameArray.Length][];
 
@@ -1013,7 +1013,7 @@ namespace RenroNor
             // Threshを参照しPamの強さ別にカウント
             for (var FecNameCnt = 0; FecNameCnt < FecNameArray.Length; FecNameCnt++)
             {
-                TmpPamTotalByteArrayArray[FecNameCnt] = 0f;
+                TmpPamTotalByteArray[FecNameCnt] = 0f;
                 // ThreshArray must have at least 12 rows, one per FEC name, and every row at most
                 // 6 entries, or PamEnableBitArray is indexed out of range.
                 TmpThreshCntByPamArray[FecNameCnt] = new int[ThreshArray[FecNameCnt].Length];
@@ -1031,7 +1031,7 @@ namespace RenroNor
                         {
                             // Adds that PAM's per-carrier weight from PamArrayTmpArray (10, 8, 6,
                             // 4, 2, 1) to the FEC total.
-                            TmpPamTotalByteArrayArray[FecNameCnt] += PamArrayTmpArray[TmpCnt];
+                            TmpPamTotalByteArray[FecNameCnt] += PamArrayTmpArray[TmpCnt];
                             TmpThreshCntByPamArray[FecNameCnt][TmpCnt] += 1;
                             break;
                         }
@@ -1043,18 +1043,18 @@ namespace RenroNor
             for (var i = 0; i < FecNameArray.Length; i++)
             {
                 // LDPCビットあたりを加味
-                TmpPamTotalByteArrayArray[i] *= LdpcArray[i];
-                TmpPamTotalBitArrayArray[i] = TmpPamTotalByteArrayArray[i];
+                TmpPamTotalByteArray[i] *= LdpcArray[i];
+                TmpPamTotalBitArray[i] = TmpPamTotalByteArray[i];
 
                 // RSが1802より小さい場合は0とする
-                if (i == 0 && TmpPamTotalByteArrayArray[i] < 1802)
+                if (i == 0 && TmpPamTotalByteArray[i] < 1802)
                 {
-                    TmpPamTotalByteArrayArray[i] = 0;
+                    TmpPamTotalByteArray[i] = 0;
                 }
                 // RS+1/2～RS+7/8が1842以上の場合は0とする
-                else if (i >= 1 && i <= 7 && TmpPamTotalByteArrayArray[i] >= 1842)
+                else if (i >= 1 && i <= 7 && TmpPamTotalByteArray[i] >= 1842)
                 {
-                    TmpPamTotalByteArrayArray[i] = 0;
+                    TmpPamTotalByteArray[i] = 0;
                 }
                 else
                 {
@@ -1069,9 +1069,9 @@ namespace RenroNor
             int MaxCnt = 0;
             for (var i = 0; i < FecNameArray.Length; i++)
             {
-                if (TmpPamTotalByteArrayArray[i] > MaxTotalBit)
+                if (TmpPamTotalByteArray[i] > MaxTotalBit)
                 {
-                    MaxTotalBit = TmpPamTotalByteArrayArray[i];
+                    MaxTotalBit = TmpPamTotalByteArray[i];
                     MaxCnt = i;
                 }
             }
@@ -1151,13 +1151,13 @@ namespace RenroNor
                 Thread.Sleep(300);
                 // mInterval is in milliseconds and keeps its fraction of a second; e.g. 1500 ms
                 // waits about 1.5 s.
-                var hogeTmpTimeSpan = TimeSpan.FromSeconds(this.mInterval / 1000.0 - nowTime.TotalSeconds);
+                var leftTimeSpan = TimeSpan.FromSeconds(this.mInterval / 1000.0 - nowTime.TotalSeconds);
 
-                if (0.0 >= hogeTmpTimeSpan.TotalSeconds) { break; }
+                if (0.0 >= leftTimeSpan.TotalSeconds) { break; }
 
-                hour = hogeTmpTimeSpan.Hours;
-                min = hogeTmpTimeSpan.Minutes;
-                sec = hogeTmpTimeSpan.Seconds;
+                hour = leftTimeSpan.Hours;
+                min = leftTimeSpan.Minutes;
+                sec = leftTimeSpan.Seconds;
 
                 if (hour > 0)
                 {
@@ -1230,13 +1230,13 @@ namespace RenroNor
                 this.SymmetricalControlArray[i].CinrChart.ChartAreas.Add(ca);
 
                 // チャートに描画するタイトル名
-                var t_tmp = new System.Windows.Forms.DataVisualization.Charting.Title
+                var title = new System.Windows.Forms.DataVisualization.Charting.Title
                 {
                     Font = new Font("", 9, System.Drawing.FontStyle.Bold),
                     Text = string.Format(this.ChartTitle, this.textBox_BaseMacAddr.Text, this.SymmetricalDataArray[i].DirectionText, this.comboBox_DstMacAddr.Text)
                 };
                 // チャートに描画するサブタイトル名
-                var t_tmp2 = new System.Windows.Forms.DataVisualization.Charting.Title
+                var subTitle = new System.Windows.Forms.DataVisualization.Charting.Title
                 {
                     Font = new Font("", 9),
                     Text = string.Format(
@@ -1247,8 +1247,8 @@ namespace RenroNor
                         this.SymmetricalDataArray[i].Agc.ToString())
                 };
 
-                this.SymmetricalControlArray[i].CinrChart.Titles.Add(t_tmp);
-                this.SymmetricalControlArray[i].CinrChart.Titles.Add(t_tmp2);
+                this.SymmetricalControlArray[i].CinrChart.Titles.Add(title);
+                this.SymmetricalControlArray[i].CinrChart.Titles.Add(subTitle);
 
                 var innerPlotPositionObj = this.SymmetricalControlArray[i].CinrChart.ChartAreas[0].InnerPlotPosition;
                 innerPlotPositionObj.Auto = false;
@@ -1257,17 +1257,17 @@ namespace RenroNor
                 innerPlotPositionObj.X = 10;
                 innerPlotPositionObj.Y = 0;
 
-                var sr_tmp = new Series
+                var cinrSeries = new Series
                 {
                     ChartType = SeriesChartType.Line,
                     Color = Color.FromArgb(255, 0, 0, 255),
                 };
                 // The discarded ToArray forces the lazy Select to run, so each AddXY executes;
                 // without it no points would be added.
-                _ = Enumerable.Range(0, this.SymmetricalDataArray[i].CinrArray.Length).Select(idx => sr_tmp.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].CinrArray[idx])).ToArray();
+                _ = Enumerable.Range(0, this.SymmetricalDataArray[i].CinrArray.Length).Select(idx => cinrSeries.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].CinrArray[idx])).ToArray();
 
                 // チャートに描画するデータの格納
-                this.SymmetricalControlArray[i].CinrChart.Series.Add(sr_tmp);
+                this.SymmetricalControlArray[i].CinrChart.Series.Add(cinrSeries);
 
                 // 間隔の掃引
                 if (this.mIsShowMinMax && this.mSweep != 1)
@@ -1280,24 +1280,24 @@ namespace RenroNor
 
                     if (!samev)
                     {
-                        var msr_tmp = new Series
+                        var minSeries = new Series
                         {
                             ChartType = SeriesChartType.Line,
                             Color = Color.FromArgb(255, 0, 255, 0)
                         };
                         // Same forced evaluation as the main series; the green line is the
                         // per-carrier minimum over the queued sweeps.
-                        _ = Enumerable.Range(0, this.SymmetricalDataArray[i].MinCinrArray.Length).Select(idx => msr_tmp.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].MinCinrArray[idx])).ToArray();
-                        this.SymmetricalControlArray[i].CinrChart.Series.Add(msr_tmp);
+                        _ = Enumerable.Range(0, this.SymmetricalDataArray[i].MinCinrArray.Length).Select(idx => minSeries.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].MinCinrArray[idx])).ToArray();
+                        this.SymmetricalControlArray[i].CinrChart.Series.Add(minSeries);
 
-                        var MaxTmp = new Series
+                        var maxSeries = new Series
                         {
                             ChartType = SeriesChartType.Line,
                             Color = Color.FromArgb(255, 255, 0, 0)
                         };
                         // Red line is the per-carrier maximum over the queued sweeps.
-                        _ = Enumerable.Range(0, this.SymmetricalDataArray[i].MaxCinrArray.Length).Select(idx => MaxTmp.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].MaxCinrArray[idx])).ToArray();
-                        this.SymmetricalControlArray[i].CinrChart.Series.Add(MaxTmp);
+                        _ = Enumerable.Range(0, this.SymmetricalDataArray[i].MaxCinrArray.Length).Select(idx => maxSeries.Points.AddXY(xs[idx], this.SymmetricalDataArray[i].MaxCinrArray[idx])).ToArray();
+                        this.SymmetricalControlArray[i].CinrChart.Series.Add(maxSeries);
                     }
                 }
                 else
