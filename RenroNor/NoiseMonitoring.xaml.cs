@@ -223,8 +223,8 @@ namespace RenroNor
                 byte[] wbuf = readMemInstance.Response.Data;
                 // The first read gives the device-side start address of the FFT buffer, assembled
                 // little-endian; the loop below advances this copy by 1024 per block.
-                int tmp1 = (wbuf[3] << 24) + (wbuf[2] << 16) + (wbuf[1] <<  8) + wbuf[0];
-                uint data = (uint)0x210;
+                int fftAddr = (wbuf[3] << 24) + (wbuf[2] << 16) + (wbuf[1] <<  8) + wbuf[0];
+                uint data = 0x210;
                 // The same four-byte buffer is reused for writes, so every value is split into
                 // little-endian bytes, low byte first, before each write.
                 wbuf[0] = (byte)((data >>  0) & 0x00FF);
@@ -239,7 +239,7 @@ namespace RenroNor
                 }
 
                 // FFT動作許可
-                data = (uint)0x2;
+                data = 0x2;
                 wbuf[0] = (byte)((data >>  0) & 0x00FF);
                 wbuf[1] = (byte)((data >>  8) & 0x00FF);
                 wbuf[2] = (byte)((data >> 16) & 0x00FF);
@@ -272,7 +272,7 @@ namespace RenroNor
                 {
                     // Each read is 1024 bytes, i.e. 256 little-endian 32-bit words, and the
                     // address steps by the same 1024 so blocks are contiguous.
-                    if (!readMemInstance.Execute("", tmp1, 1024, 4))
+                    if (!readMemInstance.Execute("", fftAddr, 1024, 4))
                     {
                         throw new Exception(readMemInstance.GetErrorMessage(macaddr));
                     }
@@ -287,7 +287,7 @@ namespace RenroNor
                         fftData[j * 256 + i] = data;
                         k = k + 4;
                     }
-                    tmp1 = tmp1 + 1024;
+                    fftAddr = fftAddr + 1024;
                 }
 
                 //FFTデータ分解能（625）分析
