@@ -36,12 +36,12 @@ namespace RenroNor {
 
         //!< 起動イベントハンドラ
         private void Window_Loaded(object sender, RoutedEventArgs e) {
-            foreach (NetIdInfo mNetIdInfo in mDataIns.NetIDList) {
-                foreach (RouteInfo mRouteInfo in mNetIdInfo.RouteInfoList) {
+            foreach (NetIdInfo netIdInfo in mDataIns.NetIDList) {
+                foreach (RouteInfo routeInfo in netIdInfo.RouteInfoList) {
                     // The same MAC address can appear under several networks or routes; it is
                     // listed only once.
-                    if (!comboBox_DstMacAddr.Items.Contains(mRouteInfo.MacAddr)) {
-                        comboBox_DstMacAddr.Items.Add(mRouteInfo.MacAddr);
+                    if (!comboBox_DstMacAddr.Items.Contains(routeInfo.MacAddr)) {
+                        comboBox_DstMacAddr.Items.Add(routeInfo.MacAddr);
                     }
                 }
             }
