@@ -314,9 +314,9 @@ namespace RenroNor
 
         private void BgwCommand_SetValue_DoWork(object sender, DoWorkEventArgs e)
         {
-            object[] dp = (object[])e.Argument;
-            List<string> CmdSendList = (List<string>)dp[0];
-            string MasterMacAddr = (string)dp[1];
+            object[] Args = (object[])e.Argument;
+            List<string> CmdSendList = (List<string>)Args[0];
+            string MasterMacAddr = (string)Args[1];
 
             string ErrMessage = "";
             List<string> TargetMacAddrList = new List<string>();
@@ -334,8 +334,8 @@ namespace RenroNor
             Dispatcher.Invoke(new DelegateMessageStatusShow(MessageStatusShow), "情報設定中", "子器ホワイトリストを設定しています…", true);
             Thread.Sleep(500);
 
-            SetConAppRecordParam cSetCmd = new SetConAppRecordParam(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
-            SetConAppParam cSetCmdEx = new SetConAppParam(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            SetConAppRecordParam cSetRecordCmd = new SetConAppRecordParam(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            SetConAppParam cSetParamCmd = new SetConAppParam(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
 
             List<string> SuccessMacAddressList = new List<string>();
             List<string> FailedMacAddressList = new List<string>();
@@ -347,19 +347,19 @@ namespace RenroNor
                 Arp.PlcArpSetting(TargetMacAddr);
                 // SetConAppParam is sent only after this record command succeeds. A failure here
                 // skips it for this unit.
-                cSetCmd.Execute("", new List<string> { MasterMacAddr });
+                cSetRecordCmd.Execute("", new List<string> { MasterMacAddr });
 
-                while (cSetCmd.IsBusy())
+                while (cSetRecordCmd.IsBusy())
                 {
                     Thread.Sleep(500);
                 }
-                if (cSetCmd.CommandErrorCode != Command.CommandError.Success)
+                if (cSetRecordCmd.CommandErrorCode != Command.CommandError.Success)
                 {
                     ErrorInfo[TargetMacAddr] = Define.ErrorClass.FailedWhiteList;
                     Function.ExportErrorLog(TargetMacAddr, "ホワイトリスト設定の変更に失敗しました。");
                     FailedMacAddressList.Add(TargetMacAddr);
 
-                    ErrMessage = cSetCmd.GetErrorMessage(TargetMacAddr);
+                    ErrMessage = cSetRecordCmd.GetErrorMessage(TargetMacAddr);
 
                     // 第4世代以降は一旦ブロード時点のパスワードを維持するためにコマンドロック
                     if (3 < Check.Generation(TargetMacAddr))
@@ -410,11 +410,11 @@ namespace RenroNor
                 }
                 else
                 {
-                    if (!cSetCmdEx.Execute("", true, ""))
+                    if (!cSetParamCmd.Execute("", true, ""))
                     {
                         ErrorInfo[TargetMacAddr] = Define.ErrorClass.FailedWhiteList;
                         Function.ExportErrorLog(TargetMacAddr, "ホワイトリスト設定の変更に失敗しました。");
-                        ErrMessage = cSetCmdEx.GetErrorMessage(TargetMacAddr);
+                        ErrMessage = cSetParamCmd.GetErrorMessage(TargetMacAddr);
                         FailedMacAddressList.Add(TargetMacAddr);
 
                         // 第4世代以降は一旦ブロード時点のパスワードを維持するためにコマンドロック
@@ -571,7 +571,7 @@ namespace RenroNor
 
         private bool CheckPassword(List<string> MacAddressList, out List<string> TargetMacAddrList)
         {
-            bool IsTargetError = false;
+            bool IsLocked = false;
             // This starts as the caller's own list. It is replaced only when the password window
             // runs, and then holds just the addresses whose password matched.
             TargetMacAddrList = MacAddressList;
@@ -597,7 +597,7 @@ namespace RenroNor
                         // then gets the whole selection, not just the units checked so far.
                         if (cmd.Response.Result == 1)
                         {
-                            IsTargetError = true;
+                            IsLocked = true;
                             break;
                         }
                     }
@@ -607,7 +607,7 @@ namespace RenroNor
             // ローディングを閉じる
             Dispatcher.Invoke(new DelegateMessageStatusClose(MessageStatusClose), null);
 
-            if (IsTargetError)
+            if (IsLocked)
             {
                 Dispatcher.Invoke(new Action(() =>
                 {
@@ -847,7 +847,7 @@ namespace RenroNor
         private int FailedAdapterResetRetry(string Hop, ref List<string> FailedMacAddrList)
         {
             int ret = 0;
-            ResetSys cRest = new ResetSys(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+            ResetSys cReset = new ResetSys(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
             MessageExpander.Result res;
             while (true)
             {
@@ -865,7 +865,7 @@ namespace RenroNor
                 foreach (string MacAddr in FailedMacAddrList)
                 {
                     Arp.PlcArpSetting(MacAddr);
-                    if (!cRest.Execute(""))
+                    if (!cReset.Execute(""))
                     {
                         failedMacAddressList.Add(MacAddr);
                     }
