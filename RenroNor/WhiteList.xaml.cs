@@ -134,16 +134,16 @@ namespace RenroNor
         private void button_WhiteList_delOne_Click(object sender, RoutedEventArgs e)
         {
             // 許可リストから削除
-            List<string> tmpList = new List<string>();
+            List<string> removeList = new List<string>();
 
             for (int i = 0; i < this.listBox_whiteList_entries.SelectedItems.Count; i++)
             {
                 // The selection is copied first. Removing items changes SelectedItems, so removing
                 // while walking it would skip entries.
-                tmpList.Add((string)this.listBox_whiteList_entries.SelectedItems[i]);
+                removeList.Add((string)this.listBox_whiteList_entries.SelectedItems[i]);
             }
 
-            foreach (string item in tmpList)
+            foreach (string item in removeList)
             {
                 this.listBox_whiteList_entries.Items.Remove(item);
             }
@@ -305,7 +305,7 @@ namespace RenroNor
                     System.Threading.Thread.Sleep(500);
                 }
                 // エラーコードが返却された
-                if (0 != getConAppRecordParam.CommandErrorCode)
+                if (Command.CommandError.Success != getConAppRecordParam.CommandErrorCode)
                 {
                     errMessage = getConAppRecordParam.GetErrorMessage(mNetID);
                     MessageBox.Show(errMessage, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -451,7 +451,7 @@ namespace RenroNor
                 System.Threading.Thread.Sleep(500);
             }
             // エラーコードが返却された
-            if (0 != setConAppRecordParam.CommandErrorCode)
+            if (Command.CommandError.Success != setConAppRecordParam.CommandErrorCode)
             {
                 // エラーメッセージ表示
                 errMessage = setConAppRecordParam.GetErrorMessage(mNetID);
@@ -563,18 +563,18 @@ namespace RenroNor
         //接続端末情報取得
         private List<string> GetWhiteList()
         {
-            List<string> tmpList = new List<string>();
+            List<string> whiteListData = new List<string>();
 
-            tmpList.Clear();
+            whiteListData.Clear();
 
             foreach (object item in this.listBox_whiteList_entries.Items)
             {
                 // The master unit's own address is never sent as an entry. Items are stored in
                 // upper case, so mNetID is upper-cased before the comparison.
                 if ((string)item != mNetID.ToUpper())
-                    tmpList.Add(item.ToString());
+                    whiteListData.Add(item.ToString());
             }
-            return tmpList;
+            return whiteListData;
         }
         #endregion
 
@@ -607,23 +607,23 @@ namespace RenroNor
                 Arp.PlcArpSetting(mNetID);
 
                 //ロック状態を確認
-                UnlockMhpConappCmd unlockWord = new UnlockMhpConappCmd(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
-                if (false == (unlockWord.Execute("", "")))
+                UnlockMhpConappCmd unlockCmd = new UnlockMhpConappCmd(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);
+                if (false == (unlockCmd.Execute("", "")))
                 {
                     // エラーメッセージ表示
-                    MessageBox.Show(unlockWord.GetErrorMessage(mNetID), "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(unlockCmd.GetErrorMessage(mNetID), "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                     mErrorClass = Define.ErrorClass.FailedWhiteList;
                     Function.ExportErrorLog(mNetID, "ホワイトリスト設定の変更に失敗しました。");
                     return false;
                 }
                 // Result 0 means the unit has no password. The write goes ahead after the notice.
                 // Result 1 asks for the current password. Any other value stops the write.
-                if (unlockWord.Response.Result == 0)
+                if (unlockCmd.Response.Result == 0)
                 {
                     MessageBox.Show("第三者による意図せぬ設定変更を防ぐため、パスワードの登録を推奨します。\n本ツールメニューの「パスワード設定」からパスワードをご登録ください。", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
                     return true;
                 }
-                else if (unlockWord.Response.Result == 1)
+                else if (unlockCmd.Response.Result == 1)
                 {
                     this.Dispatcher.Invoke(
                             new Action(() =>
