@@ -279,7 +279,7 @@ namespace RenroNor
                     }
 
                     // コマンド失敗
-                    if (destroyWhiteListRecordCmd.CommandErrorCode != 0)
+                    if (destroyWhiteListRecordCmd.CommandErrorCode != Command.CommandError.Success)
                     {
                         ErrorInfo[mac] = Define.ErrorClass.FailedWhiteList;
                         common.Function.ExportErrorLog(mac, "ホワイトリスト設定の変更に失敗しました。");
@@ -508,7 +508,7 @@ namespace RenroNor
             List<RenroNor.common.RouteInfo> resetList = new List<RenroNor.common.RouteInfo>();
             List<string> finalFailedMacAddrList = new List<string>();
             List<string> failedMacAddrList = new List<string>();
-            string masterMacAddr = "";
+            string etherMacAddr = "";
             // Starts at "0", so the first device never triggers the hop-change check, because
             // failedMacAddrList is still empty.
             string lastHop = "0";
@@ -530,11 +530,11 @@ namespace RenroNor
             }
 
             // Ether接続情報
-            foreach (string routMac in mDataIns.EtherList)
+            foreach (string etherMac in mDataIns.EtherList)
             {
-                if (MacAddressList.Contains(routMac))
+                if (MacAddressList.Contains(etherMac))
                 {
-                    masterMacAddr = routMac;
+                    etherMacAddr = etherMac;
                     break;
                 }
             }
@@ -545,7 +545,7 @@ namespace RenroNor
             {
                 result = 0;
                 // 親器、Ether接続端末は除く
-                if (route.MacAddr == mNetID || route.MacAddr == masterMacAddr)
+                if (route.MacAddr == mNetID || route.MacAddr == etherMacAddr)
                 {
                     continue;
                 }
@@ -640,28 +640,28 @@ namespace RenroNor
             }
 
             // Ether接続端末の結果判定
-            if (result != 2 && !String.IsNullOrEmpty(masterMacAddr) && mNetID != masterMacAddr)
+            if (result != 2 && !String.IsNullOrEmpty(etherMacAddr) && mNetID != etherMacAddr)
             {
-                common.Arp.PlcArpSetting(masterMacAddr);
+                common.Arp.PlcArpSetting(etherMacAddr);
                 if (!resetCmd.Execute(""))
                 {
                     // エラー端末選択(無視する場合は一覧表示しない）
-                    result = FailedAdapterResetRetry("Ether接続", new List<string> { masterMacAddr });
+                    result = FailedAdapterResetRetry("Ether接続", new List<string> { etherMacAddr });
                     switch (result)
                     {
                         case 0: // 正常
                             break;
                         case 1: // 失敗
-                            finalFailedMacAddrList.Add(masterMacAddr);
+                            finalFailedMacAddrList.Add(etherMacAddr);
                             break;
                         case 2: // 強制終了タスク
-                            finalFailedMacAddrList.Add(masterMacAddr);
+                            finalFailedMacAddrList.Add(etherMacAddr);
                             break;
                     }
                 }
                 else
                 {
-                    ErrorInfo[masterMacAddr] = Define.ErrorClass.SuccessReboot;
+                    ErrorInfo[etherMacAddr] = Define.ErrorClass.SuccessReboot;
                 }
             }
 
@@ -709,7 +709,7 @@ namespace RenroNor
         {
             int failedFlg = 0;
             ResetSys resetCmd = new ResetSys(mDataIns.DstIP, mDataIns.DstPort, mDataIns.SrcPort);   // リセットコマンド
-            List<string> tmpList = new List<string>();
+            List<string> retryFailedList = new List<string>();
             MessageExpander.Result result = MessageExpander.Result.Btn1;
 
             while (true)
@@ -719,28 +719,28 @@ namespace RenroNor
                 switch (result)
                 {
                     case MessageExpander.Result.Btn1:
-                        tmpList = new List<string>();
+                        retryFailedList = new List<string>();
                         foreach (string mac in FailedMacAddrList)
                         {
                             common.Arp.PlcArpSetting(mac);
 
                             if (!resetCmd.Execute(""))
                             {
-                                tmpList.Add(mac);
+                                retryFailedList.Add(mac);
                             }
                             else
                             {
                                 ErrorInfo[mac] = Define.ErrorClass.SuccessReboot;
                             }
                         }
-                        if (0 == tmpList.Count)
+                        if (0 == retryFailedList.Count)
                         {
                             return failedFlg;
                         }
                         // The next dialog and retry cover only the devices that failed this round.
                         // For example, 3 failed devices with 1 reset on retry leave 2.
                         FailedMacAddrList.Clear();
-                        FailedMacAddrList.AddRange(tmpList);
+                        FailedMacAddrList.AddRange(retryFailedList);
                         break;
                     case MessageExpander.Result.Btn2:
                         failedFlg = 1;
