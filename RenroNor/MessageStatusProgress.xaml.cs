@@ -10,8 +10,8 @@ namespace RenroNor
     /// </summary>
     public partial class MessageStatusProgress : Window
     {
-        private const int GWL_STYLE = (-16);
-        private const int WS_SYSMENU = 524288;
+        private const int GWL_STYLE = -16;
+        private const int WS_SYSMENU = 0x00080000;
 
         internal static class NativeMethods
         {
