@@ -25,7 +25,7 @@ namespace RenroNor
             InitializeComponent();
 
             //表示列一覧
-            List<string> mDispColumnNames = new List<string>
+            List<string> DispColumnNames = new List<string>
             {
                 "MACアドレス",
                 "Hop",
@@ -42,28 +42,28 @@ namespace RenroNor
                 "エラー情報"
             };
 
-            List<DispColumnInfo> mDispColumnInfos = new List<DispColumnInfo>();
+            List<DispColumnInfo> DispColumnInfos = new List<DispColumnInfo>();
 
             // The saved columns come back as a StringCollection, so Cast is needed before LINQ's
             // Contains can be used.
-            List<string> mDispColumns = mDataIns.DispColumns.Cast<string>().ToList();
+            List<string> SavedColumns = mDataIns.DispColumns.Cast<string>().ToList();
 
-            foreach (var dispColumn in mDispColumnNames)
+            foreach (var dispColumn in DispColumnNames)
             {
                 DispColumnInfo info = new DispColumnInfo();
 
                 // Matching is by exact display name, so renaming an entry above stops a saved
                 // choice from being ticked; saved names not in the list are dropped the next time
                 // the user saves.
-                if (mDispColumns.Contains(dispColumn))
+                if (SavedColumns.Contains(dispColumn))
                 {
                     info.IsChecked = true;
                 }
                 info.Name = dispColumn;
-                mDispColumnInfos.Add(info);
+                DispColumnInfos.Add(info);
             }
             // The list order is fixed by the names above, not by the saved order.
-            mDispColumnsList = new ObservableCollection<DispColumnInfo>(mDispColumnInfos);
+            mDispColumnsList = new ObservableCollection<DispColumnInfo>(DispColumnInfos);
             listBox_DispColumns.ItemsSource = mDispColumnsList;
         }
 
@@ -71,17 +71,17 @@ namespace RenroNor
         {
             try
             {
-                System.Collections.Specialized.StringCollection tmp = new System.Collections.Specialized.StringCollection();
+                System.Collections.Specialized.StringCollection CheckedColumns = new System.Collections.Specialized.StringCollection();
                 foreach (var item in mDispColumnsList)
                 {
                     if (item.IsChecked)
                     {
-                        tmp.Add(item.Name);
+                        CheckedColumns.Add(item.Name);
                     }
                 }
 
                 // The whole set is replaced; unticking every box saves an empty collection.
-                mDataIns.DispColumns = tmp;
+                mDataIns.DispColumns = CheckedColumns;
                 mDataIns.Save();
 
                 // The window closes only after Save returns; if saving throws, it stays open and
