@@ -174,10 +174,10 @@ namespace RenroNor
                 if (common.Check.MacAddr(DstMAC, false))
                 {
                     // ARPテーブルが登録されているなら一旦削除する
-                    int result = common.Arp.DeleteArpTable(DstIP);
+                    int deleteResult = common.Arp.DeleteArpTable(DstIP);
 
                     // ARPテーブル削除成功
-                    if(0 == result)
+                    if(0 == deleteResult)
                     {
                         // ARP設定を一旦無効にする
                         mDataIns.ArpFlg = false;
@@ -188,10 +188,10 @@ namespace RenroNor
                         mDataIns.Save();
 
                         // ARPテーブルを登録する
-                        int result2 = common.Arp.SetArpTable(DstIP, DstMAC, NicIndex);
+                        int setResult = common.Arp.SetArpTable(DstIP, DstMAC, NicIndex);
 
                         // ARPテーブル登録成功
-                        if(0 == result2)
+                        if(0 == setResult)
                         {
                             // 各種設定を更新
                             mDataIns.ArpFlg = true;
