@@ -1,4 +1,4 @@
-// MainWindow.4.xaml.cs と MainWindow_Function_Command.cs が using で取り込む名前空間。
+// MainWindow_LogReplay_Control.cs と MainWindow_Function_Command.cs が using で取り込む名前空間。
 // 中身は使われていないが、using には名前空間が存在している必要があるため、
 // それぞれに空のクラスを1つずつ置く。
 // (System.Windows.Controls の型名 ToolTip, Progress などとぶつかる名前は使わない)
