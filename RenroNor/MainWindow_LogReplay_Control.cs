@@ -316,7 +316,7 @@ namespace RenroNor
         /// <summary>
         /// コマンドリプレイ BackGroundProcess
         /// </summary>
-        private void BgwCommandRplay_WatchTimer_DoWork(object sender, DoWorkEventArgs e)
+        private void BgwCommandReplay_WatchTimer_DoWork(object sender, DoWorkEventArgs e)
         {
             // e.Argument must be a boxed int holding seconds, or the cast throws.
             int waitTime = (int)e.Argument;

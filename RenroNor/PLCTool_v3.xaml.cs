@@ -864,7 +864,7 @@ namespace RenroNor
 
             //更新間隔の経過を待つ
             mBgwTimerReplay = new BackgroundWorker();
-            mBgwTimerReplay.DoWork += new DoWorkEventHandler(BgwCommandRplay_WatchTimer_DoWork);
+            mBgwTimerReplay.DoWork += new DoWorkEventHandler(BgwCommandReplay_WatchTimer_DoWork);
             mBgwTimerReplay.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BgwCommandReplay_WatchTimer_RunWorkerCompleted);
             mBgwTimerReplay.RunWorkerAsync(ReplayInterval);
         // Both paths dispose and null the display worker, which IsLogReplay checks before it
