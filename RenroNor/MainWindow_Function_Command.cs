@@ -411,8 +411,9 @@ namespace RenroNor
             }
             else if (60 < LeftTime.TotalSeconds)
             {
-                // Between one minute and one hour, e.g. 90 s gives Minutes 1 and Seconds 30, so RoundedMinutes
-                // is 2 and "2分" is shown. Above 59 min, e.g. 59m30s, RoundedMinutes is 60 and "1時間" is shown.
+                // Between one minute and one hour, e.g. 90 s gives Minutes 1 and Seconds 30, so
+                // RoundedMinutes is 2 and "2分" is shown. Above 59 min, e.g. 59m30s, RoundedMinutes
+                // is 60 and "1時間" is shown.
                 if ("60" == RoundedMinutes.ToString())
                 {
                     this.Dispatcher.Invoke(new DelegateStatusBarShow(StatusBarShow), "残り時間：1時間");

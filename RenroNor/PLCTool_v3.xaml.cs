@@ -111,9 +111,8 @@ namespace RenroNor
                 // after every other node, each on its own.
                 if (cmdinfo.MacAddr != NetID && cmdinfo.MacAddr != EtherAddress)
                 {
-                    // previousHop holds the hop label of the previous node, not a MAC address. It
-                    // starts at "0", so the first node never triggers a retry because the failure
-                    // list is still empty.
+                    // previousHop holds the hop label of the previous node. It starts at "0", so the
+                    // first node never triggers a retry because the failure list is still empty.
                     if (previousHop != cmdinfo.hop && resetCommandErrorList.Count > 0)
                     {
                         retryResult = FailedAdapterResetRetry(previousHop + "HOP目", ref resetCommandErrorList);
